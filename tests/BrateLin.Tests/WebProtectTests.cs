@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using BrateLin.WebProtect;
+using Xunit;
+
+namespace BrateLin.Tests
+{
+    /// <summary>
+    /// Web protect (003): the proxy as Program.Run builds it, and Program.Main's pack modes.
+    /// The upstream resolver is an in-test UDP responder on a loopback address, port 53
+    /// (the port DnsProxy forwards to; binding it needs root, as CI runs).
+    /// </summary>
+    public class WebProtectTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "wp-tests-" + Guid.NewGuid().ToString("N"));
+
+        public WebProtectTests() { Directory.CreateDirectory(_dir); }
+        public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
+
+        private string Write(string name, string text)
+        {
+            string p = Path.Combine(_dir, name);
+            File.WriteAllText(p, text);
+            return p;
+        }
+
+        [Fact]
+        public void Proxy_BlocksListedName_ForwardsOthers_AllowlistWins()
+        {
+            var m = new DomainMatcher();
+            m.LoadCategory("ads", Write("ads.txt", "# ads\ndoubleclick.net\n"));
+            m.LoadAllowlist(Write("allowlist.txt", "cdn.doubleclick.net\n"));
+
+            var upstream = IPAddress.Parse("127.0.0.66");
+            using (var up = new UdpClient(new IPEndPoint(upstream, 53)))
+            {
+                var responder = new Thread(() => Upstream(up)) { IsBackground = true };
+                responder.Start();
+                var proxy = new DnsProxy(m, upstream);
+                var blocks = new List<string>();
+                proxy.OnBlock += (host, who, cat) => { lock (blocks) blocks.Add(host + "|" + cat); };
+                int port = StartOnFreePort(proxy);
+                try
+                {
+                    Assert.Equal("0.0.0.0", Query(port, "ads.doubleclick.net").Ip);
+                    Assert.Equal("127.0.0.9", Query(port, "cdn.doubleclick.net").Ip);   // allowlisted sub-domain
+                    Assert.Equal("127.0.0.9", Query(port, "example.org").Ip);
+                    Assert.Equal(3, proxy.Queries);
+                    Assert.Equal(1, proxy.Blocked);
+                    Assert.Equal(2, proxy.Forwarded);
+                    Assert.Equal(new[] { "ads.doubleclick.net|ads" }, blocks.ToArray());
+                }
+                finally { proxy.Stop(); }
+            }
+        }
+
+        [Fact]
+        public void Proxy_SafeSearchOn_AnswersSearchHostWithForcedIp()
+        {
+            var proxy = new DnsProxy(new DomainMatcher(), IPAddress.Parse("127.0.0.67"));
+            proxy.SafeSearchEnabled = true;
+            int port = StartOnFreePort(proxy);
+            try
+            {
+                Assert.Equal("216.239.38.120", Query(port, "www.google.com").Ip);
+                Assert.Equal(0, proxy.Forwarded);
+            }
+            finally { proxy.Stop(); }
+        }
+
+        [Fact]
+        public void PackThenVerifyPack_GivesMatch_AndPackIsNotPlainText()
+        {
+            Write("ads.txt", "doubleclick.net\nadnxs.com\n");
+            Write("trackers.txt", "# overlap with ads counts once\n0.0.0.0 adnxs.com\nhotjar.com\n");
+            string pack = Path.Combine(_dir, "lists.pack");
+
+            string outText;
+            Assert.Equal(0, RunMain(out outText, "--pack", _dir, pack, "ads,trackers"));
+            Assert.Equal(0, RunMain(out outText, "--verify-pack", _dir, pack, "ads,trackers"));
+            Assert.Contains("text total=3  pack total=3  cats=2  MATCH=True", outText);
+            Assert.DoesNotContain("doubleclick", Encoding.UTF8.GetString(File.ReadAllBytes(pack)));
+        }
+
+        [Fact]
+        public void ErrorPaths_MissingList_TamperedPack_DeadUpstream()
+        {
+            string outText;
+            Assert.Equal(1, RunMain(out outText, "--pack", _dir, Path.Combine(_dir, "x.pack"), "nosuch"));
+            Assert.Contains("pack failed", outText);
+
+            Write("ads.txt", "doubleclick.net\n");
+            string pack = Path.Combine(_dir, "ads.pack");
+            DomainMatcher.BuildEncryptedPack(_dir, new[] { "ads" }, pack);
+            byte[] b = File.ReadAllBytes(pack); b[b.Length - 40] ^= 1; File.WriteAllBytes(pack, b);
+            Assert.Equal(1, RunMain(out outText, "--verify-pack", _dir, pack, "ads"));
+
+            // Nothing listens on this upstream: the client gets SERVFAIL and OnError fires.
+            var proxy = new DnsProxy(new DomainMatcher(), IPAddress.Parse("127.0.0.68"));
+            var errors = new List<string>();
+            proxy.OnError += msg => { lock (errors) errors.Add(msg); };
+            int port = StartOnFreePort(proxy);
+            try
+            {
+                var r = Query(port, "example.org");
+                Assert.Equal(2, r.Rcode);
+                Assert.Equal(0, proxy.Forwarded);
+                lock (errors) Assert.Contains(errors, e => e.Contains("example.org"));
+            }
+            finally { proxy.Stop(); }
+        }
+
+        // ---- helpers ----
+
+        private static int RunMain(out string output, params string[] args)
+        {
+            var sw = new StringWriter();
+            TextWriter old = Console.Out;
+            Console.SetOut(sw);
+            try { return (int)typeof(DomainMatcher).Assembly.EntryPoint.Invoke(null, new object[] { args }); }
+            finally { Console.SetOut(old); output = sw.ToString(); }
+        }
+
+        private static int StartOnFreePort(DnsProxy proxy)
+        {
+            int port;
+            using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+                port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+            proxy.Start(IPAddress.Loopback, port);
+            return port;
+        }
+
+        private struct Reply { public int Rcode; public string Ip; }
+
+        private static Reply Query(int port, string name)
+        {
+            var q = new List<byte> { 0x12, 0x34, 0x01, 0x00, 0, 1, 0, 0, 0, 0, 0, 0 };
+            foreach (string label in name.Split('.')) { q.Add((byte)label.Length); q.AddRange(Encoding.ASCII.GetBytes(label)); }
+            q.AddRange(new byte[] { 0, 0, 1, 0, 1 });
+            using (var c = new UdpClient())
+            {
+                c.Client.ReceiveTimeout = 8000;
+                c.Send(q.ToArray(), q.Count, new IPEndPoint(IPAddress.Loopback, port));
+                IPEndPoint from = null;
+                byte[] r = c.Receive(ref from);
+                Assert.True(r[0] == 0x12 && r[1] == 0x34 && (r[2] & 0x80) != 0);
+                int ancount = (r[6] << 8) | r[7];
+                return new Reply { Rcode = r[3] & 0x0F, Ip = ancount > 0 ? r[r.Length - 4] + "." + r[r.Length - 3] + "." + r[r.Length - 2] + "." + r[r.Length - 1] : null };
+            }
+        }
+
+        /// <summary>Answers every query with one A record 127.0.0.9 until the socket closes.</summary>
+        private static void Upstream(UdpClient up)
+        {
+            try
+            {
+                while (true)
+                {
+                    IPEndPoint from = null;
+                    byte[] q = up.Receive(ref from);
+                    var r = new List<byte>(q);
+                    r[2] = 0x81; r[3] = 0x80; r[7] = 1; r[10] = 0; r[11] = 0;
+                    r.AddRange(new byte[] { 0xC0, 0x0C, 0, 1, 0, 1, 0, 0, 0, 60, 0, 4, 127, 0, 0, 9 });
+                    up.Send(r.ToArray(), r.Count, from);
+                }
+            }
+            catch { }
+        }
+    }
+}
