@@ -41,6 +41,9 @@ namespace BrateLin.Engine
                 if (slash < 0) return false;
                 string name = p.Substring(slash + 1);
                 if (!CriticalImages.Contains(name)) return false;
+                // A Windows name outside its genuine folder (svchost.exe in %windir% itself) is
+                // malware posing as the process.
+                if (MalwareRemovalBurst.IsSystemNameImpersonator(p)) return false;
                 string dir = p.Substring(0, slash);
                 string win = SystemFileProtectionGate.WindowsDir;
                 // Anywhere under %windir% except its writable temp and debug folders.
