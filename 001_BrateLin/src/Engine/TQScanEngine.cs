@@ -230,16 +230,19 @@ namespace BrateLin.Engine
             return set;
         }
 
-        // The database shipped with the program, beside the engine assembly.
+        // The database shipped with the program, beside the engine assembly (its original
+        // folder, not a shadow copy) or in the program's folder.
         private static string ShippedDbPath()
         {
-            try
+            var dirs = new List<string>();
+            try { dirs.Add(Path.GetDirectoryName(new Uri(typeof(TQScanEngine).Assembly.CodeBase).LocalPath)); } catch { }
+            try { dirs.Add(AppDomain.CurrentDomain.BaseDirectory); } catch { }
+            foreach (string dir in dirs)
             {
-                string dir = Path.GetDirectoryName(typeof(TQScanEngine).Assembly.Location);
                 string p = Path.Combine(dir ?? "", DbFileName);
-                return File.Exists(p) ? p : null;
+                if (File.Exists(p)) return p;
             }
-            catch { return null; }
+            return null;
         }
 
         private static ScanResult Report(string name, ScanVerdict verdict, Signature sig, string kind, string error)
