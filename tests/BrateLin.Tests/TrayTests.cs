@@ -12,6 +12,7 @@ namespace BrateLin.Tests
     // The tray is a WPF program and WPF does not run under Mono: these tests go through the
     // tray's window-free classes (DetectionWatcher, RtBridge, TierChangeWatcher) and the files
     // they read and write.
+    [Collection("DataDir")]
     public class TrayTests
     {
         private static string TempDir()
@@ -81,25 +82,81 @@ namespace BrateLin.Tests
         }
 
         [Fact]
-        public void PageCallsReachTheBridgeThroughTheDispatcher()
+        public void PageCallsRestoreAndDeleteThroughTheBridge()
         {
             // SciterBridgeDispatch is how the (stand-in) Sciter view hands page calls to the bridge.
             Type t = typeof(RtBridge).Assembly.GetType("MisaTro.AntiMalware.Sciter.SciterBridgeDispatch", true);
-            var bridge = new RtBridge(new Quarantine(TempDir()), () => { });
+            string dir = TempDir();
+            var q = new Quarantine(Path.Combine(dir, "quarantine"));
+            string a = Path.Combine(dir, "a.exe"), b = Path.Combine(dir, "b.exe");
+            File.WriteAllText(a, "first");
+            File.WriteAllText(b, "second");
+            string st;
+            q.Apply(new ScanResult(a, ScanVerdict.Infected, "Trojan.A", null, "Trojan"), "quarantine", "realtime", out st);
+            q.Apply(new ScanResult(b, ScanVerdict.Infected, "Trojan.B", null, "Trojan"), "ask", "realtime", out st);
+            string idA = q.GetItems().Find(i => i.OriginalPath == a).Id;
+            string idB = q.GetItems().Find(i => i.OriginalPath == b).Id;
+
+            var bridge = new RtBridge(q, () => { });
             object dispatch = Activator.CreateInstance(t, bridge);
             MethodInfo invoke = t.GetMethod("Invoke");
+            Func<string, string, string> call = (m, args) => (string)invoke.Invoke(dispatch, new object[] { m, args });
             double w = 0, h = 0;
-            string opened = null;
-            bridge.OnResizeTo = (a, b) => { w = a; h = b; };
-            bridge.OnOpenActivity = ids => opened = ids;
-            Assert.Equal("", invoke.Invoke(dispatch, new object[] { "resizeTo", "[452, 131.5]" }));
-            Assert.Equal(452.0, w);
-            Assert.Equal(131.5, h);
-            invoke.Invoke(dispatch, new object[] { "OpenActivity", "[\"q1,q2\"]" });
-            Assert.Equal("q1,q2", opened);
-            // An id nothing holds is refused, not thrown.
-            string r = (string)invoke.Invoke(dispatch, new object[] { "Restore", "[\"no-such-id\"]" });
-            Assert.Contains("\"ok\":false", r);
+            bridge.OnResizeTo = (x, y) => { w = x; h = y; };
+            try
+            {
+                Assert.Equal("", call("resizeTo", "[452, 131.5]"));
+                Assert.Equal(452.0, w);
+                Assert.Equal(131.5, h);
+
+                // A scoped Activity view lists only its batch.
+                bridge.BatchIds = idB;
+                string rows = call("GetActivity", "[]");
+                Assert.Contains(idB, rows);
+                Assert.DoesNotContain(idA, rows);
+
+                Assert.Contains("\"ok\":true", call("Restore", "[\"" + idA + "\"]"));
+                Assert.Equal("first", File.ReadAllText(a));
+                Assert.Contains("\"ok\":true", call("Delete", "[\"" + idB + "\"]"));
+                Assert.Empty(q.GetItems());
+                Assert.False(File.Exists(b));
+                // An id the vault no longer holds is refused, not thrown.
+                Assert.Contains("\"ok\":false", call("Restore", "[\"" + idA + "\"]"));
+            }
+            finally
+            {
+                BrateLinSettings.Load().RemoveExclusion(a);
+                try { Directory.Delete(dir, true); } catch { }
+            }
+        }
+
+        [Fact]
+        public void TierChangeWatcherAnnouncesAPendingChangeOnce()
+        {
+            string pending = Path.Combine(BrateLinSettings.DataDir, "tier-change.json");
+            string before = File.Exists(pending) ? File.ReadAllText(pending) : null;
+            var fired = new List<string>();
+            var got = new ManualResetEventSlim();
+            var w = new TierChangeWatcher();
+            w.Changed += (from, to) => { lock (fired) fired.Add(from + ">" + to); got.Set(); };
+            try
+            {
+                Directory.CreateDirectory(BrateLinSettings.DataDir);
+                File.WriteAllText(pending, "{\"from\":0,\"to\":2,\"fromName\":\"Free\",\"toName\":\"Business\"}");
+                w.Start();
+                Assert.True(got.Wait(8000), "pending tier change not announced");
+                // The next poll (5 s) sees the same pending change and stays quiet; the watcher
+                // leaves it for the main window to acknowledge.
+                Thread.Sleep(5600);
+                lock (fired) Assert.Equal(new[] { "Free>Business" }, fired);
+                Assert.True(File.Exists(pending));
+            }
+            finally
+            {
+                w.Dispose();
+                if (before != null) File.WriteAllText(pending, before);
+                else LicenseManager.AckTierChange();
+            }
         }
 
         [Fact]
