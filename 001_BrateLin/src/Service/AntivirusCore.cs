@@ -1,0 +1,307 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using BrateLin.Engine;
+
+namespace BrateLin.Service
+{
+    /// <summary>
+    /// The protection core shared by console, self-test and service mode: loads the scan engine
+    /// with the signature database, opens the quarantine, runs the real-time file guard over the
+    /// user folders and the extra roots, and creates and starts every service module.
+    /// </summary>
+    public sealed partial class AntivirusCore : IDisposable
+    {
+        // Shared with modules that have no reference to the core (kill-queue, ransom guard,
+        // realtime response). Set by Start, cleared by Dispose.
+        public static TQScanEngine EngineInstance { get; private set; }
+        public static EtwFileWriteWatcher AttributionWatcher { get; private set; }
+
+        private static readonly object _engineLock = new object();
+
+        private string _baseDir;
+        private string _dataDir;
+        private string _engineDir;
+        private string _vdbPath;
+        private string _quarDir;
+        private BrateLinSettings _settings;
+        private TQScanEngine _engine;
+        private Quarantine _quarantine;
+        private PublisherGuard _guard;
+        private ScanCache _cache;
+
+        private readonly List<FileSystemWatcher> _watchers = new List<FileSystemWatcher>();
+        // Roots named by the caller: every file there is scanned, whatever its extension.
+        private readonly HashSet<string> _fullScanRoots = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private readonly ConcurrentDictionary<string, int> _pending = new ConcurrentDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        private readonly AutoResetEvent _wake = new AutoResetEvent(false);
+        private Thread _worker;
+        private volatile bool _stop;
+        // Disposes of the started modules, newest first.
+        private readonly List<Action> _stops = new List<Action>();
+
+        private int _scanned, _detected;
+        public int Scanned  { get { return _scanned; } }
+        public int Detected { get { return _detected; } }
+
+        // A file is scanned once it has been quiet this long, so a copy in progress is read whole.
+        private const int SettleMs = 300;
+
+        public void Start(string baseDir, IEnumerable<string> extraWatchRoots)
+        {
+            _baseDir = baseDir ?? AppDomain.CurrentDomain.BaseDirectory;
+            _dataDir = BrateLinSettings.DataDir;
+            try { Directory.CreateDirectory(_dataDir); } catch { }
+            try { _settings = BrateLinSettings.Load(); } catch { _settings = new BrateLinSettings(); }
+            Logger.Info("[core] starting — data " + _dataDir);
+
+            // Log folders first: a damaged ACL there leaves every later line unwritten.
+            try { LogProtection.RestoreCriticalStateIfMissing(_dataDir, Logger.Info); } catch { }
+            try { LogProtection.HardenAll(_dataDir, Logger.Info); } catch { }
+            try { LogProtection.EnsureCriticalStateUserWritable(_dataDir, Logger.Info); } catch { }
+
+            _engineDir = Path.Combine(_dataDir, "engine");
+            _vdbPath = Path.Combine(_engineDir, "tiq.db");
+            try { Directory.CreateDirectory(_engineDir); } catch { }
+            // A staged update is promoted before the first load; a fresh install is seeded by the
+            // engine from the database shipped beside it.
+            ServiceHost.PromoteStagedSignatures(_engineDir, Logger.Info);
+            _engine = LoadEngine(_engineDir);
+            EngineInstance = _engine;
+
+            _quarDir = Path.Combine(_dataDir, "quarantine");
+            _quarantine = new Quarantine(_quarDir);
+            _guard = new PublisherGuard();
+            try { _guard.Configure(_settings); } catch { }
+            try { _cache = new ScanCache(_dataDir); } catch (Exception ex) { Logger.Warn("[core] scan cache unavailable: " + ex.Message); }
+
+            Action<string> log = Logger.Info;
+
+            // ---- Modules: the one place where service modules are created and started. ----
+            // Each module is started in its own try, so one that cannot run on this host
+            // (Windows-only calls fail under other runtimes) never stops the others.
+            // Add new modules here, each with its stop action registered through Arm.
+
+            Arm("file-write attribution", () => { var w = new EtwFileWriteWatcher(log); w.Start(); AttributionWatcher = w; return () => { AttributionWatcher = null; w.Dispose(); }; });
+
+            Arm("on-open scan pipe", () => { var s = new OavIpcServer(_engine, _quarantine, _guard); s.Start(); return s.Stop; });
+
+            if (_settings.AmsiEnabled)
+                Arm("AMSI scan pipe", () => { var s = new AmsiIpcServer(_engine, _guard, _quarantine) { Settings = _settings }; s.Start(); return s.Stop; });
+
+            if (_settings.ProcessGuard)
+                Arm("process guard", () =>
+                {
+                    var pm = new ProcessMonitor(_engine, _quarantine, _guard, log);
+                    pm.Start(_settings, _settings.BuildScanConfig(true), _vdbPath);
+                    return pm.Dispose;
+                });
+
+            Arm("malicious-connection killer", () => { var k = new MaliciousConnKiller(log, _quarantine); k.Start(); return k.Stop; });
+
+            Arm("retention sweeper", () => { var r = new RetentionSweeper(_dataDir, log); r.Start(); return r.Stop; });
+
+            // ---- end of modules ----
+
+            if (_settings.RealtimeEnabled || extraWatchRoots != null)
+                StartFileGuard(extraWatchRoots);
+            else
+                Logger.Info("[core] real-time file guard is off in settings.");
+
+            Logger.Info("[core] protection running — engine " + (_engine != null ? "loaded" : "NOT loaded") + ", " + _watchers.Count + " folder(s) watched.");
+        }
+
+        /// <summary>Starts one module; start returns its stop action. A failure is logged and skipped.</summary>
+        private void Arm(string name, Func<Action> start)
+        {
+            try
+            {
+                Action stop = start();
+                if (stop != null) lock (_stops) _stops.Add(stop);
+                Logger.Info("[core] armed: " + name);
+            }
+            catch (Exception ex) { Logger.Warn("[core] " + name + " unavailable on this host: " + ex.Message); }
+        }
+
+        // ---------------- signatures ----------------
+
+        private static TQScanEngine LoadEngine(string engineDir)
+        {
+            try
+            {
+                var e = new TQScanEngine(engineDir);
+                if (e.LastError != null) Logger.Error("[core] engine: " + e.LastError);
+                else Logger.Info("[core] engine loaded — " + e.SignatureCount + " signature(s) from " + e.DbPath);
+                return e;
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("[core] engine load failed: " + ex.Message);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Reloads the running engine's signatures from its database file. False when no engine
+        /// runs in this process; throws with the engine's reason when the new database is refused.
+        /// </summary>
+        internal static bool ReloadEngine()
+        {
+            lock (_engineLock)
+            {
+                var e = EngineInstance;
+                if (e == null) return false;
+                if (!e.Reload()) throw new InvalidOperationException(e.LastError ?? "reload refused");
+                Logger.Info("[core] engine holds " + e.SignatureCount + " signature(s).");
+                return true;
+            }
+        }
+
+        // ---------------- real-time file guard ----------------
+
+        private void StartFileGuard(IEnumerable<string> extraWatchRoots)
+        {
+            var roots = new List<string>();
+            if (_settings.RealtimeEnabled)
+            {
+                try { roots.AddRange(AppConfig.ResolveWatchFolders()); } catch (Exception ex) { Logger.Warn("[rt] watch folders: " + ex.Message); }
+                if (_settings.WatchFolders != null) roots.AddRange(_settings.WatchFolders);
+            }
+            if (extraWatchRoots != null)
+                foreach (string r in extraWatchRoots)
+                    if (!string.IsNullOrEmpty(r)) { roots.Add(r); _fullScanRoots.Add(Norm(r)); }
+
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string root in roots)
+            {
+                if (string.IsNullOrEmpty(root)) continue;
+                string full;
+                try { full = Path.GetFullPath(root); } catch { continue; }
+                if (!seen.Add(Norm(full)) || !Directory.Exists(full)) continue;
+                try
+                {
+                    var w = new FileSystemWatcher(full)
+                    {
+                        IncludeSubdirectories = true,
+                        NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.Size,
+                        InternalBufferSize = 64 * 1024,
+                    };
+                    w.Created += (s, e) => Enqueue(e.FullPath);
+                    w.Changed += (s, e) => Enqueue(e.FullPath);
+                    w.Renamed += (s, e) => Enqueue(e.FullPath);
+                    w.Error += (s, e) => Logger.Warn("[rt] watcher overflow on " + full + ": " + e.GetException()?.Message);
+                    w.EnableRaisingEvents = true;
+                    _watchers.Add(w);
+                    Logger.Info("[rt] watching " + full);
+                }
+                catch (Exception ex) { Logger.Warn("[rt] cannot watch " + full + ": " + ex.Message); }
+            }
+            _worker = new Thread(WorkLoop) { IsBackground = true, Name = "BrateLin-RealtimeGuard" };
+            _worker.Start();
+            Logger.Info("[core] armed: real-time file guard (" + _watchers.Count + " folder(s))");
+        }
+
+        private void Enqueue(string path)
+        {
+            if (_stop || string.IsNullOrEmpty(path)) return;
+            _pending[path] = Environment.TickCount;
+            _wake.Set();
+        }
+
+        private void WorkLoop()
+        {
+            while (!_stop)
+            {
+                _wake.WaitOne(SettleMs);
+                if (_stop) break;
+                int now = Environment.TickCount;
+                foreach (var kv in _pending)
+                {
+                    if (_stop) break;
+                    if (now - kv.Value < SettleMs) continue;
+                    int stamp;
+                    // A newer event for the same path keeps it waiting.
+                    if (!_pending.TryGetValue(kv.Key, out stamp) || stamp != kv.Value) continue;
+                    if (!((ICollection<KeyValuePair<string, int>>)_pending).Remove(new KeyValuePair<string, int>(kv.Key, stamp))) continue;
+                    try { ScanOne(kv.Key); }
+                    catch (Exception ex) { Logger.Warn("[rt] " + kv.Key + ": " + ex.Message); }
+                }
+            }
+        }
+
+        /// <summary>Scans one new or changed file; a hit goes through the realtime response.</summary>
+        private void ScanOne(string path)
+        {
+            if (!File.Exists(path)) return;
+            // The quarantine and our own logs live in the data folder: never scan them.
+            if (IsUnder(path, _dataDir)) return;
+            var s = _settings;
+            if (s.IsExcluded(path)) return;
+            if (!IsUnderAny(path, _fullScanRoots) && !s.ExtensionAllowed(path)) return;
+            FileInfo fi;
+            try { fi = new FileInfo(path); } catch { return; }
+            if (s.RealtimeMaxMB > 0 && fi.Length > (long)s.RealtimeMaxMB * 1024 * 1024) return;
+            long size = fi.Length, mtime = fi.LastWriteTimeUtc.Ticks;
+            if (_cache != null && s.ScanCacheEnabled && _cache.TryGetClean(path, size, mtime)) return;
+
+            var engine = _engine;
+            if (engine == null) return;
+            ScanResult r = engine.ScanFile(path, s.BuildScanConfig(true));
+            Interlocked.Increment(ref _scanned);
+            if (r == null) return;
+            if (r.Verdict != ScanVerdict.Infected)
+            {
+                if (_cache != null && r.Verdict == ScanVerdict.Clean) _cache.MarkClean(path, size, mtime, VdbTag());
+                return;
+            }
+            Interlocked.Increment(ref _detected);
+            Logger.Info("[rt] DETECTED " + r.MalwareName + " <- " + path);
+            RealtimeResponse.Handle(path, r, _quarantine, s, Logger.Info, Detections.FileGuard, _guard);
+            // The event log line says where the file went; a file still in place was not moved.
+            Logger.Threat(r.MalwareName, path, File.Exists(path) ? null : _quarDir);
+        }
+
+        private string VdbTag()
+        {
+            try { var fi = new FileInfo(_vdbPath); return fi.Length + ":" + fi.LastWriteTimeUtc.Ticks; }
+            catch { return ""; }
+        }
+
+        private static string Norm(string p)
+        {
+            try { p = Path.GetFullPath(p); } catch { }
+            return p.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        }
+
+        private static bool IsUnder(string path, string dir)
+        {
+            if (string.IsNullOrEmpty(dir)) return false;
+            string d = Norm(dir), p = Norm(path);
+            return p.Equals(d, StringComparison.OrdinalIgnoreCase)
+                || p.StartsWith(d + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        }
+
+        private static bool IsUnderAny(string path, IEnumerable<string> dirs)
+        {
+            foreach (string d in dirs) if (IsUnder(path, d)) return true;
+            return false;
+        }
+
+        public void Dispose()
+        {
+            _stop = true;
+            try { _wake.Set(); } catch { }
+            foreach (var w in _watchers) { try { w.EnableRaisingEvents = false; w.Dispose(); } catch { } }
+            _watchers.Clear();
+            try { _worker?.Join(2000); } catch { }
+            List<Action> stops;
+            lock (_stops) { stops = new List<Action>(_stops); _stops.Clear(); }
+            for (int i = stops.Count - 1; i >= 0; i--) { try { stops[i](); } catch { } }
+            try { _cache?.Dispose(); } catch { }
+            if (ReferenceEquals(EngineInstance, _engine)) EngineInstance = null;
+            Logger.Info("[core] stopped — scanned " + _scanned + ", detected " + _detected + ".");
+        }
+    }
+}
