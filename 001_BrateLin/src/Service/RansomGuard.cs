@@ -720,7 +720,7 @@ namespace BrateLin.Service
                 {
                     var gate = BrateLin.Engine.DestructiveActionGate.Evaluate(image,
                         BrateLin.Engine.DestructiveAction.Kill,
-                        proHard ? BrateLin.Engine.ActionEvidence.EngineHard : BrateLin.Engine.ActionEvidence.Heuristic, null);
+                        proHard ? BrateLin.Engine.ActionEvidence.EngineDetection : BrateLin.Engine.ActionEvidence.HeuristicGuess, null);
                     if (gate.Blocked)
                     {
                         AppendLog(reason, pid, image, sampledPath, entropy, "skipped-gate:" + gate.Reason);
@@ -848,7 +848,7 @@ namespace BrateLin.Service
                     bool proHard2 = proh != null && proh.IsMalware;
                     var qgate = BrateLin.Engine.DestructiveActionGate.Evaluate(image,
                         BrateLin.Engine.DestructiveAction.Quarantine,
-                        proHard2 ? BrateLin.Engine.ActionEvidence.EngineHard : BrateLin.Engine.ActionEvidence.Heuristic, proh != null ? proh.Family : "Ransomware");
+                        proHard2 ? BrateLin.Engine.ActionEvidence.EngineDetection : BrateLin.Engine.ActionEvidence.HeuristicGuess, proh != null ? proh.Family : "Ransomware");
                     if (qgate.Blocked)
                     {
                         qState = "skipped-gate";
