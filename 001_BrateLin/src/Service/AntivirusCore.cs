@@ -18,6 +18,7 @@ namespace BrateLin.Service
         // realtime response). Set by Start, cleared by Dispose.
         public static TQScanEngine EngineInstance { get; private set; }
         public static EtwFileWriteWatcher AttributionWatcher { get; private set; }
+        public static RollbackCache RollbackCacheInstance { get; private set; }
 
         private static readonly object _engineLock = new object();
 
@@ -102,6 +103,21 @@ namespace BrateLin.Service
             Arm("malicious-connection killer", () => { var k = new MaliciousConnKiller(log, _quarantine); k.Start(); return k.Stop; });
 
             Arm("retention sweeper", () => { var r = new RetentionSweeper(_dataDir, log); r.Start(); return r.Stop; });
+
+            // Ransomware guard: the write-rate sampler and the rollback cache it relies on, then the
+            // guard itself (behaviour rules, canaries, extension flips, unified folder watchers).
+            if (_settings.RansomGuardEnabled)
+            {
+                Arm("write-rate sampler", () => WriteRateSampler.Start(log).Stop);
+                Arm("rollback cache", () => { var rc = new RollbackCache(log); rc.Start(_dataDir); RollbackCacheInstance = rc; return () => { RollbackCacheInstance = null; rc.Dispose(); }; });
+                Arm("ransomware guard", () =>
+                {
+                    string sv = (_settings.RansomGuardSensitivity ?? "").ToLowerInvariant();
+                    var g = new RansomGuard(_quarantine, log, ProcessKiller.ImagePathForPid);
+                    g.Start(_dataDir, sv == "low" ? RansomBehavior.Sensitivity.Low : sv == "high" ? RansomBehavior.Sensitivity.High : RansomBehavior.Sensitivity.Normal);
+                    return g.Stop;
+                });
+            }
 
             // ---- end of modules ----
 
