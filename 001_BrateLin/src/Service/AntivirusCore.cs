@@ -119,6 +119,33 @@ namespace BrateLin.Service
                 });
             }
 
+            // USB protection: insertion scans and the live shortcut watcher.
+            if (_settings.UsbProtectionEnabled)
+                Arm("USB guard", () =>
+                {
+                    var lnk = new LnkLiveWatcher(_quarantine, log);
+                    var u = new UsbGuard(_engine, _quarantine, _guard, _settings.UsbLnkAnalyzerEnabled ? lnk : null, log);
+                    u.Start();
+                    return () => { u.Dispose(); lnk.Dispose(); };
+                });
+
+            // System guard: each part behind its own switch, the master switch and the licence.
+            if (SystemGuardOn(_settings.SysGuardPersistence))
+                Arm("persistence guard", () => { var g = new PersistenceGuard(log); g.Start(); return g.Dispose; });
+            if (SystemGuardOn(_settings.SysGuardRootkit))
+                Arm("rootkit guard", () => { var g = new RootkitGuard(log, _quarantine); g.Start(); return g.Dispose; });
+            if (SystemGuardOn(_settings.SysGuardDriverGuard))
+                Arm("driver guard", () => { var g = new DriverGuard(log, _quarantine); g.Start(); return g.Dispose; });
+
+            Arm("weekly root sweep", () => { var w = new WeeklyRootSweep(_engine, _quarantine, _guard, _cache, VdbTag(), _dataDir, log); w.Start(); return w.Dispose; });
+
+            Arm("signature updater", () =>
+            {
+                var u = new VdbUpdater(_engineDir, _vdbPath, () => System.Threading.Tasks.Task.Run(() => ServiceHost.RequestSignatureReload("vdb-updater")));
+                u.Start();
+                return u.Dispose;
+            });
+
             // ---- end of modules ----
 
             if (_settings.RealtimeEnabled || extraWatchRoots != null)
