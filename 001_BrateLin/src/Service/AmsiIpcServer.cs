@@ -77,6 +77,7 @@ namespace BrateLin.Service
         // has full control of the pipe.
         private static NamedPipeServerStream CreatePipe()
         {
+            if (!PipeFactory.AclsSupported) return PipeFactory.Create(PipeName, PipeInstanceCap);
             var sec = new PipeSecurity();
             sec.AddAccessRule(new PipeAccessRule(
                 new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),

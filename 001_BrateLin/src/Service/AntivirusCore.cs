@@ -18,6 +18,7 @@ namespace BrateLin.Service
         // realtime response). Set by Start, cleared by Dispose.
         public static TQScanEngine EngineInstance { get; private set; }
         public static EtwFileWriteWatcher AttributionWatcher { get; private set; }
+        public static Telemetry.TelemetryUploader TelemetryUploader { get; private set; }
         public static RollbackCache RollbackCacheInstance { get; private set; }
 
         private static readonly object _engineLock = new object();
@@ -85,6 +86,8 @@ namespace BrateLin.Service
             // (Windows-only calls fail under other runtimes) never stops the others.
             // Add new modules here, each with its stop action registered through Arm.
 
+            Arm("telemetry", () => { var t = new Telemetry.TelemetryUploader(_dataDir, log); TelemetryUploader = t; return () => { TelemetryUploader = null; t.Stop(); }; });
+
             Arm("file-write attribution", () => { var w = new EtwFileWriteWatcher(log); w.Start(); AttributionWatcher = w; return () => { AttributionWatcher = null; w.Dispose(); }; });
 
             Arm("on-open scan pipe", () => { var s = new OavIpcServer(_engine, _quarantine, _guard); s.Start(); return s.Stop; });
@@ -103,6 +106,10 @@ namespace BrateLin.Service
             Arm("malicious-connection killer", () => { var k = new MaliciousConnKiller(log, _quarantine); k.Start(); return k.Stop; });
 
             Arm("retention sweeper", () => { var r = new RetentionSweeper(_dataDir, log); r.Start(); return r.Stop; });
+
+            Arm("command pipe", () => { var s = new ScanPipeServer(_engine, _quarantine, _guard, log); s.Start(); return s.Stop; });
+
+            Arm("tray heartbeat", () => { var h = new HeartbeatServer(); h.Start(); return h.Stop; });
 
             // Ransomware guard: the write-rate sampler and the rollback cache it relies on, then the
             // guard itself (behaviour rules, canaries, extension flips, unified folder watchers).

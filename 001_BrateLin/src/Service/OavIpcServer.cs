@@ -75,6 +75,7 @@ namespace BrateLin.Service
 
         private static NamedPipeServerStream CreatePipe()
         {
+            if (!PipeFactory.AclsSupported) return PipeFactory.Create(PipeName, MaxInstances);
             var security = new PipeSecurity();
             // Authenticated users may read/write (send requests); LocalSystem has full control.
             security.AddAccessRule(new PipeAccessRule(

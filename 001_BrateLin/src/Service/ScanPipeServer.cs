@@ -30,7 +30,9 @@ namespace BrateLin.Service
         private readonly Action<string> _log;
         private readonly string _pipeName;
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
+        private readonly LivePipes _live = new LivePipes();
         private volatile bool _running;
+        private int _lastErrTick = -60000;
 
         public ScanPipeServer(TQScanEngine engine, Quarantine quarantine, PublisherGuard guard, Action<string> log,
                               string pipeName = PipeName)
@@ -53,6 +55,7 @@ namespace BrateLin.Service
         {
             _running = false;
             try { _cts.Cancel(); } catch { }
+            _live.DisposeAll();
         }
 
         private void InstanceLoop()
@@ -62,7 +65,8 @@ namespace BrateLin.Service
                 NamedPipeServerStream pipe = null;
                 try
                 {
-                    pipe = PipeFactory.Create(_pipeName, MaxInstances);
+                    pipe = _live.Add(PipeFactory.Create(_pipeName, MaxInstances));
+                    if (!_running) break;
                     pipe.WaitForConnectionAsync(_cts.Token).GetAwaiter().GetResult();
                     HandleOne(pipe);
                 }
@@ -70,10 +74,15 @@ namespace BrateLin.Service
                 catch (Exception ex)
                 {
                     if (!_running) break;
-                    _log("[scan-pipe] instance error: " + ex.Message);
+                    // A taken name (another instance of the service) repeats every retry: log it
+                    // at most every 30 s.
+                    int now = Environment.TickCount;
+                    bool show = false;
+                    lock (_live) { if (now - _lastErrTick > 30000) { _lastErrTick = now; show = true; } }
+                    if (show) _log("[scan-pipe] instance error: " + ex.Message);
                     Thread.Sleep(500);
                 }
-                finally { try { pipe?.Dispose(); } catch { } }
+                finally { _live.Remove(pipe); }
             }
         }
 
@@ -362,6 +371,7 @@ namespace BrateLin.Service
         public const string PipeName = "tq-hb-svc";
         private readonly string _pipeName;
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
+        private readonly LivePipes _live = new LivePipes();
         private volatile bool _running;
 
         public HeartbeatServer(string pipeName = PipeName) { _pipeName = pipeName; }
@@ -377,6 +387,7 @@ namespace BrateLin.Service
         {
             _running = false;
             try { _cts.Cancel(); } catch { }
+            _live.DisposeAll();
         }
 
         private void Loop()
@@ -386,7 +397,8 @@ namespace BrateLin.Service
                 NamedPipeServerStream pipe = null;
                 try
                 {
-                    pipe = PipeFactory.Create(_pipeName, 2);
+                    pipe = _live.Add(PipeFactory.Create(_pipeName, 2));
+                    if (!_running) break;
                     pipe.WaitForConnectionAsync(_cts.Token).GetAwaiter().GetResult();
                     using (var r = new StreamReader(pipe, new UTF8Encoding(false), false, 32, leaveOpen: true))
                     using (var w = new StreamWriter(pipe, new UTF8Encoding(false), 32, leaveOpen: true) { AutoFlush = true })
@@ -403,36 +415,59 @@ namespace BrateLin.Service
                     Logger.Warn("[heartbeat] " + ex.Message);
                     Thread.Sleep(500);
                 }
-                finally { try { pipe?.Dispose(); } catch { } }
+                finally { _live.Remove(pipe); }
             }
+        }
+    }
+
+    /// <summary>
+    /// The instances a server has open, so Stop can close them: a wait for a client does not
+    /// end on cancellation everywhere, and an instance left open keeps the name taken.
+    /// </summary>
+    internal sealed class LivePipes
+    {
+        private readonly HashSet<NamedPipeServerStream> _set = new HashSet<NamedPipeServerStream>();
+
+        internal NamedPipeServerStream Add(NamedPipeServerStream p) { lock (_set) _set.Add(p); return p; }
+
+        internal void Remove(NamedPipeServerStream p)
+        {
+            if (p == null) return;
+            lock (_set) _set.Remove(p);
+            try { p.Dispose(); } catch { }
+        }
+
+        internal void DisposeAll()
+        {
+            NamedPipeServerStream[] all;
+            lock (_set) { all = new NamedPipeServerStream[_set.Count]; _set.CopyTo(all); _set.Clear(); }
+            foreach (var p in all) { try { p.Dispose(); } catch { } }
         }
     }
 
     internal static class PipeFactory
     {
+        /// <summary>Pipe ACLs exist on Windows only; elsewhere a pipe is made without one.</summary>
+        internal static bool AclsSupported { get { return Environment.OSVersion.Platform == PlatformID.Win32NT; } }
+
         /// <summary>
         /// A pipe that signed-in users may use and SYSTEM owns, as the other service pipes are
         /// made; where pipe ACLs are not supported the pipe is made without one.
         /// </summary>
         internal static NamedPipeServerStream Create(string name, int maxInstances)
         {
-            try
-            {
-                var security = new PipeSecurity();
-                security.AddAccessRule(new PipeAccessRule(
-                    new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.AuthenticatedUserSid, null),
-                    PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
-                security.AddAccessRule(new PipeAccessRule(
-                    new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null),
-                    PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            if (!AclsSupported)
                 return new NamedPipeServerStream(name, PipeDirection.InOut, maxInstances,
-                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, security);
-            }
-            catch (Exception ex) when (ex is NotSupportedException || ex is PlatformNotSupportedException || ex is NotImplementedException)
-            {
-                return new NamedPipeServerStream(name, PipeDirection.InOut, maxInstances,
-                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            }
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096);
+            var security = new PipeSecurity();
+            security.AddAccessRule(new PipeAccessRule(
+                new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.AuthenticatedUserSid, null),
+                PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
+            security.AddAccessRule(new PipeAccessRule(
+                new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null),
+                PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            return new NamedPipeServerStream(name, PipeDirection.InOut, maxInstances,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, security);
         }
     }
 }
