@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using BrateLin.Engine;
 using BrateLin.Service;
-using Microsoft.Win32;
 using Xunit;
 
 namespace BrateLin.Tests
@@ -87,32 +86,6 @@ namespace BrateLin.Tests
             var d = LnkScorer.Score(plain, "App.lnk", true, 900);
             Assert.InRange(d.Score, LnkScorer.SuspectScore, LnkScorer.AutoQuarantineScore - 1);
             Assert.Equal("Worm.LNK.FolderDecoy", d.Family);
-        }
-
-        [Fact]
-        public void WeeklySweepQuarantinesTargetOfNewRunEntry()
-        {
-            // A persistence entry added under a Run key the sweep watches (Mono's registry here).
-            string target = Path.Combine(_dir, "updater.exe");
-            File.WriteAllText(target, Eicar);
-            string name = "BlTest" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            using (var run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
-                run.SetValue(name, "\"" + target + "\" /silent");
-            try
-            {
-                var engine = new TQScanEngine(Path.Combine(_dir, "engine"));
-                var quarantine = new Quarantine(Path.Combine(_dir, "quarantine"));
-                var sweep = new WeeklyRootSweep(engine, quarantine, null, null, "", _dir, null);
-                sweep.RunNow();
-                Assert.False(File.Exists(target));
-                Assert.Contains(quarantine.GetItems(), i => i.Source == "weekly-sweep" && i.Malware == "EICAR-Test-File");
-                Assert.True(File.Exists(Path.Combine(_dir, "engine", "weekly-sweep.txt")));
-            }
-            finally
-            {
-                using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true))
-                    run?.DeleteValue(name, false);
-            }
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using BrateLin.Engine;
 using BrateLin.Service;
 using Xunit;
@@ -54,7 +55,7 @@ namespace BrateLin.Tests
         }
 
         [Fact]
-        public void ManualCheckInstallsNewDatabaseAndEngineDetectsItsSignature()
+        public async Task ManualCheckInstallsNewDatabaseAndEngineDetectsItsSignature()
         {
             StartServer();
             var engine = new TQScanEngine(_engineDir);
@@ -63,7 +64,7 @@ namespace BrateLin.Tests
             Assert.Equal(ScanVerdict.Clean, engine.ScanFile(sample).Verdict);
 
             var up = new VdbUpdater(_engineDir, Path.Combine(_engineDir, "tiq.db"), null);
-            Assert.True(up.CheckAndUpdateAsync(true).Wait(20000));
+            Assert.True(await up.CheckAndUpdateAsync(true));
             Assert.Equal("installed", up.LastResult);
             Assert.Equal("2", File.ReadAllText(Path.Combine(_engineDir, "vdb-staged.txt")).Trim());
 
@@ -73,7 +74,7 @@ namespace BrateLin.Tests
         }
 
         [Fact]
-        public void DownloadWithBadChecksumIsRefusedAndNothingIsStaged()
+        public async Task DownloadWithBadChecksumIsRefusedAndNothingIsStaged()
         {
             StartServer();
             // The served database no longer matches the md5 its manifest announces.
@@ -81,9 +82,7 @@ namespace BrateLin.Tests
             string liveBefore = File.Exists(Path.Combine(_engineDir, "tiq.db")) ? File.ReadAllText(Path.Combine(_engineDir, "tiq.db")) : null;
 
             var up = new VdbUpdater(_engineDir, Path.Combine(_engineDir, "tiq.db"), null);
-            var t = up.CheckAndUpdateAsync(true);
-            Assert.True(t.Wait(20000));
-            Assert.False(t.Result);
+            Assert.False(await up.CheckAndUpdateAsync(true));
             Assert.Contains("md5 mismatch", File.ReadAllText(Path.Combine(_engineDir, "vdb-update.log")));
             Assert.False(File.Exists(Path.Combine(_engineDir, "tiq.db.new")));
             Assert.False(File.Exists(Path.Combine(_engineDir, "tiq.db.assembling")));
