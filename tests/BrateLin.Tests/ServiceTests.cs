@@ -1,0 +1,173 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Threading;
+using BrateLin.Engine;
+using BrateLin.Service;
+using Xunit;
+
+namespace BrateLin.Tests
+{
+    // The service core as --selftest and --console start it, the signature reload, and the
+    // command pipe the main window talks to (same wire format as its Bridge).
+    [Collection("service-core")]
+    public class ServiceTests
+    {
+        private const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
+
+        private static string NewTemp()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "bl-svc-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        private static bool WaitFor(Func<bool> cond, int ms)
+        {
+            var sw = Stopwatch.StartNew();
+            while (sw.ElapsedMilliseconds < ms) { if (cond()) return true; Thread.Sleep(100); }
+            return cond();
+        }
+
+        private static string QuarantineLog()
+        {
+            string p = Path.Combine(BrateLinSettings.DataDir, "quarantine", Quarantine.LogFileName);
+            try { return File.Exists(p) ? File.ReadAllText(p) : ""; } catch { return ""; }
+        }
+
+        [Fact]
+        public void SelfTestPath_EicarInWatchedRootIsQuarantinedAndCleanFileStays()
+        {
+            string root = NewTemp();
+            try
+            {
+                using (var core = new AntivirusCore())
+                {
+                    core.Start(AppDomain.CurrentDomain.BaseDirectory, new[] { root });
+                    Thread.Sleep(400);
+                    string clean = Path.Combine(root, "notes.txt");
+                    string bad = Path.Combine(root, "incoming_download.txt");
+                    File.WriteAllText(clean, "just a shopping list");
+                    File.WriteAllText(bad, Eicar);
+
+                    Assert.True(WaitFor(() => core.Detected > 0 && !File.Exists(bad), 15000), "EICAR not removed");
+                    Assert.True(WaitFor(() => core.Scanned >= 2, 5000));
+                    Assert.Equal(1, core.Detected);
+                    Assert.True(File.Exists(clean));
+                    Assert.Contains(bad.Replace("\\", "\\\\"), QuarantineLog());
+                    string det = File.ReadAllText(Path.Combine(BrateLinSettings.DataDir, "logs", "detections.jsonl"));
+                    Assert.Contains("incoming_download.txt", det);
+                }
+            }
+            finally { try { Directory.Delete(root, true); } catch { } }
+        }
+
+        [Fact]
+        public void RequestSignatureReload_PromotesStagedDatabaseIntoRunningEngine()
+        {
+            string engineDir = Path.Combine(BrateLinSettings.DataDir, "engine");
+            string db = Path.Combine(engineDir, "tiq.db");
+            string root = NewTemp();
+            string marker = "BL-RELOAD-MARKER-" + Guid.NewGuid().ToString("N");
+            byte[] original = null;
+            try
+            {
+                using (var core = new AntivirusCore())
+                {
+                    core.Start(AppDomain.CurrentDomain.BaseDirectory, new string[0]);
+                    original = File.ReadAllBytes(db);
+                    string sample = Path.Combine(root, "sample.bin");
+                    File.WriteAllText(sample, "header " + marker + " trailer");
+                    Assert.Equal(ScanVerdict.Clean, AntivirusCore.EngineInstance.ScanFile(sample).Verdict);
+
+                    File.WriteAllText(db + ".new", File.ReadAllText(db) + "\nReload-Test|Test|text|" + marker + "\n");
+                    File.WriteAllText(Path.Combine(engineDir, "vdb-pending.md5"), "0123456789abcdef0123456789abcdef");
+                    ServiceHost.RequestSignatureReload("test");
+
+                    Assert.False(File.Exists(db + ".new"));
+                    Assert.Equal("0123456789abcdef0123456789abcdef", File.ReadAllText(Path.Combine(engineDir, "vdb-installed.md5")));
+                    ScanResult r = AntivirusCore.EngineInstance.ScanFile(sample);
+                    Assert.Equal(ScanVerdict.Infected, r.Verdict);
+                    Assert.Equal("Reload-Test", r.MalwareName);
+                }
+            }
+            finally
+            {
+                if (original != null) { try { File.WriteAllBytes(db, original); } catch { } }
+                try { Directory.Delete(root, true); } catch { }
+            }
+        }
+
+        // ---- command pipe (\\.\pipe\TQ.AM.Scan wire format, on a pipe name of its own) ----
+
+        private static string RoundTrip(string pipeName, string request)
+        {
+            using (var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
+            {
+                pipe.Connect(5000);
+                using (var w = new StreamWriter(pipe, new UTF8Encoding(false), 1024, leaveOpen: true) { AutoFlush = true })
+                using (var r = new StreamReader(pipe, Encoding.UTF8, false, 1024, leaveOpen: true))
+                {
+                    w.WriteLine(request);
+                    return r.ReadLine();
+                }
+            }
+        }
+
+        private static string Js(string s) { return "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; }
+
+        [Fact]
+        public void CommandPipe_ScanQuarantineAndUnknownOp()
+        {
+            string root = NewTemp();
+            string name = "bl-test-scan-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var engine = new TQScanEngine(Path.Combine(BrateLinSettings.DataDir, "engine"));
+            var quar = new Quarantine(Path.Combine(root, "quarantine"));
+            var server = new ScanPipeServer(engine, quar, new PublisherGuard(), null, name);
+            server.Start();
+            try
+            {
+                string folder = Path.Combine(root, "scan");
+                Directory.CreateDirectory(Path.Combine(folder, "sub"));
+                File.WriteAllText(Path.Combine(folder, "sub", "e.com"), Eicar);
+                File.WriteAllText(Path.Combine(folder, "readme.txt"), "clean");
+
+                string scan = RoundTrip(name, "{\"op\":\"scan-paths\",\"paths\":" + Js(folder) + "}");
+                Assert.Contains("\"type\":\"scan-paths\"", scan);
+                Assert.Contains("\"scanned\":2,\"infected\":1", scan);
+                Assert.Contains("\"verdict\":\"infected\",\"threat\":\"EICAR-Test-File\"", scan);
+                Assert.Contains("readme.txt\",\"verdict\":\"clean\"", scan);
+
+                string victim = Path.Combine(root, "suspicious.exe");
+                File.WriteAllText(victim, "not a known signature");
+                string q = RoundTrip(name, "{\"op\":\"quarantine-path\",\"path\":" + Js(victim) + "}");
+                Assert.Contains("\"type\":\"quarantine-path\",\"ok\":true,\"status\":\"quarantined\"", q);
+                Assert.False(File.Exists(victim));
+                Assert.Single(quar.GetItems());
+
+                string missing = RoundTrip(name, "{\"op\":\"quarantine-path\",\"path\":" + Js(victim) + "}");
+                Assert.Contains("\"ok\":false,\"status\":\"not-found\"", missing);
+
+                string unknown = RoundTrip(name, "{\"op\":\"make-coffee\"}");
+                Assert.Equal("{\"type\":\"error\",\"op\":\"make-coffee\",\"error\":\"unknown op\"}", unknown);
+            }
+            finally
+            {
+                server.Stop();
+                try { Directory.Delete(root, true); } catch { }
+            }
+        }
+
+        [Fact]
+        public void Heartbeat_AnswersPingWithPong()
+        {
+            string name = "bl-test-hb-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var hb = new HeartbeatServer(name);
+            hb.Start();
+            try { Assert.Equal("PONG", RoundTrip(name, "PING")); }
+            finally { hb.Stop(); }
+        }
+    }
+}
