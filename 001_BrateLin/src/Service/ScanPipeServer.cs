@@ -328,12 +328,16 @@ namespace BrateLin.Service
             return "{\"type\":\"error\",\"op\":" + J(op ?? "") + ",\"error\":" + J(error) + "}";
         }
 
-        /// <summary>Puts "type" first into a handler's JSON object reply.</summary>
+        /// <summary>
+        /// A handler's JSON object reply as the reply line: one that already starts with a "type"
+        /// goes as it is, otherwise "type" is put first.
+        /// </summary>
         internal static string Typed(string type, string json)
         {
-            string body = (json ?? "").Trim();
+            string body = (json ?? "").Trim().Replace("\r", "").Replace("\n", "");
             if (body.Length < 2 || body[0] != '{') return "{\"type\":" + J(type) + ",\"error\":\"bad handler reply\"}";
             string rest = body.Substring(1).TrimStart();
+            if (rest.StartsWith("\"type\"", StringComparison.Ordinal)) return body;
             return "{\"type\":" + J(type) + (rest.StartsWith("}") ? "" : ",") + rest;
         }
 
