@@ -16,7 +16,7 @@ namespace BrateLin.Service
         public event Action<Flip> Flipped;
 
         // Map lower-case common ransomware marker extensions -> family label.
-        private static readonly Dictionary<string, string> BadExtensions =
+        internal static readonly Dictionary<string, string> BadExtensions =
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 {".wcry",         "WantToCry"},
