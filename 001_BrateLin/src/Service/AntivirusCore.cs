@@ -103,6 +103,17 @@ namespace BrateLin.Service
 
             Arm("retention sweeper", () => { var r = new RetentionSweeper(_dataDir, log); r.Start(); return r.Stop; });
 
+            if (_settings.RansomVaultEnabled)
+                Arm("backup vault", () =>
+                {
+                    VaultServiceOps.PurgeEncryptedOnce(log);
+                    VaultServiceOps.EncryptDefaultOffIfEmptyOnce(log);
+                    var v = new VaultOrchestrator(log);
+                    v.Start(_dataDir, _settings.RansomVaultUseVss, _settings.RansomVaultUseVhdx, _settings.RansomVaultIntervalHours);
+                    Vault = v;
+                    return () => { Vault = null; v.Dispose(); };
+                });
+
             // ---- end of modules ----
 
             if (_settings.RealtimeEnabled || extraWatchRoots != null)
