@@ -231,7 +231,7 @@ namespace BrateLin.Service
         {
             try
             {
-                string l = AgentCfg.NormalizeLicense(BrateLinSettings.Load().EdrLicense);
+                string l = (BrateLinSettings.Load().EdrLicense ?? "").Trim();
                 return string.IsNullOrEmpty(l) ? null : "licence|" + l.ToUpperInvariant();
             }
             catch { return null; }
