@@ -130,6 +130,19 @@ namespace BrateLin.Service
                     return () => { Vault = null; v.Dispose(); };
                 });
 
+            // Profile auto-backup: access to the backup folder healed at start, then the schedule
+            // checked every 10 minutes (the run itself stays behind the ProfileBackup licence).
+            Arm("profile auto-backup", () =>
+            {
+                BackupMigrate.BackupMigrateOps.HealAutoFolder(log);
+                var t = new Timer(_ =>
+                {
+                    try { if (BackupMigrate.BackupMigrateOps.AutoDue(BrateLinSettings.Load())) BackupMigrate.BackupMigrateOps.StartAutoBackup(log); }
+                    catch (Exception ex) { log("[bmig] auto schedule check failed: " + ex.Message); }
+                }, null, TimeSpan.FromMinutes(10), TimeSpan.FromMinutes(10));
+                return t.Dispose;
+            });
+
             // ---- end of modules ----
 
             if (_settings.RealtimeEnabled || extraWatchRoots != null)
