@@ -161,6 +161,24 @@ namespace BrateLin.Tests
         }
 
         [Fact]
+        public void CommandPipe_VaultOpsReachTheVaultHandlers()
+        {
+            string name = "bl-test-vault-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var server = new ScanPipeServer(null, null, null, null, name);
+            server.Start();
+            try
+            {
+                // No core runs here, so no orchestrator: a manual backup is refused, not dropped.
+                Assert.Equal("{\"type\":\"vault-backup\",\"ok\":false,\"error\":\"vault is off\"}",
+                             RoundTrip(name, "{\"op\":\"vault-backup\"}"));
+                string v = RoundTrip(name, "{\"op\":\"vault-versions\",\"path\":" + Js(Path.Combine(Path.GetTempPath(), "never-backed-up.docx")) + "}");
+                Assert.StartsWith("{\"type\":\"vault-versions\"", v);
+                Assert.Contains("\"versions\":[]", v);
+            }
+            finally { server.Stop(); }
+        }
+
+        [Fact]
         public void Heartbeat_AnswersPingWithPong()
         {
             string name = "bl-test-hb-" + Guid.NewGuid().ToString("N").Substring(0, 8);
