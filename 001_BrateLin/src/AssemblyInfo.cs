@@ -5,3 +5,4 @@ using System.Runtime.CompilerServices;
 [assembly: AssemblyProduct("BrateLin Home Security")]
 [assembly: AssemblyVersion("1.0.0.0")]
 [assembly: AssemblyFileVersion("1.0.0.0")]
+[assembly: InternalsVisibleTo("BrateLin.Tests")]

@@ -97,6 +97,8 @@ namespace BrateLin.Service
                     }
                 }
                 catch (InvalidOperationException) { svcPresent = false; }
+                // A runtime without a service manager has no service to query either.
+                catch (NotImplementedException) { svcPresent = false; }
 
                 // A service that is StartPending, Paused or StopPending does not count as up here,
                 // so the port probe decides.
