@@ -125,12 +125,10 @@ namespace BrateLin.Service
 
             Arm("web guard watchdog", () => { var w = new WebGuardWatchdog(); w.Start(); return w.Stop; });
 
-            // EDR: the console link with its event outbox, the telemetry uploader that ships log
-            // bundles through it, and the RDP guard whose attack events it forwards.
-            EdrAgent edr = null;
-            Arm("EDR agent", () => { var a = new EdrAgent(AgentCfg.Load(), _dataDir, log); a.Start(); edr = a; return a.Stop; });
-            Arm("telemetry uploader", () => { var t = new Telemetry.TelemetryUploader(new Telemetry.LogCollector(_dataDir, log), edr, log); TelemetryUploader = t; return () => { TelemetryUploader = null; t.Stop(); }; });
-            Arm("RDP guard", () => { var g = new RdpGuard(log); g.Start(json => { if (edr != null) edr.Enqueue(json); }); return g.Stop; });
+            // EDR: the console link with its event outbox (telemetry bundles go out through it too),
+            // and the RDP guard whose attack events it forwards.
+            Arm("EDR agent", () => { var a = new EdrAgent(AgentCfg.Load(), _dataDir, log); a.Start(); EdrAgentInstance = a; return () => { EdrAgentInstance = null; a.Stop(); }; });
+            Arm("RDP guard", () => { var g = new RdpGuard(log); g.Start(json => { var a = EdrAgentInstance; if (a != null) a.Enqueue(json); }); return g.Stop; });
 
             // ---- end of modules ----
 
