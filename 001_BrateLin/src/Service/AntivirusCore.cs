@@ -177,6 +177,17 @@ namespace BrateLin.Service
                 return u.Dispose;
             });
 
+            // Network-share writes (Kernel-File ETW) feed the real-time file guard's queue.
+            if (_settings.RealtimeEnabled)
+                Arm("network-share write watcher", () => { var k = new KernelFileEtwWatcher(log, Enqueue); k.Start(); return k.Stop; });
+
+            Arm("web guard watchdog", () => { var w = new WebGuardWatchdog(); w.Start(); return w.Stop; });
+
+            // EDR: the console link with its event outbox (telemetry bundles go out through it too),
+            // and the RDP guard whose attack events it forwards.
+            Arm("EDR agent", () => { var a = new EdrAgent(AgentCfg.Load(), _dataDir, log); a.Start(); EdrAgentInstance = a; return () => { EdrAgentInstance = null; a.Stop(); }; });
+            Arm("RDP guard", () => { var g = new RdpGuard(log); g.Start(json => { var a = EdrAgentInstance; if (a != null) a.Enqueue(json); }); return g.Stop; });
+
             // ---- end of modules ----
 
             if (_settings.RealtimeEnabled || extraWatchRoots != null)
