@@ -551,6 +551,7 @@ namespace MisaTro.AntiMalware
         public void NotifyScanStart(string mode)
         {
             Dbg("NotifyScanStart mode=" + (mode ?? "?"));
+            _scanActive = true; StartScanFlag(mode);
             try
             {
                 var logPath = System.IO.Path.Combine(BrateLinSettings.DataDir, "quarantine", "quarantine_log.jsonl");
@@ -771,6 +772,7 @@ namespace MisaTro.AntiMalware
         public void LogScanRunEx(string mode, string target, int scanned, int threats,
                                  int neutralized, string elapsed, string threatsJson, string status)
         {
+            _scanActive = false; StopScanFlag();
             try
             {
                 var path = System.IO.Path.Combine(BrateLinSettings.DataDir, "scan_history.jsonl");

@@ -1,0 +1,235 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Threading;
+using BrateLin.Engine;
+using MisaTro.AntiMalware;
+using Xunit;
+
+namespace BrateLin.Tests
+{
+    // The main UI (CALRITRO) is WPF, which does not run under Mono: these tests call its Bridge
+    // directly, without a window, against the files in BrateLinSettings.DataDir and the scan pipe.
+    // Files the tests touch are put back afterwards. The pipe tests share the "ScanPipe"
+    // collection so they never run beside another user of the pipe name.
+    [Collection("ScanPipe")]
+    public class MainUiTests
+    {
+        private static string D(params string[] parts)
+        {
+            var all = new List<string> { BrateLinSettings.DataDir };
+            all.AddRange(parts);
+            return Path.Combine(all.ToArray());
+        }
+
+        // Saves the given DataDir files and puts them back (or removes them) on Dispose.
+        private sealed class Keep : IDisposable
+        {
+            private readonly Dictionary<string, byte[]> _saved = new Dictionary<string, byte[]>();
+            public Keep(params string[] paths)
+            {
+                foreach (var p in paths)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(p));
+                    _saved[p] = File.Exists(p) ? File.ReadAllBytes(p) : null;
+                    if (File.Exists(p)) File.Delete(p);
+                }
+            }
+            public void Dispose()
+            {
+                foreach (var kv in _saved)
+                {
+                    try
+                    {
+                        if (kv.Value != null) File.WriteAllBytes(kv.Key, kv.Value);
+                        else if (File.Exists(kv.Key)) File.Delete(kv.Key);
+                    }
+                    catch { }
+                }
+            }
+        }
+
+        [Fact]
+        public void SettingsSettersWriteTheFileTheEngineReads()
+        {
+            using (new Keep(BrateLinSettings.FilePath))
+            {
+                var b = new Bridge(null);
+                b.SetRealtime(false);
+                b.SetOdExtractMB(-5);
+                b.SetVaultQuota("500");
+                b.SetAutoBackupTime("25:61");
+                b.SetStartupSetting("monitor", false);
+                b.SetUsbInsertBehavior("off");
+                var s = BrateLinSettings.Load();
+                Assert.False(s.RealtimeEnabled);
+                Assert.Equal(0, s.OdMaxExtractMB);
+                Assert.Equal(200, s.RansomVaultQuotaGB);
+                Assert.Equal("13:30", s.BmigAutoTime);
+                Assert.False(s.SysGuardPersistence);
+                Assert.False(s.UsbAutoScanOnInsertion);
+                // The getters read the same file back.
+                Assert.Contains("\"monitor\":false", b.GetStartupSettings());
+                Assert.Contains("\"time\":\"13:30\"", b.GetAutoBackup());
+            }
+        }
+
+        [Fact]
+        public void DetectionLogIsNewestFirstAndSkipsNonObjects()
+        {
+            string f = D("logs", "detections.jsonl");
+            using (new Keep(f))
+            {
+                File.WriteAllText(f, "{\"n\":1}\n\ngarbage\n{\"n\":2}\r\n{\"n\":3}\n");
+                Assert.Equal("[{\"n\":3},{\"n\":2},{\"n\":1}]", new Bridge(null).GetDetectionLog());
+            }
+        }
+
+        [Fact]
+        public void PruneScanCacheDropsWhatOnDemandModeWouldNotScan()
+        {
+            string enc = D("engine", "scan-cache.bin"), leg = D("engine", "scan-cache.txt");
+            using (new Keep(BrateLinSettings.FilePath, enc, leg))
+            {
+                var s = BrateLinSettings.Load();
+                s.OdScanMode = "custom";
+                s.OdIncludeExts = new List<string> { "exe" };
+                s.Save();
+                File.WriteAllText(leg, "v3\nC:\\a.exe|1|2\nC:\\b.txt|1|2\nC:\\c.EXE|1|2\n");
+                Assert.Equal(1, new Bridge(null).PruneScanCacheToMode());
+                // The pruned cache is written encrypted and the plaintext one is gone.
+                Assert.False(File.Exists(leg));
+                Assert.Equal("v3\nC:\\a.exe|1|2\nC:\\c.EXE|1|2\n", CacheCrypto.ReadTextFile(enc));
+                // Nothing left to drop: the cache stays as it is.
+                Assert.Equal(0, new Bridge(null).PruneScanCacheToMode());
+            }
+        }
+
+        [Fact]
+        public void ScanStartRaisesTheHeartbeatUntilTheRunIsLogged()
+        {
+            using (new Keep(D("scan-running.flag"), D("scan-status.json"), D("scan_history.jsonl"),
+                            D("quarantine", "quarantine_log.jsonl")))
+            {
+                var b = new Bridge(null);
+                try
+                {
+                    b.NotifyScanStart("quick");
+                    Assert.True(b.IsScanActive);
+                    Assert.Contains("\"mode\":\"quick\"", b.GetScanStatus());
+                    Assert.Contains("\"type\":\"scan-start\"", File.ReadAllText(D("quarantine", "quarantine_log.jsonl")));
+                    // The threat list is stored as one compact array; what is not an array becomes [].
+                    b.LogScanRunEx("quick", "C:\\", 10, 1, 1, "00:01", "[ {\"path\" : \"C:\\\\x.exe\"} ]", "done");
+                    Assert.False(b.IsScanActive);
+                    Assert.Equal("", b.GetScanStatus());
+                    Assert.Contains("\"threatList\":[{\"path\":\"C:\\\\x.exe\"}]", b.GetScanRun(""));
+                    b.LogScanRun("full", "C:\\", 1, 0, 0, "00:01", "{\"not\":\"array\"}");
+                    Assert.Contains("\"threatList\":[]", b.GetScanHistory().Split('\n')[0]);
+                }
+                finally { b.Dispose(); }
+            }
+        }
+
+        [Fact]
+        public void StartupManagerListsRowsOrPostsThemWhenAPageIsAttached()
+        {
+            Assert.StartsWith("[", new Bridge(null).GetStartupEntries());
+            string posted = null;
+            var got = new ManualResetEventSlim();
+            var b = new Bridge(json => { posted = json; got.Set(); });
+            Assert.Equal("__async", b.GetStartupEntries());
+            Assert.True(got.Wait(20000));
+            Assert.StartsWith("{\"type\":\"startup\",\"rows\":[", posted);
+        }
+
+        [Fact]
+        public void VaultPageIsCutFromTheManifestAndFollowsItsRewrite()
+        {
+            string m = D("vault-files.json");
+            using (new Keep(m))
+            {
+                File.WriteAllText(m, "{\"files\":[" +
+                    "{\"path\":\"C:\\\\d\\\\b.docx\",\"name\":\"b.docx\",\"cat\":\"Documents\",\"versions\":2,\"latestBytes\":5,\"vers\":[{\"snapUtc\":30,\"hash\":\"h2\"}]}," +
+                    "{\"path\":\"C:\\\\d\\\\a.jpg\",\"name\":\"a.jpg\",\"cat\":\"Pictures\",\"versions\":1,\"latestBytes\":9,\"vers\":[{\"snapUtc\":10,\"hash\":\"h1\"}]}," +
+                    "{\"path\":\"C:\\\\d\\\\c.txt\",\"name\":\"c.txt\",\"versions\":1,\"latestBytes\":1}]}");
+                File.SetLastWriteTimeUtc(m, new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+                var b = new Bridge(null);
+                string page = b.GetVaultPage("", "", "All", "2", "0", "2").Result;
+                Assert.Contains("\"total\":3", page);
+                Assert.True(page.IndexOf("a.jpg") < page.IndexOf("b.docx") && page.IndexOf("c.txt") < 0);
+                Assert.Contains("\"cats\":{\"All\":3,", page);
+                Assert.Contains("\"Miscellaneous\":1", page);
+                // A rewritten manifest (new write time) is read again.
+                File.WriteAllText(m, "{\"files\":[{\"path\":\"C:\\\\e.pdf\",\"name\":\"e.pdf\",\"cat\":\"Documents\",\"versions\":1,\"latestBytes\":2}]}");
+                File.SetLastWriteTimeUtc(m, new DateTime(2024, 1, 2, 0, 0, 0, DateTimeKind.Utc));
+                Assert.Contains("\"total\":1", b.GetVaultPage("", "", "All", "0", "0", "50").Result);
+            }
+        }
+
+        [Fact]
+        public void UpstreamDnsThatDoesNotAnswerIsNotSaved()
+        {
+            string mf = Path.Combine(BrateLinSettings.DataDir, "WebProtect", "upstream-manual.txt");
+            using (new Keep(mf))
+            {
+                Assert.StartsWith("That DNS server didn't respond", new Bridge(null).SetWebProtectUpstream("127.0.0.9"));
+                Assert.False(File.Exists(mf));
+            }
+        }
+
+        // A stand-in service: answers each connection with the lines the handler returns.
+        private static Thread FakeService(List<string> requests, params Func<string, string[]>[] answers)
+        {
+            var ready = new ManualResetEventSlim();
+            var t = new Thread(() =>
+            {
+                foreach (var answer in answers)
+                {
+                    using (var s = new NamedPipeServerStream(Bridge.ScanPipeName, PipeDirection.InOut, 1))
+                    {
+                        ready.Set();
+                        s.WaitForConnection();
+                        var r = new StreamReader(s, Encoding.UTF8);
+                        var w = new StreamWriter(s, new UTF8Encoding(false)) { AutoFlush = true };
+                        string req = r.ReadLine();
+                        lock (requests) requests.Add(req);
+                        foreach (var line in answer(req)) w.WriteLine(line);
+                    }
+                }
+            }) { IsBackground = true };
+            t.Start();
+            ready.Wait(5000);
+            return t;
+        }
+
+        [Fact]
+        public void PipeRoundTripSendsOneLineAndTakesTheReplyOfItsType()
+        {
+            var reqs = new List<string>();
+            var t = FakeService(reqs,
+                req => new[] { "{\"type\":\"progress\",\"pct\":50}", "{\"type\":\"vault-location\",\"ok\":true}" },
+                req => new[] { "{\"type\":\"error\",\"error\":\"unknown op\"}" },
+                req => new string[0]);
+            var b = new Bridge(null);
+            Assert.Equal("{\"type\":\"vault-location\",\"ok\":true}", b.SetVaultLocation(" D:\\vault ").Result);
+            Assert.Equal("{\"type\":\"error\",\"error\":\"unknown op\"}", b.GetUsbDlp());
+            // The service hung up without an answer.
+            Assert.Equal("{\"error\":\"no response\"}", b.VaultBackupNow().Result);
+            Assert.True(t.Join(5000));
+            Assert.Equal(new[] { "{\"op\":\"vault-location\",\"base\":\"D:\\\\vault\"}", "{\"op\":\"usbdlp-list\"}", "{\"op\":\"vault-backup\"}" }, reqs);
+        }
+
+        [Fact]
+        public void PipeUnavailableGivesTheErrorReply()
+        {
+            using (new Keep(D("bmig-history.jsonl")))
+            {
+                // Tried three times, then answered in the reply's own type.
+                string r = new Bridge(null).GetBackupHistory();
+                Assert.StartsWith("{\"type\":\"bmig-history\",\"error\":", r);
+            }
+        }
+    }
+}
