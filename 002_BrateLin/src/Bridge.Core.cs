@@ -62,20 +62,20 @@ namespace MisaTro.AntiMalware
             using (var pipe = new NamedPipeClientStream(".", ScanPipeName, PipeDirection.InOut))
             {
                 pipe.Connect(PipeConnectMs);
-                // No BOM, so the first byte the service reads is the request's '{'.
-                using (var w = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true })
-                using (var r = new StreamReader(pipe, Encoding.UTF8))
+                // No BOM, so the first byte the service reads is the request's '{'. The
+                // reader and writer are left to the pipe's disposal: flushing a writer on a
+                // pipe the service has closed would throw away the answer.
+                var w = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+                var r = new StreamReader(pipe, Encoding.UTF8);
+                w.WriteLine(request);
+                string want = "\"type\":\"" + replyType + "\"";
+                string line;
+                while ((line = r.ReadLine()) != null)
                 {
-                    w.WriteLine(request);
-                    string want = "\"type\":\"" + replyType + "\"";
-                    string line;
-                    while ((line = r.ReadLine()) != null)
-                    {
-                        if (line.IndexOf(want, StringComparison.Ordinal) >= 0) return line;
-                        if (line.IndexOf("\"type\":\"error\"", StringComparison.Ordinal) >= 0) return line;
-                    }
-                    return null;
+                    if (line.IndexOf(want, StringComparison.Ordinal) >= 0) return line;
+                    if (line.IndexOf("\"type\":\"error\"", StringComparison.Ordinal) >= 0) return line;
                 }
+                return null;
             }
         }
 

@@ -82,8 +82,8 @@ namespace MisaTro.AntiMalware
                     // A UTF-8 encoder without a BOM, so the server never sees a preamble in front
                     // of the first JSON line. AutoFlush sends the request before the reply read
                     // blocks.
-                    using (var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true })
                     using (var reader = new StreamReader(pipe, Encoding.UTF8))
+                    using (var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true })
                     {
                         // The op comes only from the fixed callers above, so only the path needs
                         // escaping.

@@ -232,8 +232,8 @@ namespace MisaTro.AntiMalware
                     pipe.Connect(5000);
                     // UTF8Encoding(false) writes no BOM, so the request line reaches the engine
                     // starting with '{'.
-                    using (var w = new StreamWriter(pipe, new System.Text.UTF8Encoding(false)) { AutoFlush = true })
-                    using (var r = new StreamReader(pipe, System.Text.Encoding.UTF8)) {
+                    using (var r = new StreamReader(pipe, System.Text.Encoding.UTF8))
+                    using (var w = new StreamWriter(pipe, new System.Text.UTF8Encoding(false)) { AutoFlush = true }) {
                         w.WriteLine("{\"op\":\"scan-paths\",\"paths\":" + JsonStr(pathsPipe) + "}");
                         string line;
                         // Other lines the engine sends are skipped until the scan-paths reply
@@ -260,8 +260,8 @@ namespace MisaTro.AntiMalware
             try {
                 using (var pipe = new NamedPipeClientStream(".", ScanPipeName, PipeDirection.InOut)) {
                     pipe.Connect(5000);
-                    using (var w = new StreamWriter(pipe, new System.Text.UTF8Encoding(false)) { AutoFlush = true })
-                    using (var r = new StreamReader(pipe, System.Text.Encoding.UTF8)) {
+                    using (var r = new StreamReader(pipe, System.Text.Encoding.UTF8))
+                    using (var w = new StreamWriter(pipe, new System.Text.UTF8Encoding(false)) { AutoFlush = true }) {
                         w.WriteLine("{\"op\":\"startup-remove\",\"id\":" + JsonStr(id) + "}");
                         string line;
                         while ((line = r.ReadLine()) != null) {

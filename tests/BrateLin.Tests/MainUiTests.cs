@@ -179,24 +179,26 @@ namespace BrateLin.Tests
             }
         }
 
-        // A stand-in service: answers each connection with the lines the handler returns.
+        // A stand-in service: answers each connection with the lines the handler returns. The
+        // next instance is opened before the last one closes, so a caller never finds no listener.
         private static Thread FakeService(List<string> requests, params Func<string, string[]>[] answers)
         {
             var ready = new ManualResetEventSlim();
             var t = new Thread(() =>
             {
-                foreach (var answer in answers)
+                var s = new NamedPipeServerStream(Bridge.ScanPipeName, PipeDirection.InOut, answers.Length);
+                ready.Set();
+                for (int i = 0; i < answers.Length; i++)
                 {
-                    using (var s = new NamedPipeServerStream(Bridge.ScanPipeName, PipeDirection.InOut, 1))
-                    {
-                        ready.Set();
-                        s.WaitForConnection();
-                        var r = new StreamReader(s, Encoding.UTF8);
-                        var w = new StreamWriter(s, new UTF8Encoding(false)) { AutoFlush = true };
-                        string req = r.ReadLine();
-                        lock (requests) requests.Add(req);
-                        foreach (var line in answer(req)) w.WriteLine(line);
-                    }
+                    s.WaitForConnection();
+                    var r = new StreamReader(s, Encoding.UTF8);
+                    var w = new StreamWriter(s, new UTF8Encoding(false)) { AutoFlush = true };
+                    string req = r.ReadLine();
+                    lock (requests) requests.Add(req);
+                    foreach (var line in answers[i](req)) w.WriteLine(line);
+                    var next = i + 1 < answers.Length ? new NamedPipeServerStream(Bridge.ScanPipeName, PipeDirection.InOut, answers.Length) : null;
+                    s.Dispose();
+                    s = next;
                 }
             }) { IsBackground = true };
             t.Start();

@@ -114,8 +114,8 @@ namespace MisaTro.AntiMalware
                     pipe.Connect(5000);
                     // The writer uses UTF-8 without a BOM and flushes each line, so the service
                     // gets a clean JSON request at once.
-                    using (var wr = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true })
                     using (var rd = new StreamReader(pipe, Encoding.UTF8))
+                    using (var wr = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true })
                     {
                         wr.WriteLine("{\"op\":\"sanitize\"}");
                         string line;
