@@ -179,6 +179,28 @@ namespace BrateLin.Tests
             }
         }
 
+        [Fact]
+        public void UnlicensedMachineGetsTheFreeTierAndPaidFeaturesStayOff()
+        {
+            string flag = Path.Combine(BrateLinSettings.DataDir, "WebProtect", "enabled.flag");
+            using (new Keep(BrateLinSettings.FilePath, D("license.json"), D("license-tier.txt"), D("tier-change.json"), flag))
+            {
+                var b = new Bridge(null);
+                Assert.True(b.HasFeature("fileguard"));
+                Assert.False(b.HasFeature("WebProtection"));
+                Assert.False(b.HasFeature("NoSuchFeature"));
+                Assert.Contains("\"tier\":0,", b.GetTierInfo());
+                Assert.Contains("\"status\":\"Free\"", b.GetTierInfo());
+                string feats = b.GetEnabledFeatures();
+                Assert.Contains("\"FileGuard\"", feats);
+                Assert.DoesNotContain("\"WebProtection\"", feats);
+                // Turning the gated feature on keeps the choice but does not switch it live.
+                Assert.Equal("", b.SetWebProtectMaster("1"));
+                Assert.Equal("{\"enabled\":true,\"allowed\":false,\"live\":false}", b.GetWebProtectMaster());
+                Assert.False(File.Exists(flag));
+            }
+        }
+
         // A stand-in service: answers each connection with the lines the handler returns. The
         // next instance is opened before the last one closes, so a caller never finds no listener.
         private static Thread FakeService(List<string> requests, params Func<string, string[]>[] answers)
@@ -213,14 +235,18 @@ namespace BrateLin.Tests
             var t = FakeService(reqs,
                 req => new[] { "{\"type\":\"progress\",\"pct\":50}", "{\"type\":\"vault-location\",\"ok\":true}" },
                 req => new[] { "{\"type\":\"error\",\"error\":\"unknown op\"}" },
-                req => new string[0]);
+                req => new string[0],
+                req => new[] { "{\"type\":\"quarantine-path\",\"ok\":true}" });
             var b = new Bridge(null);
             Assert.Equal("{\"type\":\"vault-location\",\"ok\":true}", b.SetVaultLocation(" D:\\vault ").Result);
             Assert.Equal("{\"type\":\"error\",\"error\":\"unknown op\"}", b.GetUsbDlp());
             // The service hung up without an answer.
             Assert.Equal("{\"error\":\"no response\"}", b.VaultBackupNow().Result);
+            // The calls that open the pipe themselves keep the answer too.
+            Assert.Equal("{\"type\":\"quarantine-path\",\"ok\":true}", b.QuarantineDetection("C:\\x.exe"));
             Assert.True(t.Join(5000));
-            Assert.Equal(new[] { "{\"op\":\"vault-location\",\"base\":\"D:\\\\vault\"}", "{\"op\":\"usbdlp-list\"}", "{\"op\":\"vault-backup\"}" }, reqs);
+            Assert.Equal(new[] { "{\"op\":\"vault-location\",\"base\":\"D:\\\\vault\"}", "{\"op\":\"usbdlp-list\"}", "{\"op\":\"vault-backup\"}",
+                                 "{\"op\":\"quarantine-path\",\"path\":\"C:\\\\x.exe\"}" }, reqs);
         }
 
         [Fact]
