@@ -24,6 +24,8 @@ namespace BrateLin.Tests
             return Path.Combine(all.ToArray());
         }
 
+        private static void Gone(params string[] paths) { foreach (var p in paths) if (File.Exists(p)) File.Delete(p); }
+
         // Saves the given DataDir files and puts them back (or removes them) on Dispose.
         private sealed class Keep : IDisposable
         {
@@ -34,7 +36,6 @@ namespace BrateLin.Tests
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(p));
                     _saved[p] = File.Exists(p) ? File.ReadAllBytes(p) : null;
-                    if (File.Exists(p)) File.Delete(p);
                 }
             }
             public void Dispose()
@@ -93,6 +94,7 @@ namespace BrateLin.Tests
             string enc = D("engine", "scan-cache.bin"), leg = D("engine", "scan-cache.txt");
             using (new Keep(BrateLinSettings.FilePath, enc, leg))
             {
+                Gone(enc);
                 var s = BrateLinSettings.Load();
                 s.OdScanMode = "custom";
                 s.OdIncludeExts = new List<string> { "exe" };
@@ -174,6 +176,7 @@ namespace BrateLin.Tests
             string mf = Path.Combine(BrateLinSettings.DataDir, "WebProtect", "upstream-manual.txt");
             using (new Keep(mf))
             {
+                Gone(mf);
                 Assert.StartsWith("That DNS server didn't respond", new Bridge(null).SetWebProtectUpstream("127.0.0.9"));
                 Assert.False(File.Exists(mf));
             }
@@ -185,6 +188,7 @@ namespace BrateLin.Tests
             string flag = Path.Combine(BrateLinSettings.DataDir, "WebProtect", "enabled.flag");
             using (new Keep(BrateLinSettings.FilePath, D("license.json"), D("license-tier.txt"), D("tier-change.json"), flag))
             {
+                Gone(D("license.json"), flag);
                 var b = new Bridge(null);
                 Assert.True(b.HasFeature("fileguard"));
                 Assert.False(b.HasFeature("WebProtection"));
@@ -254,6 +258,7 @@ namespace BrateLin.Tests
         {
             using (new Keep(D("bmig-history.jsonl")))
             {
+                Gone(D("bmig-history.jsonl"));
                 // Tried three times, then answered in the reply's own type.
                 string r = new Bridge(null).GetBackupHistory();
                 Assert.StartsWith("{\"type\":\"bmig-history\",\"error\":", r);
