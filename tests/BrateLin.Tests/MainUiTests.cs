@@ -78,13 +78,19 @@ namespace BrateLin.Tests
         }
 
         [Fact]
-        public void DetectionLogIsNewestFirstAndSkipsNonObjects()
+        public void DetectionAndEngineLogsAreNewestFirst()
         {
-            string f = D("logs", "detections.jsonl");
-            using (new Keep(f))
+            string f = D("logs", "detections.jsonl"), log = D("logs", "bratelin.log");
+            using (new Keep(f, log))
             {
                 File.WriteAllText(f, "{\"n\":1}\n\ngarbage\n{\"n\":2}\r\n{\"n\":3}\n");
-                Assert.Equal("[{\"n\":3},{\"n\":2},{\"n\":1}]", new Bridge(null).GetDetectionLog());
+                var b = new Bridge(null);
+                Assert.Equal("[{\"n\":3},{\"n\":2},{\"n\":1}]", b.GetDetectionLog());
+                // Engine log lines are sorted into kinds and the leading [tag] is dropped.
+                File.WriteAllText(log, "2024-01-01 10:00:00 [INFO] On-demand scan complete\nshort\n" +
+                                       "2024-01-01 10:00:01 [threat] EICAR quarantined\n");
+                Assert.Equal("[{\"time\":\"2024-01-01 10:00:00\",\"type\":\"scan\",\"msg\":\"On-demand scan complete\"}]", b.GetLogs("scan"));
+                Assert.StartsWith("[{\"time\":\"2024-01-01 10:00:01\",\"type\":\"realtime\"", b.GetLogs("all"));
             }
         }
 
