@@ -262,13 +262,10 @@ namespace BrateLin.Tests
         [Fact]
         public void PipeUnavailableGivesTheErrorReply()
         {
-            using (new Keep(D("bmig-history.jsonl")))
-            {
-                Gone(D("bmig-history.jsonl"));
-                // Tried three times, then answered in the reply's own type.
-                string r = new Bridge(null).GetBackupHistory();
-                Assert.StartsWith("{\"type\":\"bmig-history\",\"error\":", r);
-            }
+            // Nothing listens on the scan pipe: the connect times out and the page gets it as an error.
+            string r = new Bridge(null).VaultBackupNow().Result;
+            Assert.StartsWith("{\"error\":", r);
+            Assert.DoesNotContain("no response", r);
         }
     }
 }
