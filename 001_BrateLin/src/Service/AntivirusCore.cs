@@ -18,6 +18,7 @@ namespace BrateLin.Service
         // realtime response). Set by Start, cleared by Dispose.
         public static TQScanEngine EngineInstance { get; private set; }
         public static EtwFileWriteWatcher AttributionWatcher { get; private set; }
+        public static Telemetry.TelemetryUploader TelemetryUploader { get; private set; }
         public static RollbackCache RollbackCacheInstance { get; private set; }
 
         private static readonly object _engineLock = new object();
@@ -85,6 +86,8 @@ namespace BrateLin.Service
             // (Windows-only calls fail under other runtimes) never stops the others.
             // Add new modules here, each with its stop action registered through Arm.
 
+            Arm("telemetry", () => { var t = new Telemetry.TelemetryUploader(_dataDir, log); TelemetryUploader = t; return () => { TelemetryUploader = null; t.Stop(); }; });
+
             Arm("file-write attribution", () => { var w = new EtwFileWriteWatcher(log); w.Start(); AttributionWatcher = w; return () => { AttributionWatcher = null; w.Dispose(); }; });
 
             Arm("on-open scan pipe", () => { var s = new OavIpcServer(_engine, _quarantine, _guard); s.Start(); return s.Stop; });
@@ -104,6 +107,10 @@ namespace BrateLin.Service
 
             Arm("retention sweeper", () => { var r = new RetentionSweeper(_dataDir, log); r.Start(); return r.Stop; });
 
+            Arm("command pipe", () => { var s = new ScanPipeServer(_engine, _quarantine, _guard, log); s.Start(); return s.Stop; });
+
+            Arm("tray heartbeat", () => { var h = new HeartbeatServer(); h.Start(); return h.Stop; });
+
             // Ransomware guard: the write-rate sampler and the rollback cache it relies on, then the
             // guard itself (behaviour rules, canaries, extension flips, unified folder watchers).
             if (_settings.RansomGuardEnabled)
@@ -118,6 +125,30 @@ namespace BrateLin.Service
                     return g.Stop;
                 });
             }
+
+            if (_settings.RansomVaultEnabled)
+                Arm("backup vault", () =>
+                {
+                    VaultServiceOps.PurgeEncryptedOnce(log);
+                    VaultServiceOps.EncryptDefaultOffIfEmptyOnce(log);
+                    var v = new VaultOrchestrator(log);
+                    v.Start(_dataDir, _settings.RansomVaultUseVss, _settings.RansomVaultUseVhdx, _settings.RansomVaultIntervalHours);
+                    Vault = v;
+                    return () => { Vault = null; v.Dispose(); };
+                });
+
+            // Profile auto-backup: access to the backup folder healed at start, then the schedule
+            // checked every 10 minutes (the run itself stays behind the ProfileBackup licence).
+            Arm("profile auto-backup", () =>
+            {
+                BackupMigrate.BackupMigrateOps.HealAutoFolder(log);
+                var t = new Timer(_ =>
+                {
+                    try { if (BackupMigrate.BackupMigrateOps.AutoDue(BrateLinSettings.Load())) BackupMigrate.BackupMigrateOps.StartAutoBackup(log); }
+                    catch (Exception ex) { log("[bmig] auto schedule check failed: " + ex.Message); }
+                }, null, TimeSpan.FromMinutes(10), TimeSpan.FromMinutes(10));
+                return t.Dispose;
+            });
 
             // ---- end of modules ----
 
