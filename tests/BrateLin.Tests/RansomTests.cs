@@ -135,13 +135,14 @@ namespace BrateLin.Tests
                 using (var k = Registry.LocalMachine.CreateSubKey(ProfileList + "\\" + sid))
                     k.SetValue("ProfileImagePath", profile);
 
-                guard = new RansomGuard(new Quarantine(Path.Combine(data, "quarantine")), null, _ => null);
+                var logs = new List<string>();
+                guard = new RansomGuard(new Quarantine(Path.Combine(data, "quarantine")), m => { lock (logs) logs.Add(m); }, _ => null);
                 guard.Start(data, RansomBehavior.Sensitivity.Normal);
                 var canary = Directory.GetFiles(profile, "*", SearchOption.AllDirectories).FirstOrDefault(f => f.Contains("~$"));
                 Assert.NotNull(canary);
 
                 File.WriteAllBytes(canary, new byte[] { 1, 2, 3, 4 });
-                Assert.True(WaitFor(() => ReadLog(data).Contains("reason=canary-written"), 15000), ReadLog(data));
+                Assert.True(WaitFor(() => ReadLog(data).Contains("reason=canary-written"), 15000), string.Join("\n", logs));
             }
             finally
             {
