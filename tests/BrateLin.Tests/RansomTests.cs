@@ -80,7 +80,9 @@ namespace BrateLin.Tests
                 var rnd = new Random(1);
                 foreach (var f in files) { WriteRandom(f, rnd); guard.Feed(wpid, f); }
 
-                Assert.True(WaitFor(() => ReadLog(data).Contains("reason=behavior+entropy"), 20000), string.Join("\n", logs));
+                // The block's last line: the response (kill, quarantine, restore, records) is done.
+                Assert.True(WaitFor(() => { lock (logs) return logs.Any(l => l.Contains("BLOCKED reason=behavior+entropy")); }, 20000), string.Join("\n", logs));
+                Assert.Contains("reason=behavior+entropy", ReadLog(data));
                 Assert.True(WaitFor(() => writer.HasExited, 5000), "writer still running");
                 Assert.False(File.Exists(image), "writer image not quarantined");
                 Assert.Contains("\"reason\":\"behavior+entropy\"", File.ReadAllText(Path.Combine(data, "ransom-event.json")));
@@ -142,7 +144,8 @@ namespace BrateLin.Tests
                 Assert.NotNull(canary);
 
                 File.WriteAllBytes(canary, new byte[] { 1, 2, 3, 4 });
-                Assert.True(WaitFor(() => ReadLog(data).Contains("reason=canary-written"), 15000), string.Join("\n", logs));
+                Assert.True(WaitFor(() => { lock (logs) return logs.Any(l => l.Contains("BLOCKED reason=canary-written")); }, 15000), string.Join("\n", logs));
+                Assert.Contains("reason=canary-written", ReadLog(data));
             }
             finally
             {
