@@ -118,8 +118,9 @@ namespace BrateLin.Service
                     }
                     catch (Exception ex)
                     {
-                        // No I/O counters on this platform: the sampler stays empty.
+                        // No I/O counters on this platform: the sampler stays empty and stops sampling.
                         if (!_unavailableLogged) { _unavailableLogged = true; _log("[ransom-guard] write-rate sampler: I/O counters unavailable (" + ex.GetType().Name + ")"); }
+                        try { _timer?.Change(Timeout.Infinite, Timeout.Infinite); } catch { }
                         return;
                     }
                     seen.Add(pid);
