@@ -11,7 +11,7 @@ namespace BrateLin.Service
     // so it isn't really gone; killing first means the quarantine move can even succeed on a file
     // it had locked. Keep this coupling thin: it only reads the policy + calls the Quarantine and
     // the process killer.
-    internal static class RealtimeResponse
+    internal static partial class RealtimeResponse
     {
         /// <summary>
         /// Entry point for one realtime detection; every step is wrapped so a failure in one stage
@@ -114,6 +114,8 @@ namespace BrateLin.Service
                 // detail being non-null is later read as "quarantined"; note carries the outcome
                 // text when the action did something else.
                 string detail = quarantine.Apply(r, action, "realtime", out var note, brief, restoreUnc);
+                // Still in place after the quarantine: the file is locked (System Guard's force unlock).
+                RemoveLocked(path, BrateLinSettings.NormalizeAction(action) == "delete" || detail != null, say);
                 // Telemetry: count this realtime detection.
                 try { AntivirusCore.TelemetryUploader?.ReportDetection(); } catch { }
                 // Kernel-ETW writer attribution — best-effort. The watcher remembers

@@ -286,11 +286,27 @@ namespace BrateLin.Service
             {
                 string d = stack.Pop();
                 string[] files = null, subs = null;
-                try { files = Directory.GetFiles(d); } catch { }
+                try { files = Directory.GetFiles(d); }
+                catch (UnauthorizedAccessException) { if (UnlockForRead(d)) { try { files = Directory.GetFiles(d); } catch { } } }
+                catch { }
                 try { subs = Directory.GetDirectories(d); } catch { }
                 if (files != null) foreach (string f in files) yield return f;
                 if (subs != null) foreach (string s in subs) stack.Push(s);
             }
+        }
+
+        // A folder that denies listing (likely malware guarding itself) is opened for reading
+        // only with System Guard and its force-unlock switch on and the licence granting System
+        // Guard, as ForceUnlock checks.
+        private static bool UnlockForRead(string dir)
+        {
+            try
+            {
+                BrateLinSettings s = BrateLinSettings.Load();
+                if (!s.SysGuardEnabled || !s.SysGuardForceUnlock || !LicenseManager.HasFeature(FeatureId.SystemGuard)) return false;
+            }
+            catch { return false; }
+            return ScanAclUnlock.TryUnlockForRead(dir);
         }
 
         // A target may come quoted and with environment variables, as startup entries hold it.

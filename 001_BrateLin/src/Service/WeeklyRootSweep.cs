@@ -117,7 +117,7 @@ namespace BrateLin.Service
 
             _log(string.Format("[weekly] starting cache-ignoring sweep (interval={0}d).", IntervalDays));
 
-            foreach (string path in EnumerateTargets(seen))
+            foreach (string path in EnumerateTargets(seen, settings.SuspiciousAutostartScanEnabled))
             {
                 try
                 {
@@ -172,7 +172,7 @@ namespace BrateLin.Service
                 scanned, threats, sw.ElapsedMilliseconds));
         }
 
-        IEnumerable<string> EnumerateTargets(HashSet<string> seen)
+        IEnumerable<string> EnumerateTargets(HashSet<string> seen, bool autorunHeuristics)
         {
             // 1) drive roots, top-level files only (never recursive)
             foreach (string f in DriveRootTopLevel())
@@ -187,6 +187,12 @@ namespace BrateLin.Service
                 if (seen.Add(f)) yield return f;
             foreach (string f in RegistryRunTargets())
                 if (seen.Add(f)) yield return f;
+
+            // 4) autorun heuristics (autorun_heur): the targets of the autostarts the flagger
+            //    surfaces (services, tasks, Winlogon, every user's Run keys) are scanned the same way
+            if (autorunHeuristics)
+                foreach (SuspiciousAutostartScanner.Hit h in SuspiciousAutostartScanner.Scan(_log))
+                    if (!string.IsNullOrEmpty(h.Target) && seen.Add(h.Target)) yield return h.Target;
         }
 
         static IEnumerable<string> DriveRootTopLevel()
