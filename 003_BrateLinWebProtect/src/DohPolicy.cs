@@ -1,8 +1,8 @@
 // SurfGuardDns - DNS-over-HTTPS group policies.
-// While web protection runs, browsers and Windows are kept on the system
-// resolver (so every lookup reaches the local proxy) through the policy
-// values below. Revert() deletes them again, handing the choice back to the
-// browser / OS defaults.
+// The policy values below keep browsers and Windows on the system resolver
+// (so every lookup reaches the local proxy); this program does not set them.
+// Revert() deletes them, handing the choice back to the browser / OS
+// defaults.
 using System;
 using Microsoft.Win32;
 

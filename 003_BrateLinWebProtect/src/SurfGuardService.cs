@@ -1,8 +1,9 @@
 // SurfGuardDns - Windows-service mode (--service), service name TQWebProtect.
-// Runs the same proxy as console mode on 127.0.0.1:53, with its settings and
-// lists from ProgramData\EAgent\WebProtect (where the protection service's
-// policy writes them) or, when no config.json is there, from the exe's folder.
-// Events go to WebProtect\service.log.
+// Runs the same proxy as console mode on 127.0.0.1:53, with its settings from
+// ProgramData\EAgent\WebProtect (where the protection service's policy writes
+// config.json and the allowlist) or, when no config.json is there, from the
+// exe's folder. A list that is not in that folder is read from the exe's
+// folder. Events go to WebProtect\service.log.
 using System;
 using System.IO;
 using System.Net;
@@ -64,12 +65,11 @@ namespace BrateLin.WebProtect
                 foreach (var entry in cfg.Categories)
                 {
                     if (!entry.Enabled) continue;
-                    string path = Path.IsPathRooted(entry.File) ? entry.File : Path.Combine(baseDir, entry.File);
-                    matcher.LoadCategory(entry.Name, path);
+                    matcher.LoadCategory(entry.Name, ListPath(baseDir, exeDir, entry.File));
                     int cnt; matcher.Counts.TryGetValue(entry.Name, out cnt);
                     Log("category " + entry.Name + ": " + cnt + " domains");
                 }
-                matcher.LoadAllowlist(Path.Combine(baseDir, "blocklists", "allowlist.txt"));
+                matcher.LoadAllowlist(ListPath(baseDir, exeDir, Path.Combine("blocklists", "allowlist.txt")));
                 Log("allowlist " + matcher.AllowCount + ", total blocked " + matcher.TotalCount);
 
                 // upstream-dns.txt (first usable non-loopback IP) overrides config, as in console mode.
@@ -101,6 +101,13 @@ namespace BrateLin.WebProtect
                 ExitCode = 1;
                 try { Stop(); } catch { }
             }
+        }
+
+        private static string ListPath(string baseDir, string exeDir, string file)
+        {
+            if (Path.IsPathRooted(file)) return file;
+            string path = Path.Combine(baseDir, file);
+            return File.Exists(path) ? path : Path.Combine(exeDir, file);
         }
 
         private void Log(string msg)

@@ -3,8 +3,8 @@
 // product. It answers every A query with one fixed address (default 127.0.0.1),
 // every other query type with NOERROR and no records.
 //   usage: mono UpstreamDns.exe [bindIp=127.0.0.2] [port=53] [answerIp=127.0.0.1]
-// The web proxy forwards to port 53 of the "upstream" in its config.json, and
-// skips 127.0.0.1 there (its own address), hence the default 127.0.0.2.
+// The web proxy forwards to port 53 of the "upstream" in its config.json and
+// itself holds 127.0.0.1:53, hence the default 127.0.0.2.
 using System;
 using System.Net;
 using System.Net.Sockets;

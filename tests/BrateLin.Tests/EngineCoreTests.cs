@@ -157,7 +157,6 @@ namespace BrateLin.Tests
             LnkInfo a = LnkParser.Parse(link1);
             Assert.True(a.ParseOk);
             Assert.Equal(@"C:\Program Files\App\app.exe", a.TargetPath);
-            Assert.Equal("Docs", a.Description);
             Assert.Equal("\"C:\\Program Files\\App\\app.exe\" /c start x.vbs", a.EffectiveCommand());
 
             // Link 2: only an item-ID list (drive, folder with a long name, file).

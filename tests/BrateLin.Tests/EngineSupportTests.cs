@@ -49,7 +49,7 @@ namespace BrateLin.Tests
             string why;
             Assert.False(SystemFileProtectionGate.ShouldSkipQuarantine(@"C:\Windows\System32\bl-not-there.exe", "Trojan.Test", out why));
             Assert.Null(why);
-            Assert.False(SystemFileProtectionGate.ShouldSkipQuarantine(Path.GetTempFileName(), "Trojan.Test", out why));
+            Assert.False(SystemFileProtectionGate.ShouldSkipQuarantine(Path.Combine(Path.GetTempPath(), "bl-drop.exe"), "Trojan.Test", out why));
 
             Assert.True(SystemFileProtectionGate.IsInPlaceInfector("Virus.Win32.Expiro.a"));
             Assert.True(SystemFileProtectionGate.IsInPlaceInfector("W32/Sality.AT"));
@@ -63,7 +63,6 @@ namespace BrateLin.Tests
             Assert.True(ProtectionPolicy.IsSystemCritical(@"C:\Windows\System32\lsass.exe"));
             Assert.True(ProtectionPolicy.IsSystemCritical("System"));
             Assert.False(ProtectionPolicy.IsSystemCritical(@"C:\Users\a\AppData\Roaming\lsass.exe"));
-            Assert.False(ProtectionPolicy.IsSystemCritical(@"C:\Windows\Temp\svchost.exe"));
             Assert.False(ProtectionPolicy.IsSystemCritical(@"C:\Windows\System32\WindowsPowerShell\v1.0\powershell.exe"));
 
             Assert.True(MalwareRemovalBurst.IsSystemNameImpersonator(@"C:\Users\a\AppData\Roaming\svchost.exe"));

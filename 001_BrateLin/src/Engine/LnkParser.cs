@@ -10,19 +10,14 @@ namespace BrateLin.Engine
         /// <summary>False when the bytes are not a shell link or are cut short; the other
         /// fields then hold whatever was read before the fault.</summary>
         public bool ParseOk;
-        public uint LinkFlags;
         /// <summary>The target's file attributes as recorded when the link was made.</summary>
         public uint TargetAttributes;
-        public uint TargetSize;
-        public int IconIndex;
         /// <summary>1 normal, 3 maximized, 7 minimized without focus.</summary>
         public int ShowCommand;
         /// <summary>The target from the link info (local or network path), else from the
         /// item-ID list; null when the link records neither.</summary>
         public string TargetPath;
-        public string Description;
         public string RelativePath;
-        public string WorkingDir;
         public string Arguments;
         public string IconLocation;
         /// <summary>The target as written with environment variables (%windir%\...), if the
@@ -64,12 +59,9 @@ namespace BrateLin.Engine
             {
                 if (b == null || b.Length < 76 || U32(b, 0) != 0x4C) return info;
                 for (int i = 0; i < 16; i++) if (b[4 + i] != LinkClsid[i]) return info;
-                info.LinkFlags = U32(b, 20);
+                uint flags = U32(b, 20);
                 info.TargetAttributes = U32(b, 24);
-                info.TargetSize = U32(b, 52);
-                info.IconIndex = (int)U32(b, 56);
                 info.ShowCommand = (int)U32(b, 60);
-                uint flags = info.LinkFlags;
                 int pos = 76;
 
                 string idListPath = null;
@@ -89,9 +81,10 @@ namespace BrateLin.Engine
                 if (string.IsNullOrEmpty(info.TargetPath)) info.TargetPath = idListPath;
 
                 bool unicode = (flags & IsUnicode) != 0;
-                if ((flags & HasName) != 0) info.Description = Counted(b, ref pos, unicode);
+                // The name (description) and working folder are read only to step past them.
+                if ((flags & HasName) != 0) Counted(b, ref pos, unicode);
                 if ((flags & HasRelativePath) != 0) info.RelativePath = Counted(b, ref pos, unicode);
-                if ((flags & HasWorkingDir) != 0) info.WorkingDir = Counted(b, ref pos, unicode);
+                if ((flags & HasWorkingDir) != 0) Counted(b, ref pos, unicode);
                 if ((flags & HasArguments) != 0) info.Arguments = Counted(b, ref pos, unicode);
                 if ((flags & HasIconLocation) != 0) info.IconLocation = Counted(b, ref pos, unicode);
 

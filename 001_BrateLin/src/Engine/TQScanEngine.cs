@@ -24,7 +24,7 @@ namespace BrateLin.Engine
     /// </summary>
     public sealed class TQScanEngine
     {
-        public const string DbFileName = "tiq.db";
+        private const string DbFileName = "tiq.db";
 
         private const int ChunkSize = 1024 * 1024;
 
@@ -50,7 +50,7 @@ namespace BrateLin.Engine
         private readonly object _loadLock = new object();
         private volatile SignatureSet _set;
 
-        public string EngineDir { get; private set; }
+        private string EngineDir { get; set; }
         public string DbPath { get { return Path.Combine(EngineDir, DbFileName); } }
         public int SignatureCount { get { SignatureSet s = _set; return s != null ? s.Count : 0; } }
         /// <summary>Why the last load did not take, or null after a good load.</summary>
