@@ -22,8 +22,8 @@ namespace BrateLin.WebProtect
         private const uint SafeSearchTtl = 300;
         private const ushort TypeA = 1, TypeAAAA = 28;
 
-        private readonly DomainMatcher _matcher;
-        private readonly IPAddress _upstream;
+        private volatile DomainMatcher _matcher;
+        private volatile IPAddress _upstream;
         private UdpClient _udp;
         private Thread _loop;
         private volatile bool _running;
@@ -40,6 +40,13 @@ namespace BrateLin.WebProtect
         public event Action<string> OnError;
 
         public DnsProxy(DomainMatcher matcher, IPAddress upstream)
+        {
+            _matcher = matcher;
+            _upstream = upstream;
+        }
+
+        /// <summary>Swaps in a rebuilt matcher and upstream while running (the service's reload.flag).</summary>
+        public void Reload(DomainMatcher matcher, IPAddress upstream)
         {
             _matcher = matcher;
             _upstream = upstream;
@@ -132,10 +139,11 @@ namespace BrateLin.WebProtect
         /// <summary>Sends the query to the upstream as is and waits for the reply with the same id.</summary>
         private byte[] Forward(byte[] query)
         {
-            using (var up = new UdpClient(_upstream.AddressFamily))
+            IPAddress upstream = _upstream;
+            using (var up = new UdpClient(upstream.AddressFamily))
             {
                 up.Client.ReceiveTimeout = UpstreamTimeoutMs;
-                up.Connect(_upstream, UpstreamPort);
+                up.Connect(upstream, UpstreamPort);
                 up.Send(query, query.Length);
                 DateTime deadline = DateTime.UtcNow.AddMilliseconds(UpstreamTimeoutMs);
                 while (true)

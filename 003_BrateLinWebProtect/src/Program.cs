@@ -174,6 +174,7 @@ namespace BrateLin.WebProtect
             if (matcher.AllowCount > 0)
                 Console.WriteLine("[INIT] allowlist  " + matcher.AllowCount.ToString().PadLeft(7) + " domains  (never blocked)");
 
+            matcher.LoadCategory("custom", Path.Combine(baseDir, "blocklists", "custom-block.txt"));
             Console.WriteLine("[INIT] Total unique blocked domains: " + matcher.TotalCount);
 
             // v1.4: upstream-dns.txt holds the detected DHCP-issued DNS.
@@ -210,6 +211,8 @@ namespace BrateLin.WebProtect
             {
                 Console.WriteLine("[INIT] Upstream DNS: " + upstreamOverride + "  (config default)");
             }
+            string manualUp = SurfGuardService.ManualUpstream(baseDir);
+            if (manualUp != null) { upstreamOverride = manualUp; Console.WriteLine("[INIT] Upstream DNS: " + manualUp + "  (manual, upstream-manual.txt)"); }
             Run(matcher, upstreamOverride, cfg.SafeSearch);
             return 0;
         }

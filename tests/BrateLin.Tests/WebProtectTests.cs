@@ -115,6 +115,35 @@ namespace BrateLin.Tests
             finally { proxy.Stop(); }
         }
 
+        [Fact]
+        public void ServiceReload_OnFlag_LoadsCustomBlock_ManualUpstreamWins()
+        {
+            var proxy = new DnsProxy(new DomainMatcher(), IPAddress.Parse("127.0.0.70"));
+            string exeDir = Path.Combine(_dir, "exe");
+            Directory.CreateDirectory(Path.Combine(_dir, "blocklists"));
+            Write(Path.Combine("blocklists", "custom-block.txt"), "blocked.example\n");
+            Write("upstream-dns.txt", "127.0.0.71\n");                  // nothing listens there
+            Write("upstream-manual.txt", "# manual\n127.0.0.69\n");
+            Action<string> log = _ => { };
+            Assert.False(SurfGuardService.Reload(_dir, exeDir, proxy, log));   // no flag, no reload
+
+            var manual = IPAddress.Parse("127.0.0.69");
+            using (var up = new UdpClient(new IPEndPoint(manual, 53)))
+            {
+                new Thread(() => Upstream(up)) { IsBackground = true }.Start();
+                int port = StartOnFreePort(proxy);
+                try
+                {
+                    Write("reload.flag", "now");
+                    Assert.True(SurfGuardService.Reload(_dir, exeDir, proxy, log));
+                    Assert.False(File.Exists(Path.Combine(_dir, "reload.flag")));
+                    Assert.Equal("0.0.0.0", Query(port, "www.blocked.example").Ip);
+                    Assert.Equal("127.0.0.9", Query(port, "example.org").Ip);
+                }
+                finally { proxy.Stop(); }
+            }
+        }
+
         // ---- helpers ----
 
         private static int RunMain(out string output, params string[] args)
