@@ -38,15 +38,15 @@ namespace BrateLin.Tests
             {
                 new RdpBanManager(null).Unban(ip);   // a ban left by an interrupted run
                 var guard = new RdpGuard(null);
-                for (int i = 0; i < 4; i++) guard.RegisterExternalFailure(ip, "administrator", "AppShield");
+                for (int i = 0; i < 4; i++) Fail(guard, ip);
                 Assert.DoesNotContain(ip, guard.BansJson());
-                guard.RegisterExternalFailure(ip, "administrator", "AppShield");
+                Fail(guard, ip);
                 string bans = guard.BansJson();
                 Assert.Contains("\"ip\":\"" + ip + "\"", bans);
                 Assert.Contains("5 failed logon(s) in 5 min", bans);
 
                 // A private address is never banned (LAN whitelist), however often it fails.
-                for (int i = 0; i < 6; i++) guard.RegisterExternalFailure("192.168.1.20", "x", "AppShield");
+                for (int i = 0; i < 6; i++) Fail(guard, "192.168.1.20");
                 Assert.DoesNotContain("192.168.1.20", guard.BansJson());
 
                 const string old = "198.51.100.9";
@@ -64,6 +64,17 @@ namespace BrateLin.Tests
                 foreach (var kv in before)
                     try { if (kv.Value == null) File.Delete(kv.Key); else File.WriteAllText(kv.Key, kv.Value); } catch { }
             }
+        }
+
+        // A failed logon reported by another source (RdpProtection.RegisterExternalFailure), run
+        // through the guard's rules as its poll runs the 4625 events.
+        private static void Fail(RdpGuard guard, string ip)
+        {
+            const BindingFlags F = BindingFlags.NonPublic | BindingFlags.Instance;
+            var rdp = (RdpProtection)typeof(RdpGuard).GetField("Rdp", F).GetValue(guard);
+            var cfg = (RdpProtectionConfig)typeof(RdpGuard).GetField("_cfg", F).GetValue(guard);
+            typeof(RdpGuard).GetMethod("EvaluateRdpAttempt", F).Invoke(guard,
+                new object[] { rdp.RegisterExternalFailure(ip, "administrator", "AppShield", DateTime.Now, cfg.WindowMinutes), cfg });
         }
 
         // Without a registration the console takes nothing (the stand-in refuses every licence)

@@ -81,10 +81,10 @@ namespace BrateLin.Tests
 
             LnkInfo plain = LnkParser.Parse(Lnk(@"C:\Program Files\App\app.exe", "-minimized", @"C:\Program Files\App\app.exe", 1));
             var p = LnkScorer.Score(plain, "App.lnk", false, 900);
-            Assert.True(p.Score < LnkScorer.SuspectScore, string.Join(", ", p.Reasons));
+            Assert.True(p.Score < 25, string.Join(", ", p.Reasons));
             // The same program behind a folder decoy is suspect, not auto-quarantined.
             var d = LnkScorer.Score(plain, "App.lnk", true, 900);
-            Assert.InRange(d.Score, LnkScorer.SuspectScore, LnkScorer.AutoQuarantineScore - 1);
+            Assert.InRange(d.Score, 25, 49);
             Assert.Equal("Worm.LNK.FolderDecoy", d.Family);
         }
     }

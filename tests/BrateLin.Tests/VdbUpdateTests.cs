@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading.Tasks;
 using BrateLin.Engine;
 using BrateLin.Service;
@@ -33,7 +34,7 @@ namespace BrateLin.Tests
         // Starts the update server stand-in on a free loopback port, publishing build 2 of a
         // database that holds one signature the shipped database lacks; the updater is pointed
         // at it through the base-URL override beside the engine folder.
-        void StartServer()
+        string StartServer()
         {
             string script = FindUp(Path.Combine("stubs", "VdbServer", "vdb_server.py"));
             Assert.NotNull(script);
@@ -44,7 +45,9 @@ namespace BrateLin.Tests
             _server = Process.Start(psi);
             string line = _server.StandardOutput.ReadLine() ?? "";
             Assert.StartsWith("listening on http://127.0.0.1:", line);
-            File.WriteAllText(Path.Combine(_dir, "data", "vdb-baseurl.txt"), line.Substring("listening on ".Length));
+            string url = line.Substring("listening on ".Length);
+            File.WriteAllText(Path.Combine(_dir, "data", "vdb-baseurl.txt"), url);
+            return url;
         }
 
         static string FindUp(string rel)
@@ -74,15 +77,18 @@ namespace BrateLin.Tests
         }
 
         [Fact]
-        public async Task DownloadWithBadChecksumIsRefusedAndNothingIsStaged()
+        public void DownloadWithBadChecksumIsRefusedAndNothingIsStaged()
         {
-            StartServer();
+            string url = StartServer();
             // The served database no longer matches the md5 its manifest announces.
             File.AppendAllText(Path.Combine(_served, "tiq-2.db"), "Tampered|Test|text|XYZ\n");
             string liveBefore = File.Exists(Path.Combine(_engineDir, "tiq.db")) ? File.ReadAllText(Path.Combine(_engineDir, "tiq.db")) : null;
 
+            // The new-format check on its own: a failed one is followed in CheckAndUpdateAsync by
+            // the fixed vendor address, which no test calls.
             var up = new VdbUpdater(_engineDir, Path.Combine(_engineDir, "tiq.db"), null);
-            Assert.False(await up.CheckAndUpdateAsync(true));
+            var check = typeof(VdbUpdater).GetMethod("DoCheckNewFormat", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.False((bool)check.Invoke(up, new object[] { url, true }));
             Assert.Contains("md5 mismatch", File.ReadAllText(Path.Combine(_engineDir, "vdb-update.log")));
             Assert.False(File.Exists(Path.Combine(_engineDir, "tiq.db.new")));
             Assert.False(File.Exists(Path.Combine(_engineDir, "tiq.db.assembling")));

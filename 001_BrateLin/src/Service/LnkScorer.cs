@@ -14,7 +14,6 @@ namespace BrateLin.Service
     /// </summary>
     public static class LnkScorer
     {
-        public const int SuspectScore = 25;
         public const int AutoQuarantineScore = 50;
 
         public sealed class Result

@@ -102,17 +102,6 @@ namespace BrateLin.Service
             _pollTimer = null; _unbanTimer = null;
         }
 
-        /// <summary>
-        /// A failed logon reported by another source than the Security log: persisted and counted
-        /// per IP like a 4625 event, then evaluated with the current rules.
-        /// </summary>
-        public void RegisterExternalFailure(string ip, string user, string source)
-        {
-            try { if (!Engine.LicenseManager.RealtimeAllowed(Engine.LicenseManager.Load())) return; } catch { }
-            if (!_cfg.Enabled) return;
-            EvaluateRdpAttempt(Rdp.RegisterExternalFailure(ip, user, source, DateTime.Now, _cfg.WindowMinutes), _cfg);
-        }
-
         /// <summary>Number of currently banned IPs.</summary>
         public int ActiveBans() { try { return Ban.ActiveBans().Count; } catch { return 0; } }
 

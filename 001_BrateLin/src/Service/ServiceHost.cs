@@ -63,7 +63,7 @@ namespace BrateLin.Service
                         return;
                     }
                     Logger.Info("[reload] engine signatures reloaded (" + reason + ").");
-                    AppendVdbEvent(engineDir, "active", ReadTrim(Path.Combine(engineDir, "vdb-version.txt")));
+                    VdbUpdater.AppendEvent(engineDir, "active", ReadTrim(Path.Combine(engineDir, "vdb-version.txt")));
                 }
                 catch (Exception ex) { Logger.Error("[reload] reload failed (" + reason + "): " + ex.Message); }
             }
@@ -101,15 +101,6 @@ namespace BrateLin.Service
         private static string ReadTrim(string path)
         {
             try { return File.Exists(path) ? File.ReadAllText(path).Trim() : ""; } catch { return ""; }
-        }
-
-        // Same line format and places as the updater's events ("<utc-iso> <kind> <text>", in the
-        // engine folder and its parent); the tray toasts on "active".
-        private static void AppendVdbEvent(string engineDir, string kind, string text)
-        {
-            string line = DateTime.UtcNow.ToString("o") + " " + kind + " " + text + "\n";
-            try { File.AppendAllText(Path.Combine(engineDir, "vdb-events.log"), line); } catch { }
-            try { File.AppendAllText(Path.Combine(Directory.GetParent(engineDir).FullName, "vdb-events.log"), line); } catch { }
         }
     }
 }

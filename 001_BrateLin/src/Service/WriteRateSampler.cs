@@ -11,7 +11,7 @@ namespace BrateLin.Service
     // the per-second deltas, so the ransomware rules can ask "who has been writing the most in
     // the last N seconds". Processes that exit stay in the table for a minute, so a writer that
     // already finished can still be named (and its image quarantined).
-    public sealed class WriteRateSampler : IDisposable
+    public sealed class WriteRateSampler
     {
         public static WriteRateSampler Instance { get; private set; }
 
@@ -78,8 +78,6 @@ namespace BrateLin.Service
             if (ReferenceEquals(Instance, this)) Instance = null;
             lock (_lock) _procs.Clear();
         }
-
-        public void Dispose() { Stop(); }
 
         // Cumulative bytes written by the process (GetProcessIoCounters).
         internal static bool TryReadWriteBytes(int pid, out long bytes)
