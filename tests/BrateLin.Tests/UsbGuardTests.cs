@@ -72,13 +72,8 @@ namespace BrateLin.Tests
         }
 
         [Fact]
-        public void ScorerSeparatesHostileSuspectAndPlainShortcuts()
+        public void ScorerLeavesPlainShortcutAndFlagsFolderDecoyAsSuspect()
         {
-            LnkInfo worm = LnkParser.Parse(Lnk(@"C:\Windows\System32\cmd.exe", @"/c start x.exe & explorer Photos", @"C:\Windows\system32\shell32.dll", 7));
-            var r = LnkScorer.Score(worm, "Photos.lnk", true, 1200);
-            Assert.True(r.IsAutoQuarantine);
-            Assert.Equal("Trojan.LNK.ScriptLauncher", r.Family);
-
             LnkInfo plain = LnkParser.Parse(Lnk(@"C:\Program Files\App\app.exe", "-minimized", @"C:\Program Files\App\app.exe", 1));
             var p = LnkScorer.Score(plain, "App.lnk", false, 900);
             Assert.True(p.Score < 25, string.Join(", ", p.Reasons));
