@@ -54,24 +54,9 @@ namespace BrateLin.Tray
         // ---- page → tray ----
         public void OpenMainApp() { _openMainApp?.Invoke(); }
 
-        // Without an Activity opener (every bridge but the detection toast's) the main app opens.
-        public void OpenActivity(string ids)
-        {
-            if (OnOpenActivity != null) OnOpenActivity(ids);
-            else OpenMainApp();
-        }
-
-        public void OpenRansomGuardPage()
-        {
-            if (OnOpenRansomGuardPage != null) OnOpenRansomGuardPage();
-            else OpenMainApp();
-        }
-
-        public void OpenRansomRestore()
-        {
-            if (OnOpenRansomRestore != null) OnOpenRansomRestore();
-            else OpenMainApp();
-        }
+        public void OpenActivity(string ids) { OnOpenActivity?.Invoke(ids); }
+        public void OpenRansomGuardPage() { OnOpenRansomGuardPage?.Invoke(); }
+        public void OpenRansomRestore() { OnOpenRansomRestore?.Invoke(); }
 
         // ---- quarantine actions on one detection, by its quarantine id ----
 

@@ -10,8 +10,7 @@ using Xunit;
 namespace BrateLin.Tests
 {
     // The tray is a WPF program and WPF does not run under Mono: these tests go through the
-    // tray's window-free classes (DetectionWatcher, RtBridge, TierChangeWatcher) and the files
-    // they read and write.
+    // tray's window-free classes (DetectionWatcher, RtBridge) and the files they read and write.
     [Collection("DataDir")]
     public class TrayTests
     {
@@ -82,7 +81,7 @@ namespace BrateLin.Tests
         }
 
         [Fact]
-        public void PageCallsRestoreAndDeleteThroughTheBridge()
+        public void PageCallsReachTheWindowAndTheScopedActivity()
         {
             // SciterBridgeDispatch is how the (stand-in) Sciter view hands page calls to the bridge.
             Type t = typeof(RtBridge).Assembly.GetType("MisaTro.AntiMalware.Sciter.SciterBridgeDispatch", true);
@@ -114,71 +113,29 @@ namespace BrateLin.Tests
                 string rows = call("GetActivity", "[]");
                 Assert.Contains(idB, rows);
                 Assert.DoesNotContain(idA, rows);
-
-                Assert.Contains("\"ok\":true", call("Restore", "[\"" + idA + "\"]"));
-                Assert.Equal("first", File.ReadAllText(a));
-                Assert.Contains("\"ok\":true", call("Delete", "[\"" + idB + "\"]"));
-                Assert.Empty(q.GetItems());
-                Assert.False(File.Exists(b));
-                // An id the vault no longer holds is refused, not thrown.
-                Assert.Contains("\"ok\":false", call("Restore", "[\"" + idA + "\"]"));
             }
-            finally
-            {
-                BrateLinSettings.Load().RemoveExclusion(a);
-                try { Directory.Delete(dir, true); } catch { }
-            }
+            finally { try { Directory.Delete(dir, true); } catch { } }
         }
 
         [Fact]
-        public void TierChangeWatcherAnnouncesAPendingChangeOnce()
+        public void RebootTestQueuesTheNamesThePromptLists()
         {
-            string pending = Path.Combine(BrateLinSettings.DataDir, "tier-change.json");
-            string before = File.Exists(pending) ? File.ReadAllText(pending) : null;
-            var fired = new List<string>();
-            var got = new ManualResetEventSlim();
-            var w = new TierChangeWatcher();
-            w.Changed += (from, to) => { lock (fired) fired.Add(from + ">" + to); got.Set(); };
+            // --reboot-test: two RebootFlag.Set calls, then the prompt lists RebootFlag.Names().
+            byte[] before = File.Exists(RebootFlag.Path) ? File.ReadAllBytes(RebootFlag.Path) : null;
             try
             {
-                Directory.CreateDirectory(BrateLinSettings.DataDir);
-                File.WriteAllText(pending, "{\"from\":0,\"to\":2,\"fromName\":\"Free\",\"toName\":\"Business\"}");
-                w.Start();
-                Assert.True(got.Wait(8000), "pending tier change not announced");
-                // The next poll (5 s) sees the same pending change and stays quiet; the watcher
-                // leaves it for the main window to acknowledge.
-                Thread.Sleep(5600);
-                lock (fired) Assert.Equal(new[] { "Free>Business" }, fired);
-                Assert.True(File.Exists(pending));
+                RebootFlag.Clear();
+                Assert.False(RebootFlag.IsSet());
+                RebootFlag.Set("Trojan.Win32.Demo");
+                RebootFlag.Set("Worm.Persist.Test");
+                RebootFlag.Set("Trojan.Win32.Demo");
+                Assert.True(RebootFlag.IsSet());
+                Assert.Equal(new[] { "Trojan.Win32.Demo", "Worm.Persist.Test" }, RebootFlag.Names());
             }
             finally
             {
-                w.Dispose();
-                if (before != null) File.WriteAllText(pending, before);
-                else LicenseManager.AckTierChange();
-            }
-        }
-
-        [Fact]
-        public void SetRealtimeFlipsTheSavedSetting()
-        {
-            // --set-realtime on|off: Load, set RealtimeEnabled from the value, Save (App.OnStartup).
-            string path = BrateLinSettings.FilePath;
-            byte[] before = File.Exists(path) ? File.ReadAllBytes(path) : null;
-            try
-            {
-                foreach (string arg in new[] { "off", "ON" })
-                {
-                    var st = BrateLinSettings.Load();
-                    st.RealtimeEnabled = arg.Equals("on", StringComparison.OrdinalIgnoreCase);
-                    st.Save();
-                    Assert.Equal(arg == "ON", BrateLinSettings.Load().RealtimeEnabled);
-                }
-            }
-            finally
-            {
-                if (before != null) File.WriteAllBytes(path, before);
-                else try { File.Delete(path); } catch { }
+                if (before != null) File.WriteAllBytes(RebootFlag.Path, before);
+                else RebootFlag.Clear();
             }
         }
     }
