@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Pipes;
-using System.Text;
 using System.Threading;
 using BrateLin.Engine;
 using MisaTro.AntiMalware;
@@ -12,8 +10,8 @@ namespace BrateLin.Tests
 {
     // The main UI (CALRITRO) is WPF, which does not run under Mono: these tests call its Bridge
     // directly, without a window, against the files in BrateLinSettings.DataDir and the scan pipe.
-    // Files the tests touch are put back afterwards. The pipe tests share the "ScanPipe"
-    // collection so they never run beside another user of the pipe name.
+    // Files the tests touch are put back afterwards. The pipe test shares the "ScanPipe"
+    // collection so it never runs beside another user of the pipe name.
     [Collection("ScanPipe")]
     public class MainUiTests
     {
@@ -27,7 +25,7 @@ namespace BrateLin.Tests
         private static void Gone(params string[] paths) { foreach (var p in paths) if (File.Exists(p)) File.Delete(p); }
 
         // Saves the given DataDir files and puts them back (or removes them) on Dispose.
-        private sealed class Keep : IDisposable
+        internal sealed class Keep : IDisposable
         {
             private readonly Dictionary<string, byte[]> _saved = new Dictionary<string, byte[]>();
             public Keep(params string[] paths)
@@ -209,54 +207,6 @@ namespace BrateLin.Tests
                 Assert.Equal("{\"enabled\":true,\"allowed\":false,\"live\":false}", b.GetWebProtectMaster());
                 Assert.False(File.Exists(flag));
             }
-        }
-
-        // A stand-in service: answers each connection with the lines the handler returns. The
-        // next instance is opened before the last one closes, so a caller never finds no listener.
-        private static Thread FakeService(List<string> requests, params Func<string, string[]>[] answers)
-        {
-            var ready = new ManualResetEventSlim();
-            var t = new Thread(() =>
-            {
-                var s = new NamedPipeServerStream(Bridge.ScanPipeName, PipeDirection.InOut, answers.Length);
-                ready.Set();
-                for (int i = 0; i < answers.Length; i++)
-                {
-                    s.WaitForConnection();
-                    var r = new StreamReader(s, Encoding.UTF8);
-                    var w = new StreamWriter(s, new UTF8Encoding(false)) { AutoFlush = true };
-                    string req = r.ReadLine();
-                    lock (requests) requests.Add(req);
-                    foreach (var line in answers[i](req)) w.WriteLine(line);
-                    var next = i + 1 < answers.Length ? new NamedPipeServerStream(Bridge.ScanPipeName, PipeDirection.InOut, answers.Length) : null;
-                    s.Dispose();
-                    s = next;
-                }
-            }) { IsBackground = true };
-            t.Start();
-            ready.Wait(5000);
-            return t;
-        }
-
-        [Fact]
-        public void PipeRoundTripSendsOneLineAndTakesTheReplyOfItsType()
-        {
-            var reqs = new List<string>();
-            var t = FakeService(reqs,
-                req => new[] { "{\"type\":\"progress\",\"pct\":50}", "{\"type\":\"vault-location\",\"ok\":true}" },
-                req => new[] { "{\"type\":\"error\",\"error\":\"unknown op\"}" },
-                req => new string[0],
-                req => new[] { "{\"type\":\"quarantine-path\",\"ok\":true}" });
-            var b = new Bridge(null);
-            Assert.Equal("{\"type\":\"vault-location\",\"ok\":true}", b.SetVaultLocation(" D:\\vault ").Result);
-            Assert.Equal("{\"type\":\"error\",\"error\":\"unknown op\"}", b.GetUsbDlp());
-            // The service hung up without an answer.
-            Assert.Equal("{\"error\":\"no response\"}", b.VaultBackupNow().Result);
-            // The calls that open the pipe themselves keep the answer too.
-            Assert.Equal("{\"type\":\"quarantine-path\",\"ok\":true}", b.QuarantineDetection("C:\\x.exe"));
-            Assert.True(t.Join(5000));
-            Assert.Equal(new[] { "{\"op\":\"vault-location\",\"base\":\"D:\\\\vault\"}", "{\"op\":\"usbdlp-list\"}", "{\"op\":\"vault-backup\"}",
-                                 "{\"op\":\"quarantine-path\",\"path\":\"C:\\\\x.exe\"}" }, reqs);
         }
 
         [Fact]

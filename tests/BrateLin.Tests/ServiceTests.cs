@@ -11,11 +11,11 @@ using Xunit;
 namespace BrateLin.Tests
 {
     // The service core as --selftest and --console start it, the signature reload, and the
-    // command pipe the main window talks to (same wire format as its Bridge).
+    // tray's heartbeat pipe (the command pipe is in PipeTests).
     [Collection("service-core")]
     public class ServiceTests
     {
-        private const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
+        internal const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
 
         private static string NewTemp()
         {
@@ -24,7 +24,7 @@ namespace BrateLin.Tests
             return d;
         }
 
-        private static bool WaitFor(Func<bool> cond, int ms)
+        internal static bool WaitFor(Func<bool> cond, int ms)
         {
             var sw = Stopwatch.StartNew();
             while (sw.ElapsedMilliseconds < ms) { if (cond()) return true; Thread.Sleep(100); }
@@ -100,7 +100,7 @@ namespace BrateLin.Tests
             }
         }
 
-        // ---- command pipe (\\.\pipe\TQ.AM.Scan wire format, on a pipe name of its own) ----
+        // ---- heartbeat pipe, on a name of its own ----
 
         private static string RoundTrip(string pipeName, string request)
         {
@@ -114,68 +114,6 @@ namespace BrateLin.Tests
                     return r.ReadLine();
                 }
             }
-        }
-
-        private static string Js(string s) { return "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; }
-
-        [Fact]
-        public void CommandPipe_ScanQuarantineAndUnknownOp()
-        {
-            string root = NewTemp();
-            string name = "bl-test-scan-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            var engine = new TQScanEngine(Path.Combine(BrateLinSettings.DataDir, "engine"));
-            var quar = new Quarantine(Path.Combine(root, "quarantine"));
-            var server = new ScanPipeServer(engine, quar, new PublisherGuard(), null, name);
-            server.Start();
-            try
-            {
-                string folder = Path.Combine(root, "scan");
-                Directory.CreateDirectory(Path.Combine(folder, "sub"));
-                File.WriteAllText(Path.Combine(folder, "sub", "e.com"), Eicar);
-                File.WriteAllText(Path.Combine(folder, "readme.txt"), "clean");
-
-                string scan = RoundTrip(name, "{\"op\":\"scan-paths\",\"paths\":" + Js(folder) + "}");
-                Assert.Contains("\"type\":\"scan-paths\"", scan);
-                Assert.Contains("\"scanned\":2,\"infected\":1", scan);
-                Assert.Contains("\"verdict\":\"infected\",\"threat\":\"EICAR-Test-File\"", scan);
-                Assert.Contains("readme.txt\",\"verdict\":\"clean\"", scan);
-
-                string victim = Path.Combine(root, "suspicious.exe");
-                File.WriteAllText(victim, "not a known signature");
-                string q = RoundTrip(name, "{\"op\":\"quarantine-path\",\"path\":" + Js(victim) + "}");
-                Assert.Contains("\"type\":\"quarantine-path\",\"ok\":true,\"status\":\"quarantined\"", q);
-                Assert.False(File.Exists(victim));
-                Assert.Single(quar.GetItems());
-
-                string missing = RoundTrip(name, "{\"op\":\"quarantine-path\",\"path\":" + Js(victim) + "}");
-                Assert.Contains("\"ok\":false,\"status\":\"not-found\"", missing);
-
-                string unknown = RoundTrip(name, "{\"op\":\"make-coffee\"}");
-                Assert.Equal("{\"type\":\"error\",\"op\":\"make-coffee\",\"error\":\"unknown op\"}", unknown);
-            }
-            finally
-            {
-                server.Stop();
-                try { Directory.Delete(root, true); } catch { }
-            }
-        }
-
-        [Fact]
-        public void CommandPipe_VaultOpsReachTheVaultHandlers()
-        {
-            string name = "bl-test-vault-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            var server = new ScanPipeServer(null, null, null, null, name);
-            server.Start();
-            try
-            {
-                // No core runs here, so no orchestrator: a manual backup is refused, not dropped.
-                Assert.Equal("{\"type\":\"vault-backup\",\"ok\":false,\"error\":\"vault is off\"}",
-                             RoundTrip(name, "{\"op\":\"vault-backup\"}"));
-                string v = RoundTrip(name, "{\"op\":\"vault-versions\",\"path\":" + Js(Path.Combine(Path.GetTempPath(), "never-backed-up.docx")) + "}");
-                Assert.StartsWith("{\"type\":\"vault-versions\"", v);
-                Assert.Contains("\"versions\":[]", v);
-            }
-            finally { server.Stop(); }
         }
 
         [Fact]
