@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using BrateLin.Engine;
 using BrateLin.Service;
+using Microsoft.Win32;
 using MisaTro.AntiMalware;
 using Xunit;
 
@@ -24,7 +26,8 @@ namespace BrateLin.Tests
             try
             {
                 using (new MainUiTests.Keep(BrateLinSettings.FilePath, D("vault-base.txt"), D("vault-status.json"),
-                                            D("vault-files.json"), D("vault-sched-last.txt"), D("vault-manifest-first.flag")))
+                                            D("vault-files.json"), D("vault-sched-last.txt"), D("vault-manifest-first.flag"),
+                                            D("usb-dlp-managed.flag"), D("scan-cancel.flag"), D("defender-state.json")))
                 using (var core = new AntivirusCore())
                 {
                     // The vault backs up the test's folder into a store of its own.
@@ -62,8 +65,45 @@ namespace BrateLin.Tests
                     string err;
                     quar.Delete(item, out err);
 
-                    // The service serves no USB device policy: the op comes back as an error line.
-                    Assert.Equal("{\"type\":\"error\",\"op\":\"usbdlp-list\",\"error\":\"unknown op\"}", b.GetUsbDlp());
+                    // The console's Stop (its cancel flag) ends a scan before the next file.
+                    b.StopRunningScan();
+                    r = b.ScanStartupTargets(scan);
+                    Assert.Contains("\"scanned\":0,\"infected\":0,\"results\":[],\"cancelled\":true}", r);
+                    Assert.False(File.Exists(D("scan-cancel.flag")));
+
+                    // The Defender state comes from the service by way of defender-state.json.
+                    Assert.StartsWith("{\"available\":", b.GetDefenderState().Result);
+                    Assert.True(File.Exists(D("defender-state.json")));
+
+                    // USB device control: a console setter saves the policy and the service writes it
+                    // into the removable-storage policy values, which the list reports; switched off,
+                    // the policy is lifted.
+                    File.Delete(D("usb-dlp-managed.flag"));
+                    bool hadClass = Registry.LocalMachine.OpenSubKey(UsbDlp.ClassKey) != null;
+                    object autorun = Registry.LocalMachine.OpenSubKey(UsbDlp.ExplorerKey)?.GetValue("NoDriveTypeAutoRun");
+                    try
+                    {
+                        s = BrateLinSettings.Load();
+                        s.UsbDlpEnabled = true; s.UsbDlpDevicePolicy = new List<string> { "AB12:readonly" };
+                        s.Save();
+                        Assert.Equal("{\"type\":\"usbdlp-apply\",\"ok\":true,\"live\":{\"denyread\":true,\"denywrite\":true,"
+                                   + "\"denyexecute\":false,\"noautorun\":true}}", b.SetUsbDlpGlobal("defaultmode", "block"));
+                        string list = b.GetUsbDlp();
+                        Assert.Contains("\"defaultmode\":\"block\"", list);
+                        Assert.EndsWith("\"denyread\":true,\"denywrite\":true,\"denyexecute\":false,\"noautorun\":true},"
+                                      + "\"devices\":[{\"serial\":\"AB12\",\"mode\":\"readonly\"}]}", list);
+                        Assert.Contains("\"live\":{\"denyread\":false,\"denywrite\":false,\"denyexecute\":false,\"noautorun\":false}",
+                                        b.SetUsbDlpGlobal("enabled", "0"));
+                    }
+                    finally
+                    {
+                        if (!hadClass) Registry.LocalMachine.DeleteSubKeyTree(UsbDlp.ClassKey, false);
+                        using (var k = Registry.LocalMachine.CreateSubKey(UsbDlp.ExplorerKey))
+                            if (autorun == null) k.DeleteValue("NoDriveTypeAutoRun", false); else k.SetValue("NoDriveTypeAutoRun", autorun);
+                    }
+
+                    Assert.Equal("{\"type\":\"error\",\"op\":\"nope\",\"error\":\"unknown op\"}",
+                                 new ScanPipeServer(null, null, null, null).Dispatch("{\"op\":\"nope\"}"));
                 }
             }
             finally { try { Directory.Delete(root, true); } catch { } }

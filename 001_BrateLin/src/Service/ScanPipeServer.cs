@@ -126,6 +126,9 @@ namespace BrateLin.Service
                     case "startup-remove":    return StartupRemove(Str(req, "id"));
                     case "sanitize":          return Sanitize();
                     case "vdb-check":         return VdbCheck();
+                    case "defender-state":    return DefenderStateFile();
+                    case "usbdlp-list":       return UsbDlp.List();
+                    case "usbdlp-apply":      return UsbDlp.Apply(_log);
                 }
                 string more = null;
                 DispatchVault(op, req, ref more);
@@ -148,11 +151,12 @@ namespace BrateLin.Service
         // ---------------- ops ----------------
 
         // Startup Guard "Scan Targets": per-path verdicts; a folder is scanned file by file.
-        // Nothing is acted on here.
+        // Nothing is acted on here. The main window's Stop ends the walk (CancelRequested).
         private string ScanPaths(string pathsPipe)
         {
             var rows = new StringBuilder();
             int scanned = 0, infected = 0, rowCount = 0;
+            bool cancelled = false;
             ScanActiveFlag.Set();
             try
             {
@@ -160,10 +164,14 @@ namespace BrateLin.Service
                 {
                     string p = CleanPath(raw);
                     if (p.Length == 0) continue;
+                    if (cancelled || (cancelled = CancelRequested())) break;
                     if (Directory.Exists(p))
                     {
                         foreach (string f in SafeFiles(p))
+                        {
+                            if (cancelled = CancelRequested()) break;
                             AddScanRow(rows, f, ref scanned, ref infected, ref rowCount);
+                        }
                     }
                     else if (File.Exists(p)) AddScanRow(rows, p, ref scanned, ref infected, ref rowCount);
                     else AddRow(rows, ref rowCount, p, "missing", null);
@@ -171,7 +179,19 @@ namespace BrateLin.Service
             }
             finally { ScanActiveFlag.Clear(); }
             return "{\"type\":\"scan-paths\",\"scanned\":" + scanned + ",\"infected\":" + infected
-                 + ",\"results\":[" + rows + "]}";
+                 + ",\"results\":[" + rows + "]" + (cancelled ? ",\"cancelled\":true" : "") + "}";
+        }
+
+        // The main window's Stop drops scan-cancel.flag (taken here: the walk ends) and its pause
+        // keeps scan-paused.flag while the walk should wait.
+        private static bool CancelRequested()
+        {
+            string cancel = Path.Combine(BrateLinSettings.DataDir, "scan-cancel.flag");
+            while (File.Exists(Path.Combine(BrateLinSettings.DataDir, "scan-paused.flag")) && !File.Exists(cancel))
+                Thread.Sleep(250);
+            if (!File.Exists(cancel)) return false;
+            try { File.Delete(cancel); } catch { }
+            return true;
         }
 
         private void AddScanRow(StringBuilder rows, string file, ref int scanned, ref int infected, ref int rowCount)
@@ -269,6 +289,15 @@ namespace BrateLin.Service
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "vdb-check-now.flag"), DateTime.UtcNow.ToString("o"));
             return "{\"type\":\"vdb-check\",\"ok\":true}";
+        }
+
+        // The Defender page's state, read with the service's rights; the main window polls the file.
+        private static string DefenderStateFile()
+        {
+            Directory.CreateDirectory(BrateLinSettings.DataDir);
+            File.WriteAllText(Path.Combine(BrateLinSettings.DataDir, "defender-state.json"),
+                BrateLin.Engine.Defender.DefenderState.ToJson(BrateLin.Engine.Defender.DefenderState.Read()));
+            return "{\"type\":\"defender-state\",\"ok\":true}";
         }
 
         // ---------------- helpers ----------------
