@@ -24,6 +24,8 @@ namespace BrateLin.Service {
         private readonly EdrOutbox _outbox;
         private readonly string _qlog;
         private readonly string _posPath;
+        private readonly string _syncFlag;
+        private readonly string _syncResult;
         private readonly object _tickLock = new object();
         private Timer _timer;
         private long _qpos = -1;
@@ -38,6 +40,8 @@ namespace BrateLin.Service {
             _outbox = new EdrOutbox(dir);
             _qlog = Path.Combine(dataDir, "quarantine", Quarantine.LogFileName);
             _posPath = Path.Combine(dir, "quarantine-log.pos");
+            _syncFlag = Path.Combine(dataDir, "edr-sync-now.flag");
+            _syncResult = Path.Combine(dataDir, "logs", "sync-now.json");
         }
 
         /// <summary>True when a console is configured; the agent and the uploader idle otherwise.</summary>
@@ -61,14 +65,26 @@ namespace BrateLin.Service {
         internal void Tick() {
             if (!Monitor.TryEnter(_tickLock)) return;
             try {
+                // The tray's "Sync now" drops edr-sync-now.flag: this pass registers and sends its
+                // heartbeat at once, and leaves {"ok":...} in logs/sync-now.json for the tray.
+                bool sync = File.Exists(_syncFlag);
+                if (sync) { try { File.Delete(_syncFlag); } catch { } _nextRegisterUtc = _nextHeartbeatUtc = DateTime.MinValue; }
                 CollectQuarantine();
-                if (!EnsureRegistered()) return;
+                if (!EnsureRegistered()) { if (sync) SyncResult(false); return; }
                 Flush();
                 if (DateTime.UtcNow >= _nextHeartbeatUtc) {
-                    Heartbeat();
+                    bool ok = Heartbeat();
+                    if (sync) SyncResult(ok);
                     _nextHeartbeatUtc = DateTime.UtcNow.AddSeconds(_cfg.HeartbeatSeconds);
                 }
             } finally { Monitor.Exit(_tickLock); }
+        }
+
+        private void SyncResult(bool ok) {
+            try {
+                Directory.CreateDirectory(Path.GetDirectoryName(_syncResult));
+                File.WriteAllText(_syncResult, "{\"ok\":" + (ok ? "true" : "false") + ",\"whenUtc\":" + J(IsoZ(null)) + "}");
+            } catch { }
         }
 
         // ---- quarantine log → outbox ----
@@ -175,13 +191,13 @@ namespace BrateLin.Service {
             }
         }
 
-        private void Heartbeat() {
+        private bool Heartbeat() {
             string body = "{\"device_id\":" + J(_cfg.DeviceId) + ",\"hwid\":" + J(_cfg.Hwid) +
                           ",\"ts\":" + J(IsoZ(null)) + ",\"isolated\":" + (HostIsolation.IsIsolated ? "true" : "false") +
                           ",\"policy_version\":" + _cfg.PolicyVersion.ToString(CultureInfo.InvariantCulture) + "}";
             int status; string resp;
-            if (!Post("/api/agent/heartbeat", "application/json", Encoding.UTF8.GetBytes(body), true, out status, out resp)) return;
-            if (status < 200 || status >= 300 || string.IsNullOrEmpty(resp)) return;
+            if (!Post("/api/agent/heartbeat", "application/json", Encoding.UTF8.GetBytes(body), true, out status, out resp)) return false;
+            if (status < 200 || status >= 300 || string.IsNullOrEmpty(resp)) return false;
             bool save = false;
             int hb = IntVal(resp, "heartbeat_seconds");
             if (hb > 0 && hb != _cfg.HeartbeatSeconds) { _cfg.HeartbeatSeconds = hb; save = true; }
@@ -198,6 +214,7 @@ namespace BrateLin.Service {
             if (cmd == "isolate" && !HostIsolation.IsIsolated) HostIsolation.Isolate(_cfg.ConsoleUrl, _log);
             else if (cmd == "restore" && HostIsolation.IsIsolated) HostIsolation.Restore(_log);
             if (save) _cfg.Save();
+            return true;
         }
 
         private bool Post(string route, string contentType, byte[] data, bool signed, out int status, out string resp) {

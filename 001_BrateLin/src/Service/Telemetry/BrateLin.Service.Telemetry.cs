@@ -104,7 +104,7 @@ namespace BrateLin.Service.Telemetry
                     AddFullFileScrubbed(zip, "state/ransom-event.json", Path.Combine(_dataDir, "ransom-event.json"));
                     AddFullFileScrubbed(zip, "state/vdb-info.json", Path.Combine(_dataDir, "vdb-info.json"));
                     AddFullFileScrubbed(zip, "state/vdb-installed.md5", Path.Combine(_dataDir, "vdb-installed.md5"));
-                    AddFullFileScrubbed(zip, "state/usb-scan-state.json", Path.Combine(_dataDir, "usb-scan-state.json"));
+                    foreach (var us in Directory.GetFiles(_dataDir, "usb-scan-state-*.json")) AddFullFileScrubbed(zip, "state/" + Path.GetFileName(us), us);
                     AddFullFileScrubbed(zip, "state/bad-parents.txt", Path.Combine(_dataDir, "bad-parents.txt"));
                     AddFullFileScrubbed(zip, "state/webprotect-config.json", Path.Combine(_dataDir, "WebProtect", "config.json"));
                     AddFullFileScrubbed(zip, "state/webprotect-stats.json", Path.Combine(_dataDir, "WebProtect", "webstats.json"));
