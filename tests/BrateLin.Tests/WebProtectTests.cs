@@ -144,6 +144,37 @@ namespace BrateLin.Tests
             }
         }
 
+        // --reset-dns: the adapters' DNS reset goes through WMI, which fails under Mono and is
+        // reported; the planted DoH policies (a value and a whole key) are removed.
+        [Fact]
+        public void ResetDns_ReportsWmiFailure_RevertsDohPolicies()
+        {
+            const string edge = @"SOFTWARE\Policies\Microsoft\Edge", moz = @"SOFTWARE\Policies\Mozilla";
+            const string ff = moz + @"\Firefox\DNSOverHTTPS";
+            var hklm = Microsoft.Win32.Registry.LocalMachine;
+            bool hadEdge = hklm.OpenSubKey(edge) != null, hadMoz = hklm.OpenSubKey(moz) != null;
+            object oldMode = hklm.OpenSubKey(edge)?.GetValue("DnsOverHttpsMode");
+            Assert.Null(hklm.OpenSubKey(ff));
+            try
+            {
+                using (var k = hklm.CreateSubKey(edge)) k.SetValue("DnsOverHttpsMode", "off");
+                using (var k = hklm.CreateSubKey(ff)) k.SetValue("Enabled", 0);
+                string outText;
+                Assert.Equal(0, RunMain(out outText, "--reset-dns"));
+                Assert.Contains("DNS reset unavailable: ", outText);
+                Assert.Contains(@"DoH policy removed: HKLM\" + edge + @"\DnsOverHttpsMode", outText);
+                Assert.Contains(@"DoH policy removed: HKLM\" + ff, outText);
+                Assert.Null(hklm.OpenSubKey(edge).GetValue("DnsOverHttpsMode"));
+                Assert.Null(hklm.OpenSubKey(ff));
+            }
+            finally
+            {
+                if (!hadEdge) hklm.DeleteSubKeyTree(edge, false);
+                else if (oldMode != null) using (var k = hklm.CreateSubKey(edge)) k.SetValue("DnsOverHttpsMode", oldMode);
+                if (!hadMoz) hklm.DeleteSubKeyTree(moz, false);
+            }
+        }
+
         // ---- helpers ----
 
         private static int RunMain(out string output, params string[] args)

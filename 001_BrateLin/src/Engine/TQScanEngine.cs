@@ -98,6 +98,8 @@ namespace BrateLin.Engine
                 if (next.Count == 0) { LastError = "signature database holds no signature: " + path; return false; }
                 _set = next;
                 LastError = null;
+                // The database info the main window's dashboard reads (its signature count).
+                try { File.WriteAllText(Path.Combine(EngineDir, "vdb-info.json"), "{\"numSigs\":" + next.Count + "}"); } catch { }
                 return true;
             }
         }
