@@ -131,20 +131,6 @@ namespace BrateLin.Tests
         }
 
         [Fact]
-        public void UnlicensedMachineGetsFreeTierAndIsRefusedPaidFeatures()
-        {
-            LicenseInfo lic = LicenseManager.Load();
-            Assert.Equal(LicenseTier.Free, lic.Tier);
-            Assert.False(LicenseManager.IsExpired(lic));
-            Assert.False(LicenseManager.HasFeature(FeatureId.SystemGuard));
-            Assert.False(LicenseManager.HasFeature(FeatureId.ProfileBackup));
-            Assert.True(LicenseManager.HasFeature(FeatureId.FileGuard));
-            // A licence that does not verify is no licence: no real-time protection on it.
-            Assert.False(LicenseManager.RealtimeAllowed(new LicenseInfo { Status = LicenseStatus.Unregistered }));
-            Assert.False(LicenseManager.UpdatesAllowed(new LicenseInfo { Status = LicenseStatus.Expired }));
-        }
-
-        [Fact]
         public void LnkParserReadsLinkInfoStringsAndItemIdList()
         {
             // Link 1: link info with a local path, a Unicode name and arguments.

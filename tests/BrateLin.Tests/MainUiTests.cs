@@ -206,6 +206,10 @@ namespace BrateLin.Tests
                 Assert.Equal("", b.SetWebProtectMaster("1"));
                 Assert.Equal("{\"enabled\":true,\"allowed\":false,\"live\":false}", b.GetWebProtectMaster());
                 Assert.False(File.Exists(flag));
+                // A licence that does not verify is no licence: no log-based RDP protection on it
+                // (RdpGuard), no signature updates on an expired one (VdbUpdater).
+                Assert.False(LicenseManager.RealtimeAllowed(new LicenseInfo { Status = LicenseStatus.Unregistered }));
+                Assert.False(LicenseManager.UpdatesAllowed(new LicenseInfo { Status = LicenseStatus.Expired }));
             }
         }
 

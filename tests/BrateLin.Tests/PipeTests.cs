@@ -23,10 +23,14 @@ namespace BrateLin.Tests
             string docs = Path.Combine(root, "docs"), scan = Path.Combine(root, "scan");
             Directory.CreateDirectory(docs);
             Directory.CreateDirectory(scan);
+            string manifests = D("vault-manifests");
+            var oldManifests = new HashSet<string>(Directory.Exists(manifests) ? Directory.GetFiles(manifests) : new string[0]);
             try
             {
                 using (new MainUiTests.Keep(BrateLinSettings.FilePath, D("vault-base.txt"), D("vault-status.json"),
                                             D("vault-files.json"), D("vault-sched-last.txt"), D("vault-manifest-first.flag"),
+                                            D("vault-history.jsonl"), D("vault-log.jsonl"), D(Path.Combine("quarantine", Quarantine.LogFileName)),
+                                            D(Path.Combine("logs", "detections.jsonl")),
                                             D("usb-dlp-managed.flag"), D("scan-cancel.flag"), D("defender-state.json")))
                 using (var core = new AntivirusCore())
                 {
@@ -106,7 +110,12 @@ namespace BrateLin.Tests
                                  new ScanPipeServer(null, null, null, null).Dispatch("{\"op\":\"nope\"}"));
                 }
             }
-            finally { try { Directory.Delete(root, true); } catch { } }
+            finally
+            {
+                try { Directory.Delete(root, true); } catch { }
+                foreach (string f in Directory.Exists(manifests) ? Directory.GetFiles(manifests) : new string[0])
+                    if (!oldManifests.Contains(f)) { try { File.Delete(f); } catch { } }
+            }
         }
 
         private static string Js(string s) { return "\"" + s.Replace("\\", "\\\\") + "\""; }

@@ -12,8 +12,12 @@ using Xunit;
 
 namespace BrateLin.Tests
 {
-    public class RansomTests
+    public class RansomTests : IDisposable
     {
+        // The guard's detections go to the data folder's detections log: put back afterwards.
+        private readonly MainUiTests.Keep _detections = new MainUiTests.Keep(Path.Combine(BrateLinSettings.DataDir, "logs", "detections.jsonl"));
+        public void Dispose() { _detections.Dispose(); }
+
         private static string NewTemp()
         {
             string d = Path.Combine(Path.GetTempPath(), "bl-ransom-" + Guid.NewGuid().ToString("N").Substring(0, 8));

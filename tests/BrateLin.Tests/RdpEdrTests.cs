@@ -14,8 +14,8 @@ namespace BrateLin.Tests
 {
     /// <summary>
     /// RDP guard bans, the EDR agent's outbox delivered to the console stand-in
-    /// (stubs/EdrServer, python3 on a free loopback port), the web guard watchdog's fail-open,
-    /// and the telemetry bundle's scrubbing.
+    /// (stubs/EdrServer, python3 on a free loopback port) and its answer to the tray's "Sync now",
+    /// the web guard watchdog's fail-open, and the telemetry bundle's scrubbing.
     /// </summary>
     public class RdpEdrTests : IDisposable
     {
@@ -79,10 +79,12 @@ namespace BrateLin.Tests
 
         // Without a registration the console takes nothing (the stand-in refuses every licence)
         // and the event waits in the outbox; a registered device's event reaches the console.
+        // The tray's "Sync now" (edr-sync-now.flag) is answered in logs/sync-now.json each time.
         [Fact]
         public void EdrEventIsQueuedAndDeliveredToConsole()
         {
             string console = Path.Combine(_dir, "console");
+            string flag = Path.Combine(_dir, "edr-sync-now.flag"), synced = Path.Combine(_dir, "logs", "sync-now.json");
             Process stub = StartConsole(console, out int port);
             try
             {
@@ -90,17 +92,23 @@ namespace BrateLin.Tests
                 var cfg = new AgentCfg { ConsoleUrl = "http://127.0.0.1:" + port, Hwid = "hw-test" };
                 var agent = new EdrAgent(cfg, _dir, m => { lock (log) log.Add(m); });
                 agent.Tick();
+                Assert.False(File.Exists(synced));   // no request, no answer
                 new Quarantine(Path.Combine(_dir, "quarantine")).LogAlert("Trojan.Win32.Agent", @"C:\Users\x\evil.exe", "Trojan", "process");
+                File.WriteAllText(flag, "now");
                 agent.Tick();
 
                 string outbox = Path.Combine(_dir, "edr", "edr-outbox.jsonl");
                 Assert.Contains("Trojan.Win32.Agent", File.ReadAllText(outbox));
                 Assert.Contains(log, m => m.Contains("registration refused"));
                 Assert.False(File.Exists(Path.Combine(console, "events.jsonl")));
+                Assert.False(File.Exists(flag));
+                Assert.Contains("\"ok\":false", File.ReadAllText(synced));
 
                 cfg.DeviceId = "dev-7"; cfg.AgentSecret = "s3cret";
                 cfg.RegConsole = cfg.ConsoleUrl; cfg.RegLicense = cfg.LicenseKey;
+                File.WriteAllText(flag, "now");
                 agent.Tick();
+                Assert.Contains("\"ok\":true", File.ReadAllText(synced));
                 string got = File.ReadAllText(Path.Combine(console, "events.jsonl"));
                 Assert.Contains("\"malware\": \"Trojan.Win32.Agent\"", got);
                 Assert.Contains("\"kind\": \"process-block\"", got);
@@ -143,11 +151,13 @@ namespace BrateLin.Tests
         }
 
         // A telemetry bundle carries the logs scrubbed: user names in paths, JSON secrets,
-        // inline passwords and card numbers are gone; a too-short password value is left.
+        // inline passwords and card numbers are gone; a too-short password value is left. The
+        // per-drive USB scan states (usb-scan-state-<letter>.json) go in with the state files.
         [Fact]
         public void TelemetryBundleLogsAreRedacted()
         {
             Directory.CreateDirectory(Path.Combine(_dir, "logs"));
+            File.WriteAllText(Path.Combine(_dir, "usb-scan-state-E.json"), "{\"root\":\"E:\\\\\"}");
             var sb = new StringBuilder();
             sb.Append(@"scan C:\Users\alice\Documents\a.doc and /home/bob/.ssh/id").Append('\n');
             sb.Append("{\"token\":\"tok-991\",\"Password\":\"pw-77\"} password=hunter22 pwd=ab\n");
@@ -159,7 +169,10 @@ namespace BrateLin.Tests
             Assert.NotNull(zip);
             string text;
             using (var z = ZipFile.OpenRead(zip))
-            using (var r = new StreamReader(z.GetEntry("logs/bratelin.log").Open())) text = r.ReadToEnd();
+            {
+                Assert.NotNull(z.GetEntry("state/usb-scan-state-E.json"));
+                using (var r = new StreamReader(z.GetEntry("logs/bratelin.log").Open())) text = r.ReadToEnd();
+            }
             foreach (string secret in new[] { "alice", "bob", "tok-991", "pw-77", "hunter22", "4111 1111" })
                 Assert.DoesNotContain(secret, text);
             Assert.Contains(@"C:\Users\<USER>\Documents", text);
@@ -179,7 +192,9 @@ namespace BrateLin.Tests
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true });
             p.ErrorDataReceived += (s, e) => { };
             p.BeginErrorReadLine();
-            string line = p.StandardOutput.ReadLine() ?? "";
+            var first = p.StandardOutput.ReadLineAsync();
+            string line = first.Wait(15000) ? first.Result ?? "" : "";
+            if (!line.StartsWith("listening on 127.0.0.1:", StringComparison.Ordinal)) { try { p.Kill(); } catch { } }
             Assert.StartsWith("listening on 127.0.0.1:", line);
             port = int.Parse(line.Substring(line.LastIndexOf(':') + 1));
             return p;

@@ -21,7 +21,7 @@ namespace BrateLin.Tests
         private static readonly string QLog = Path.Combine("quarantine", Quarantine.LogFileName), DetLog = Path.Combine("logs", "detections.jsonl");
 
         // Puts the named DataDir files back and removes files new in the quarantine folder.
-        private sealed class Snapshot : IDisposable
+        internal sealed class Snapshot : IDisposable
         {
             private static readonly string QDir = Path.Combine(Data, "quarantine");
             private readonly string[] _qFiles = Directory.Exists(QDir) ? Directory.GetFiles(QDir) : new string[0];

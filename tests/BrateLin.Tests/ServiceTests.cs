@@ -10,8 +10,8 @@ using Xunit;
 
 namespace BrateLin.Tests
 {
-    // The service core as --selftest and --console start it, the signature reload, and the
-    // tray's heartbeat pipe (the command pipe is in PipeTests).
+    // The service core as --selftest starts it, with the tray's heartbeat pipe it arms (the
+    // command pipe is in PipeTests, the signature reload in UiJobTests).
     [Collection("service-core")]
     public class ServiceTests
     {
@@ -43,6 +43,7 @@ namespace BrateLin.Tests
             string root = NewTemp();
             try
             {
+                using (new ServiceJobTests.Snapshot(Path.Combine("quarantine", Quarantine.LogFileName), Path.Combine("logs", "detections.jsonl")))
                 using (var core = new AntivirusCore())
                 {
                     core.Start(AppDomain.CurrentDomain.BaseDirectory, new[] { root });
@@ -59,71 +60,27 @@ namespace BrateLin.Tests
                     Assert.Contains(bad.Replace("\\", "\\\\"), QuarantineLog());
                     string det = File.ReadAllText(Path.Combine(BrateLinSettings.DataDir, "logs", "detections.jsonl"));
                     Assert.Contains("incoming_download.txt", det);
+
+                    // The core armed the tray's heartbeat: a PING on its pipe, as the tray's
+                    // watchdog sends it, is answered PONG.
+                    Assert.Equal("PONG", Ping());
                 }
             }
             finally { try { Directory.Delete(root, true); } catch { } }
         }
 
-        [Fact]
-        public void RequestSignatureReload_PromotesStagedDatabaseIntoRunningEngine()
+        private static string Ping()
         {
-            string engineDir = Path.Combine(BrateLinSettings.DataDir, "engine");
-            string db = Path.Combine(engineDir, "tiq.db");
-            string root = NewTemp();
-            string marker = "BL-RELOAD-MARKER-" + Guid.NewGuid().ToString("N");
-            byte[] original = null;
-            try
-            {
-                using (var core = new AntivirusCore())
-                {
-                    core.Start(AppDomain.CurrentDomain.BaseDirectory, new string[0]);
-                    original = File.ReadAllBytes(db);
-                    string sample = Path.Combine(root, "sample.bin");
-                    File.WriteAllText(sample, "header " + marker + " trailer");
-                    Assert.Equal(ScanVerdict.Clean, AntivirusCore.EngineInstance.ScanFile(sample).Verdict);
-
-                    File.WriteAllText(db + ".new", File.ReadAllText(db) + "\nReload-Test|Test|text|" + marker + "\n");
-                    File.WriteAllText(Path.Combine(engineDir, "vdb-pending.md5"), "0123456789abcdef0123456789abcdef");
-                    ServiceHost.RequestSignatureReload("test");
-
-                    Assert.False(File.Exists(db + ".new"));
-                    Assert.Equal("0123456789abcdef0123456789abcdef", File.ReadAllText(Path.Combine(engineDir, "vdb-installed.md5")));
-                    ScanResult r = AntivirusCore.EngineInstance.ScanFile(sample);
-                    Assert.Equal(ScanVerdict.Infected, r.Verdict);
-                    Assert.Equal("Reload-Test", r.MalwareName);
-                }
-            }
-            finally
-            {
-                if (original != null) { try { File.WriteAllBytes(db, original); } catch { } }
-                try { Directory.Delete(root, true); } catch { }
-            }
-        }
-
-        // ---- heartbeat pipe, on a name of its own ----
-
-        private static string RoundTrip(string pipeName, string request)
-        {
-            using (var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
+            using (var pipe = new NamedPipeClientStream(".", HeartbeatServer.PipeName, PipeDirection.InOut))
             {
                 pipe.Connect(5000);
-                using (var w = new StreamWriter(pipe, new UTF8Encoding(false), 1024, leaveOpen: true) { AutoFlush = true })
-                using (var r = new StreamReader(pipe, Encoding.UTF8, false, 1024, leaveOpen: true))
+                using (var w = new StreamWriter(pipe, new UTF8Encoding(false), 32, leaveOpen: true) { AutoFlush = true })
+                using (var r = new StreamReader(pipe, Encoding.UTF8, false, 32, leaveOpen: true))
                 {
-                    w.WriteLine(request);
+                    w.WriteLine("PING");
                     return r.ReadLine();
                 }
             }
-        }
-
-        [Fact]
-        public void Heartbeat_AnswersPingWithPong()
-        {
-            string name = "bl-test-hb-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            var hb = new HeartbeatServer(name);
-            hb.Start();
-            try { Assert.Equal("PONG", RoundTrip(name, "PING")); }
-            finally { hb.Stop(); }
         }
     }
 }

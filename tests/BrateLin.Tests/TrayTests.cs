@@ -61,6 +61,9 @@ namespace BrateLin.Tests
                 Assert.Equal(3, scanCount);
             }
             finally { w.Dispose(); }
+            // The read offset is saved after the events are raised: wait until it holds the end.
+            string pos = Path.Combine(dir, ".tray-detpos.txt");
+            Assert.True(ServiceTests.WaitFor(() => File.Exists(pos) && File.ReadAllText(pos).Trim() == new FileInfo(log).Length.ToString(), 5000));
 
             // A restarted watcher resumes at the saved offset and keeps the seen cache: the
             // entry written while the tray was gone is raised, the old ones are not.

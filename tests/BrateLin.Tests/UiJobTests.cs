@@ -115,8 +115,8 @@ namespace BrateLin.Tests
         }
 
         // Job 14: "Check now" reaches the running updater (flag taken, check run, its verdict in
-        // the update status); "Reload" promotes a staged database into the engine, and the
-        // database info shows the engine's signature count before and after.
+        // the update status); "Reload" promotes a staged database and its checksum into the
+        // running engine, and the database info shows the signature count before and after.
         [Fact]
         public void UpdateCheckAndReloadReachTheUpdaterAndDbInfoFollows()
         {
@@ -141,9 +141,12 @@ namespace BrateLin.Tests
                 Assert.Contains("[flag] manual-check flag detected", File.ReadAllText(log));
 
                 File.WriteAllText(db + ".new", File.ReadAllText(db) + "\nUi-Reload|Test|text|BL-UI-RELOAD-" + Guid.NewGuid().ToString("N") + "\n");
+                File.WriteAllText(Path.Combine(e, "vdb-pending.md5"), "0123456789abcdef0123456789abcdef");
                 b.ReloadSignaturesNow();
                 Assert.True(ServiceTests.WaitFor(() => AntivirusCore.EngineInstance.SignatureCount == sigs + 1, 10000));
                 Assert.False(File.Exists(db + ".new"));
+                // The staged checksum becomes the installed one with the promoted database.
+                Assert.Equal("0123456789abcdef0123456789abcdef", File.ReadAllText(Path.Combine(e, "vdb-installed.md5")));
                 Assert.Contains("[flag] manual reload requested", File.ReadAllText(log));
                 Assert.Contains("\"numSigs\":" + (sigs + 1) + ",", b.GetVdbInfo());
                 // The check's status settles back to idle.

@@ -52,23 +52,29 @@ namespace BrateLin.Tests
             var engine = new TQScanEngine(Path.Combine(_dir, "engine"));
             var quarantine = new Quarantine(Path.Combine(_dir, "quarantine"));
             var log = new List<string>();
-            int threats = new UsbGuard(engine, quarantine, null, null, m => { lock (log) log.Add(m); }).ScanDrive(drive, "quick");
+            // The history, events and scan state go to the data folder: put back afterwards (a
+            // folder that is no drive root has the state file's fallback letter X).
+            string[] kept = { "usb_scan_history.jsonl", "usb_events.jsonl", "usb_infected_history.jsonl", "usb-scan-state-X.json" };
+            using (new MainUiTests.Keep(kept.Select(f => Path.Combine(BrateLinSettings.DataDir, f)).ToArray()))
+            {
+                int threats = new UsbGuard(engine, quarantine, null, null, m => { lock (log) log.Add(m); }).ScanDrive(drive, "quick");
 
-            Assert.True(threats >= 2, string.Join("\n", log));
-            Assert.False(File.Exists(lnk));
-            Assert.False(File.Exists(payload));
-            Assert.True(File.Exists(Path.Combine(drive, "notes.txt")));
-            Assert.True(Directory.Exists(Path.Combine(drive, "autorun.inf")));
-            var items = quarantine.GetItems();
-            Assert.Contains(items, i => i.Malware == "EICAR-Test-File");
-            Assert.Contains(items, i => i.Malware.StartsWith("Trojan.LNK.ScriptLauncher", StringComparison.Ordinal));
+                Assert.True(threats >= 2, string.Join("\n", log));
+                Assert.False(File.Exists(lnk));
+                Assert.False(File.Exists(payload));
+                Assert.True(File.Exists(Path.Combine(drive, "notes.txt")));
+                Assert.True(Directory.Exists(Path.Combine(drive, "autorun.inf")));
+                var items = quarantine.GetItems();
+                Assert.Contains(items, i => i.Malware == "EICAR-Test-File");
+                Assert.Contains(items, i => i.Malware.StartsWith("Trojan.LNK.ScriptLauncher", StringComparison.Ordinal));
 
-            // History and events land where the tray and the main window read them.
-            string label = "\"label\":\"" + Path.GetFileName(drive) + "\"";
-            Assert.Contains(File.ReadAllLines(Path.Combine(BrateLinSettings.DataDir, "usb_scan_history.jsonl")),
-                            l => l.Contains(label) && l.Contains("\"clean\":false"));
-            Assert.Contains(File.ReadAllLines(Path.Combine(BrateLinSettings.DataDir, "usb_events.jsonl")), l => l.Contains(label));
-            Assert.Contains(File.ReadAllLines(quarantine.LogPath), l => l.Contains("\"type\":\"usb-scan-open\""));
+                // History and events land where the tray and the main window read them.
+                string label = "\"label\":\"" + Path.GetFileName(drive) + "\"";
+                Assert.Contains(File.ReadAllLines(Path.Combine(BrateLinSettings.DataDir, "usb_scan_history.jsonl")),
+                                l => l.Contains(label) && l.Contains("\"clean\":false"));
+                Assert.Contains(File.ReadAllLines(Path.Combine(BrateLinSettings.DataDir, "usb_events.jsonl")), l => l.Contains(label));
+                Assert.Contains(File.ReadAllLines(quarantine.LogPath), l => l.Contains("\"type\":\"usb-scan-open\""));
+            }
         }
 
         [Fact]

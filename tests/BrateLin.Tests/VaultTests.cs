@@ -133,7 +133,9 @@ namespace BrateLin.Tests
             string job = "{\"name\":\"Test pkg\",\"dest\":" + Json(dest) + ",\"encrypt\":false,"
                        + "\"accounts\":[],\"additional\":[" + Json(_src) + "]}";
             var seen = new List<BackupPackage.Progress>();
-            BackupPackage.Write(job, p => seen.Add(p), null);
+            // The run is recorded in the data folder's backup history: put back afterwards.
+            using (new MainUiTests.Keep(Path.Combine(BrateLin.Engine.BrateLinSettings.DataDir, "bmig-history.jsonl")))
+                BackupPackage.Write(job, p => seen.Add(p), null);
             var last = seen[seen.Count - 1];
             Assert.True(last.Done);
             Assert.Null(last.Error);

@@ -43,7 +43,9 @@ namespace BrateLin.Tests
             var psi = new ProcessStartInfo("python3", "\"" + script + "\" --db \"" + db + "\" --build 2 --port 0 --dir \"" + _served + "\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = false, CreateNoWindow = true };
             _server = Process.Start(psi);
-            string line = _server.StandardOutput.ReadLine() ?? "";
+            var first = _server.StandardOutput.ReadLineAsync();
+            Assert.True(first.Wait(15000), "update server stand-in did not start");
+            string line = first.Result ?? "";
             Assert.StartsWith("listening on http://127.0.0.1:", line);
             string url = line.Substring("listening on ".Length);
             File.WriteAllText(Path.Combine(_dir, "data", "vdb-baseurl.txt"), url);

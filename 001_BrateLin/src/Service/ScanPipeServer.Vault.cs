@@ -7,9 +7,8 @@ using BrateLin.Service.BackupMigrate;
 
 namespace BrateLin.Service
 {
-    // The vault and profile-backup ops of the command pipe; joins the build with the vault and
-    // BackupMigrate files. Each handler's JSON goes back as it is, with "type" put first when the
-    // handler's reply has none.
+    // The vault and profile-backup ops of the command pipe. Each handler's JSON goes back as it
+    // is, with "type" put first when the handler's reply has none.
     public sealed partial class ScanPipeServer
     {
         partial void DispatchVault(string op, Dictionary<string, object> req, ref string reply)
@@ -55,12 +54,12 @@ namespace BrateLin.Service
                     bool trust = Str(req, "trust") == "1";
                     var items = new List<string[]>();
                     object raw;
+                    // The page's rows as the vault lists them: {"path":...,"hash":...}.
                     if (req.TryGetValue("items", out raw) && raw is IEnumerable list)
                         foreach (object it in list)
                         {
                             var d = it as Dictionary<string, object>;
-                            if (d != null) items.Add(new[] { Str(d, "path") ?? Str(d, "source") ?? "", Str(d, "hash") ?? "" });
-                            else if (it is object[] pair && pair.Length > 0) items.Add(new[] { Convert.ToString(pair[0]), pair.Length > 1 ? Convert.ToString(pair[1]) : "" });
+                            if (d != null) items.Add(new[] { Str(d, "path") ?? "", Str(d, "hash") ?? "" });
                         }
                     VaultServiceOps.MarkRestoreBatchStarted(rid, items.Count);
                     Task.Run(() =>

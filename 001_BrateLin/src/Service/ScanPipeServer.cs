@@ -13,8 +13,8 @@ namespace BrateLin.Service
     /// The command pipe the main window talks to (\\.\pipe\TQ.AM.Scan). A client connects, writes
     /// one JSON request line {"op":...} and reads reply lines until one carries the
     /// "type" it waits for; a request the service cannot serve gets a {"type":"error"} line.
-    /// Ops served by modules that join later (vault, profile backup) are dispatched from the
-    /// other parts of this class.
+    /// The vault and profile-backup ops are dispatched from the other part of this class
+    /// (ScanPipeServer.Vault.cs).
     /// </summary>
     public sealed partial class ScanPipeServer
     {
@@ -28,18 +28,15 @@ namespace BrateLin.Service
         private readonly Quarantine _quarantine;
         private readonly PublisherGuard _guard;
         private readonly Action<string> _log;
-        private readonly string _pipeName;
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
         private readonly LivePipes _live = new LivePipes();
         private volatile bool _running;
         private int _lastErrTick = -60000;
 
-        public ScanPipeServer(TQScanEngine engine, Quarantine quarantine, PublisherGuard guard, Action<string> log,
-                              string pipeName = PipeName)
+        public ScanPipeServer(TQScanEngine engine, Quarantine quarantine, PublisherGuard guard, Action<string> log)
         {
             _engine = engine; _quarantine = quarantine; _guard = guard;
             _log = log ?? delegate(string _) { };
-            _pipeName = pipeName;
         }
 
         public void Start()
@@ -48,7 +45,7 @@ namespace BrateLin.Service
             _running = true;
             for (int i = 0; i < MaxInstances; i++)
                 new Thread(InstanceLoop) { IsBackground = true, Name = "BrateLin-ScanPipe-" + i }.Start();
-            _log("[scan-pipe] command server ready (\\\\.\\pipe\\" + _pipeName + ").");
+            _log("[scan-pipe] command server ready (\\\\.\\pipe\\" + PipeName + ").");
         }
 
         public void Stop()
@@ -65,7 +62,7 @@ namespace BrateLin.Service
                 NamedPipeServerStream pipe = null;
                 try
                 {
-                    pipe = _live.Add(PipeFactory.Create(_pipeName, MaxInstances));
+                    pipe = _live.Add(PipeFactory.Create(PipeName, MaxInstances));
                     if (!_running) break;
                     pipe.WaitForConnectionAsync(_cts.Token).GetAwaiter().GetResult();
                     HandleOne(pipe);
@@ -143,8 +140,8 @@ namespace BrateLin.Service
             }
         }
 
-        // Filled in by the parts that join with the vault and profile-backup modules; a reply
-        // left null means the op is not one of theirs.
+        // Filled in by the vault and profile-backup part; a reply left null means the op is not
+        // one of theirs.
         partial void DispatchVault(string op, Dictionary<string, object> req, ref string reply);
         partial void DispatchBackupMigrate(string op, Dictionary<string, object> req, ref string reply);
 
@@ -418,12 +415,9 @@ namespace BrateLin.Service
     public sealed class HeartbeatServer
     {
         public const string PipeName = "tq-hb-svc";
-        private readonly string _pipeName;
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
         private readonly LivePipes _live = new LivePipes();
         private volatile bool _running;
-
-        public HeartbeatServer(string pipeName = PipeName) { _pipeName = pipeName; }
 
         public void Start()
         {
@@ -446,7 +440,7 @@ namespace BrateLin.Service
                 NamedPipeServerStream pipe = null;
                 try
                 {
-                    pipe = _live.Add(PipeFactory.Create(_pipeName, 2));
+                    pipe = _live.Add(PipeFactory.Create(PipeName, 2));
                     if (!_running) break;
                     pipe.WaitForConnectionAsync(_cts.Token).GetAwaiter().GetResult();
                     using (var r = new StreamReader(pipe, new UTF8Encoding(false), false, 32, leaveOpen: true))

@@ -7,8 +7,9 @@ namespace BrateLin.Service.Telemetry
     /// Turns protection events into telemetry bundles: each reported event asks for a bundle of
     /// the logs written since the last one (<see cref="LogCollector"/>), built once the events
     /// have settled for a short while so a burst makes one bundle. The endpoint and the sending
-    /// are the part CanSend/Send add (telemetry module); a bundle that was not sent is dropped
-    /// and its log positions rolled back, so the same lines go into the next one.
+    /// are the part CanSend/Send add (TelemetryUploader.Send.cs, through the EDR agent); a bundle
+    /// that was not sent is dropped and its log positions rolled back, so the same lines go into
+    /// the next one.
     /// </summary>
     public sealed partial class TelemetryUploader
     {
