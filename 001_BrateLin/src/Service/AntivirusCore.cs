@@ -188,6 +188,9 @@ namespace BrateLin.Service
             Arm("EDR agent", () => { var a = new EdrAgent(AgentCfg.Load(), _dataDir, log); a.Start(); EdrAgentInstance = a; return () => { EdrAgentInstance = null; a.Stop(); }; });
             Arm("RDP guard", () => { var g = new RdpGuard(log); g.Start(json => { var a = EdrAgentInstance; if (a != null) a.Enqueue(json); }); return g.Stop; });
 
+            // Boot scan: one pass over the boot-scan folders, its progress in boot-scan-progress.txt.
+            Arm("boot scan", () => { new Thread(BootScan) { IsBackground = true, Name = "BrateLin-BootScan" }.Start(); return () => { }; });
+
             // ---- end of modules ----
 
             if (_settings.RealtimeEnabled || extraWatchRoots != null)
@@ -316,36 +319,60 @@ namespace BrateLin.Service
             }
         }
 
-        /// <summary>Scans one new or changed file; a hit goes through the realtime response.</summary>
-        private void ScanOne(string path)
+        private void BootScan()
         {
-            if (!File.Exists(path)) return;
+            BootScanProgress.Begin();
+            try
+            {
+                foreach (string dir in AppConfig.BootScanFolders())
+                {
+                    string[] files;
+                    try { files = Directory.GetFiles(dir); } catch { continue; }
+                    foreach (string f in files)
+                    {
+                        if (_stop) return;
+                        BootScanProgress.OnFile(f);
+                        ScanResult r = null;
+                        try { r = ScanOne(f); } catch (Exception ex) { Logger.Warn("[boot-scan] " + f + ": " + ex.Message); }
+                        if (r != null) BootScanProgress.OnThreat(f, r.MalwareName);
+                    }
+                }
+            }
+            catch (Exception ex) { Logger.Warn("[boot-scan] " + ex.Message); }
+            finally { BootScanProgress.End(); }
+        }
+
+        /// <summary>Scans one new or changed file; a hit goes through the realtime response and is returned.</summary>
+        private ScanResult ScanOne(string path)
+        {
+            if (!File.Exists(path)) return null;
             // The quarantine and our own logs live in the data folder: never scan them.
-            if (IsUnder(path, _dataDir)) return;
+            if (IsUnder(path, _dataDir)) return null;
             var s = _settings;
-            if (s.IsExcluded(path)) return;
-            if (!IsUnderAny(path, _fullScanRoots) && !s.ExtensionAllowed(path)) return;
+            if (s.IsExcluded(path)) return null;
+            if (!IsUnderAny(path, _fullScanRoots) && !s.ExtensionAllowed(path)) return null;
             FileInfo fi;
-            try { fi = new FileInfo(path); } catch { return; }
-            if (s.RealtimeMaxMB > 0 && fi.Length > (long)s.RealtimeMaxMB * 1024 * 1024) return;
+            try { fi = new FileInfo(path); } catch { return null; }
+            if (s.RealtimeMaxMB > 0 && fi.Length > (long)s.RealtimeMaxMB * 1024 * 1024) return null;
             long size = fi.Length, mtime = fi.LastWriteTimeUtc.Ticks;
-            if (_cache != null && s.ScanCacheEnabled && _cache.TryGetClean(path, size, mtime)) return;
+            if (_cache != null && s.ScanCacheEnabled && _cache.TryGetClean(path, size, mtime)) return null;
 
             var engine = _engine;
-            if (engine == null) return;
+            if (engine == null) return null;
             ScanResult r = engine.ScanFile(path, s.BuildScanConfig(true));
             Interlocked.Increment(ref _scanned);
-            if (r == null) return;
+            if (r == null) return null;
             if (r.Verdict != ScanVerdict.Infected)
             {
                 if (_cache != null && r.Verdict == ScanVerdict.Clean) _cache.MarkClean(path, size, mtime, VdbTag());
-                return;
+                return null;
             }
             Interlocked.Increment(ref _detected);
             Logger.Info("[rt] DETECTED " + r.MalwareName + " <- " + path);
             RealtimeResponse.Handle(path, r, _quarantine, s, Logger.Info, Detections.FileGuard, _guard);
             // The event log line says where the file went; a file still in place was not moved.
             Logger.Threat(r.MalwareName, path, File.Exists(path) ? null : _quarDir);
+            return r;
         }
 
         private string VdbTag()
