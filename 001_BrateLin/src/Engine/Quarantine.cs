@@ -333,14 +333,14 @@ namespace BrateLin.Engine
 
         private static string Now() { return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture); }
 
-        private static string Hex(byte[] b)
+        internal static string Hex(byte[] b)
         {
             var sb = new StringBuilder(b.Length * 2);
             foreach (byte x in b) sb.Append(x.ToString("x2"));
             return sb.ToString();
         }
 
-        private static string J(string s)
+        internal static string J(string s)
         {
             if (s == null) return "\"\"";
             var sb = new StringBuilder(s.Length + 2);

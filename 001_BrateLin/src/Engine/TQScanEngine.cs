@@ -162,7 +162,7 @@ namespace BrateLin.Engine
                     if (h.Value == null) continue;
                     h.Value.TransformFinalBlock(new byte[0], 0, 0);
                     Signature sig;
-                    if (set.Hashes.TryGetValue(h.Key + ":" + Hex(h.Value.Hash), out sig))
+                    if (set.Hashes.TryGetValue(h.Key + ":" + Quarantine.Hex(h.Value.Hash), out sig))
                         return Report(name, ScanVerdict.Infected, sig, sig.Kind, null);
                 }
                 return Report(name, ScanVerdict.Clean, null, null, null);
@@ -217,7 +217,7 @@ namespace BrateLin.Engine
                         sig.Bytes = FromHex(f[3]);
                         int want = sig.Kind == "md5" ? 16 : sig.Kind == "sha1" ? 20 : 32;
                         if (sig.Bytes == null || sig.Bytes.Length != want) continue;
-                        string key = sig.Kind + ":" + Hex(sig.Bytes);
+                        string key = sig.Kind + ":" + Quarantine.Hex(sig.Bytes);
                         if (!set.Hashes.ContainsKey(key)) set.Hashes.Add(key, sig);
                         if (sig.Kind == "md5") set.HasMd5 = true;
                         else if (sig.Kind == "sha1") set.HasSha1 = true;
@@ -250,15 +250,15 @@ namespace BrateLin.Engine
         private static ScanResult Report(string name, ScanVerdict verdict, Signature sig, string kind, string error)
         {
             var sb = new StringBuilder("{");
-            sb.Append("\"object\":").Append(J(name)).Append(',');
-            sb.Append("\"verdict\":").Append(J(verdict.ToString().ToLowerInvariant()));
+            sb.Append("\"object\":").Append(Quarantine.J(name)).Append(',');
+            sb.Append("\"verdict\":").Append(Quarantine.J(verdict.ToString().ToLowerInvariant()));
             if (sig != null)
             {
-                sb.Append(",\"malware\":").Append(J(sig.Name));
-                sb.Append(",\"category\":").Append(J(sig.Category));
-                sb.Append(",\"signature\":").Append(J(kind));
+                sb.Append(",\"malware\":").Append(Quarantine.J(sig.Name));
+                sb.Append(",\"category\":").Append(Quarantine.J(sig.Category));
+                sb.Append(",\"signature\":").Append(Quarantine.J(kind));
             }
-            if (error != null) sb.Append(",\"error\":").Append(J(error));
+            if (error != null) sb.Append(",\"error\":").Append(Quarantine.J(error));
             sb.Append('}');
             return new ScanResult(name, verdict, sig != null ? sig.Name : null, sb.ToString(),
                                   sig != null && sig.Category.Length > 0 ? sig.Category : null);
@@ -273,37 +273,6 @@ namespace BrateLin.Engine
             for (int i = 0; i < b.Length; i++)
                 if (!byte.TryParse(clean.ToString(i * 2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out b[i])) return null;
             return b;
-        }
-
-        private static string Hex(byte[] b)
-        {
-            var sb = new StringBuilder(b.Length * 2);
-            foreach (byte x in b) sb.Append(x.ToString("x2"));
-            return sb.ToString();
-        }
-
-        private static string J(string s)
-        {
-            if (s == null) return "null";
-            var sb = new StringBuilder(s.Length + 2);
-            sb.Append('"');
-            foreach (char c in s)
-            {
-                switch (c)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    default:
-                        if (c < 0x20) sb.Append("\\u").Append(((int)c).ToString("x4"));
-                        else sb.Append(c);
-                        break;
-                }
-            }
-            sb.Append('"');
-            return sb.ToString();
         }
     }
 }
