@@ -21,7 +21,7 @@ namespace BrateLin.Service
                     VaultOrchestrator v = AntivirusCore.Vault;
                     if (v == null) { reply = "{\"type\":\"vault-backup\",\"ok\":false,\"error\":\"vault is off\"}"; return; }
                     string state = v.StartManualBackup();
-                    reply = "{\"type\":\"vault-backup\",\"ok\":" + (state == "busy" ? "false" : "true") + ",\"state\":" + J(state) + "}";
+                    reply = "{\"type\":\"vault-backup\",\"ok\":" + (state == "busy" ? "false" : "true") + ",\"state\":" + EdrAgent.J(state) + "}";
                     return;
                 }
                 case "vault-apply":        reply = VaultApply(); return;
@@ -67,7 +67,7 @@ namespace BrateLin.Service
                         try { VaultServiceOps.RestoreBatchToResultFile(rid, log, items, dest, trust); }
                         catch (Exception ex) { VaultServiceOps.AppendBatchFailure(rid, items.Count, dest, ex.Message); }
                     });
-                    reply = "{\"type\":\"vault-restore-batch\",\"ok\":true,\"rid\":" + J(rid) + ",\"total\":" + items.Count + "}";
+                    reply = "{\"type\":\"vault-restore-batch\",\"ok\":true,\"rid\":" + EdrAgent.J(rid) + ",\"total\":" + items.Count + "}";
                     return;
                 }
                 case "vault-export-list":

@@ -207,8 +207,8 @@ namespace BrateLin.Service
         {
             if (rowCount >= MaxResultRows) return;
             if (rowCount++ > 0) rows.Append(',');
-            rows.Append("{\"path\":").Append(J(path)).Append(",\"verdict\":").Append(J(verdict));
-            if (!string.IsNullOrEmpty(threat)) rows.Append(",\"threat\":").Append(J(threat));
+            rows.Append("{\"path\":").Append(EdrAgent.J(path)).Append(",\"verdict\":").Append(EdrAgent.J(verdict));
+            if (!string.IsNullOrEmpty(threat)) rows.Append(",\"threat\":").Append(EdrAgent.J(threat));
             rows.Append('}');
         }
 
@@ -250,7 +250,7 @@ namespace BrateLin.Service
             string status = StartupEntries.Remove(id);
             bool ok = status == "removed" || status == "already gone";
             _log("[scan-pipe] startup-remove " + id + " -> " + status);
-            return "{\"type\":\"startup-remove\",\"ok\":" + B(ok) + ",\"reason\":" + J(status) + "}";
+            return "{\"type\":\"startup-remove\",\"ok\":" + B(ok) + ",\"reason\":" + EdrAgent.J(status) + "}";
         }
 
         // Manual sanitize: persistence left by every remembered bad launcher is swept again under
@@ -362,12 +362,12 @@ namespace BrateLin.Service
 
         private static string Reply(string type, bool ok, string status)
         {
-            return "{\"type\":" + J(type) + ",\"ok\":" + B(ok) + ",\"status\":" + J(status) + "}";
+            return "{\"type\":" + EdrAgent.J(type) + ",\"ok\":" + B(ok) + ",\"status\":" + EdrAgent.J(status) + "}";
         }
 
         internal static string ErrorReply(string op, string error)
         {
-            return "{\"type\":\"error\",\"op\":" + J(op ?? "") + ",\"error\":" + J(error) + "}";
+            return "{\"type\":\"error\",\"op\":" + EdrAgent.J(op ?? "") + ",\"error\":" + EdrAgent.J(error) + "}";
         }
 
         /// <summary>
@@ -377,35 +377,13 @@ namespace BrateLin.Service
         internal static string Typed(string type, string json)
         {
             string body = (json ?? "").Trim().Replace("\r", "").Replace("\n", "");
-            if (body.Length < 2 || body[0] != '{') return "{\"type\":" + J(type) + ",\"error\":\"bad handler reply\"}";
+            if (body.Length < 2 || body[0] != '{') return "{\"type\":" + EdrAgent.J(type) + ",\"error\":\"bad handler reply\"}";
             string rest = body.Substring(1).TrimStart();
             if (rest.StartsWith("\"type\"", StringComparison.Ordinal)) return body;
-            return "{\"type\":" + J(type) + (rest.StartsWith("}") ? "" : ",") + rest;
+            return "{\"type\":" + EdrAgent.J(type) + (rest.StartsWith("}") ? "" : ",") + rest;
         }
 
         private static string B(bool b) { return b ? "true" : "false"; }
-
-        internal static string J(string s)
-        {
-            if (s == null) return "\"\"";
-            var sb = new StringBuilder(s.Length + 2).Append('"');
-            foreach (char c in s)
-            {
-                switch (c)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    default:
-                        if (c < 0x20) sb.Append("\\u").Append(((int)c).ToString("x4"));
-                        else sb.Append(c);
-                        break;
-                }
-            }
-            return sb.Append('"').ToString();
-        }
     }
 
     /// <summary>

@@ -32,13 +32,13 @@ namespace BrateLin.Service
                 int i = (t ?? "").IndexOf(':');
                 if (i <= 0) continue;
                 if (devs.Length > 0) devs.Append(',');
-                devs.Append("{\"serial\":").Append(ScanPipeServer.J(t.Substring(0, i).Trim()))
-                    .Append(",\"mode\":").Append(ScanPipeServer.J(t.Substring(i + 1).Trim())).Append('}');
+                devs.Append("{\"serial\":").Append(EdrAgent.J(t.Substring(0, i).Trim()))
+                    .Append(",\"mode\":").Append(EdrAgent.J(t.Substring(i + 1).Trim())).Append('}');
             }
             bool managed;
             try { managed = File.Exists(Path.Combine(BrateLinSettings.DataDir, "usb-dlp-managed.flag")); } catch { managed = false; }
             return "{\"type\":\"usbdlp\",\"enabled\":" + B(s.UsbDlpEnabled) + ",\"superlock\":" + B(s.UsbDlpSuperLock)
-                 + ",\"defaultmode\":" + ScanPipeServer.J(s.UsbDlpDefaultMode) + ",\"blockexecute\":" + B(s.UsbDlpBlockExecute)
+                 + ",\"defaultmode\":" + EdrAgent.J(s.UsbDlpDefaultMode) + ",\"blockexecute\":" + B(s.UsbDlpBlockExecute)
                  + ",\"blockautorun\":" + B(s.UsbDlpBlockAutorun) + ",\"requirepassword\":" + B(s.UsbDlpRequirePassword)
                  + ",\"managed\":" + B(managed) + ",\"live\":" + Live() + ",\"devices\":[" + devs + "]}";
         }
