@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -118,16 +119,25 @@ namespace BrateLin.Tests
             Assert.Contains(log, l => l.Contains("\"status\":\"deleted\""));
         }
 
+        // A running process is stopped, by pid and by its image file; a missing one is reported.
         [Fact]
-        public void KillOfMissingProcessReportsNotKilled()
+        public void KillStopsRunningProcessesAndReportsAMissingOne()
         {
-            string why;
+            string why, image = Path.Combine(_dir, "bl-sleeper");
+            File.Copy("/bin/sleep", image);
+            using (Process byPid = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))
+            using (Process byFile = Process.Start(new ProcessStartInfo(image, "60") { UseShellExecute = false }))
+            {
+                Assert.True(ProcessKiller.KillByPid(byPid.Id, out why), why);
+                Assert.Equal(byPid.Id + " (sleep)", why);
+                Assert.True(byPid.HasExited);
+                KillResult kr = ProcessKiller.KillTreeForFile(image);
+                Assert.Equal(new[] { byFile.Id }, kr.Killed.ToArray());
+                Assert.True(byFile.HasExited);
+            }
             Assert.False(ProcessKiller.KillByPid(int.MaxValue - 7, out why));
             Assert.Contains("no process", why);
-            Assert.False(ProcessKiller.KillByPidForce(4, out why));
-            KillResult kr = ProcessKiller.KillTreeForFile(Path.Combine(_dir, "nobody-runs-this.exe"));
-            Assert.False(kr.AnyKilled);
-            Assert.Null(kr.Note());
+            Assert.False(ProcessKiller.KillTreeForFile(image).AnyKilled);
         }
 
         [Fact]

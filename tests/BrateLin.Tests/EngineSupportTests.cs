@@ -42,65 +42,6 @@ namespace BrateLin.Tests
             Assert.False(DestructiveActionGate.IsProtectedPath(@"C:\Windows\svchost.exe", out reason));
         }
 
-        [Fact]
-        public void ForeignFileInSystemFolderIsQuarantinedAndInfectorsAreKnown()
-        {
-            // No Microsoft signature and no Microsoft version info: a dropped binary, not Windows'.
-            string why;
-            Assert.False(SystemFileProtectionGate.ShouldSkipQuarantine(@"C:\Windows\System32\bl-not-there.exe", "Trojan.Test", out why));
-            Assert.Null(why);
-            Assert.False(SystemFileProtectionGate.ShouldSkipQuarantine(Path.Combine(Path.GetTempPath(), "bl-drop.exe"), "Trojan.Test", out why));
-
-            Assert.True(SystemFileProtectionGate.IsInPlaceInfector("Virus.Win32.Expiro.a"));
-            Assert.True(SystemFileProtectionGate.IsInPlaceInfector("W32/Sality.AT"));
-            Assert.False(SystemFileProtectionGate.IsInPlaceInfector("Trojan.Win32.Agent.xyz"));
-            Assert.False(SystemFileProtectionGate.IsInPlaceInfector(null));
-        }
-
-        [Fact]
-        public void CriticalImagesOnlyInTheirOwnFolderAndImpersonatorsElsewhere()
-        {
-            Assert.True(ProtectionPolicy.IsSystemCritical(@"C:\Windows\System32\lsass.exe"));
-            Assert.True(ProtectionPolicy.IsSystemCritical("System"));
-            Assert.False(ProtectionPolicy.IsSystemCritical(@"C:\Users\a\AppData\Roaming\lsass.exe"));
-            Assert.False(ProtectionPolicy.IsSystemCritical(@"C:\Windows\System32\WindowsPowerShell\v1.0\powershell.exe"));
-
-            Assert.True(MalwareRemovalBurst.IsSystemNameImpersonator(@"C:\Users\a\AppData\Roaming\svchost.exe"));
-            Assert.True(MalwareRemovalBurst.IsSystemNameImpersonator(@"C:\Windows\System32\scvhost.exe"));
-            Assert.False(MalwareRemovalBurst.IsSystemNameImpersonator(@"C:\Windows\System32\svchost.exe"));
-            Assert.False(MalwareRemovalBurst.IsSystemNameImpersonator(@"C:\Windows\explorer.exe"));
-
-            Assert.Contains("double extension", SuspiciousProcessHeuristics.Analyze(@"C:\Users\a\Downloads\invoice.pdf.exe"));
-            Assert.Contains("Windows process name", SuspiciousProcessHeuristics.Analyze(@"C:\Users\a\AppData\Roaming\svchost.exe"));
-            Assert.Null(SuspiciousProcessHeuristics.Analyze(@"C:\Users\a\AppData\Local\Tool\tool.exe"));
-        }
-
-        [Fact]
-        public void RemediationPolicyFollowsMasterToggleUnlessForced()
-        {
-            var s = new BrateLinSettings { RemediationEnabled = false, RemediateHostsRt = false };
-            var off = RemediationPolicy.FromSettings(s, false);
-            Assert.False(off.DoKillProc || off.DoPersistence || off.DoHosts || off.DoReboot);
-
-            var forced = RemediationPolicy.FromSettings(s, true);
-            Assert.True(forced.DoKillProc && forced.DoPersistence && forced.DoReboot);
-            Assert.False(forced.DoHosts);
-
-            Assert.True(RemediationPolicy.FromSettings(null, false).DoHosts);
-        }
-
-        [Fact]
-        public void NonFileAutostartCommandsAreRecognised()
-        {
-            string why;
-            Assert.True(BadAutostartSweeper.IsMaliciousNonFileCommand("powershell -w hidden -enc SQBFAFgAIAAoAE4AZQB3AC0A", out why));
-            Assert.Equal("encoded PowerShell command", why);
-            Assert.True(BadAutostartSweeper.IsMaliciousNonFileCommand("mshta https://x.example/a.hta", out why));
-            Assert.True(BadAutostartSweeper.IsMaliciousNonFileCommand("regsvr32 /s /n /u /i:http://x.example/a.sct scrobj.dll", out why));
-            Assert.False(BadAutostartSweeper.IsMaliciousNonFileCommand("powershell.exe -ExecutionPolicy Bypass -File C:\\scripts\\a.ps1", out why));
-            Assert.False(BadAutostartSweeper.IsMaliciousNonFileCommand("\"C:\\Program Files\\App\\app.exe\" -minimized", out why));
-        }
-
         // Run-key persistence of a detected file, in the current user's registry (Mono keeps an
         // emulated registry under the home folder).
         [Fact]

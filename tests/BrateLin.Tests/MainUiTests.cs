@@ -138,16 +138,26 @@ namespace BrateLin.Tests
             }
         }
 
+        // A Run value of the current user (Mono keeps an emulated registry) is a row, returned
+        // directly or posted to an attached page.
         [Fact]
         public void StartupManagerListsRowsOrPostsThemWhenAPageIsAttached()
         {
-            Assert.StartsWith("[", new Bridge(null).GetStartupEntries());
-            string posted = null;
-            var got = new ManualResetEventSlim();
-            var b = new Bridge(json => { posted = json; got.Set(); });
-            Assert.Equal("__async", b.GetStartupEntries());
-            Assert.True(got.Wait(20000));
-            Assert.StartsWith("{\"type\":\"startup\",\"rows\":[", posted);
+            const string runKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+            string value = "bl-startup-" + Guid.NewGuid().ToString("N");
+            using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(runKey)) k.SetValue(value, @"C:\Tools\bl-app.exe --tray");
+            try
+            {
+                Assert.Contains("\"name\":\"" + value + "\"", new Bridge(null).GetStartupEntries());
+                string posted = null;
+                var got = new ManualResetEventSlim();
+                var b = new Bridge(json => { posted = json; got.Set(); });
+                Assert.Equal("__async", b.GetStartupEntries());
+                Assert.True(got.Wait(20000));
+                Assert.StartsWith("{\"type\":\"startup\",\"rows\":[", posted);
+                Assert.Contains("\"name\":\"" + value + "\"", posted);
+            }
+            finally { using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(runKey, true)) k?.DeleteValue(value, false); }
         }
 
         [Fact]

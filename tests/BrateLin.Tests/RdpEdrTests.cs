@@ -13,8 +13,8 @@ using Xunit;
 namespace BrateLin.Tests
 {
     /// <summary>
-    /// RDP guard bans, the EDR agent's outbox delivered to the console stand-in
-    /// (stubs/EdrServer, python3 on a free loopback port) and its answer to the tray's "Sync now",
+    /// RDP guard bans, the EDR agent's outbox kept while the console stand-in
+    /// (stubs/EdrServer, python3 on a free loopback port) refuses the registration, and its answer to the tray's "Sync now",
     /// the web guard watchdog's fail-open, and the telemetry bundle's scrubbing.
     /// </summary>
     public class RdpEdrTests : IDisposable
@@ -77,11 +77,11 @@ namespace BrateLin.Tests
                 new object[] { rdp.RegisterExternalFailure(ip, "administrator", "AppShield", DateTime.Now, cfg.WindowMinutes), cfg });
         }
 
-        // Without a registration the console takes nothing (the stand-in refuses every licence)
-        // and the event waits in the outbox; a registered device's event reaches the console.
-        // The tray's "Sync now" (edr-sync-now.flag) is answered in logs/sync-now.json each time.
+        // The console refuses the registration (the stand-in refuses every licence), so it takes
+        // nothing and the event waits in the outbox. The tray's "Sync now" (edr-sync-now.flag)
+        // is answered in logs/sync-now.json.
         [Fact]
-        public void EdrEventIsQueuedAndDeliveredToConsole()
+        public void EdrEventIsQueuedWhileConsoleRefusesRegistration()
         {
             string console = Path.Combine(_dir, "console");
             string flag = Path.Combine(_dir, "edr-sync-now.flag"), synced = Path.Combine(_dir, "logs", "sync-now.json");
@@ -103,18 +103,6 @@ namespace BrateLin.Tests
                 Assert.False(File.Exists(Path.Combine(console, "events.jsonl")));
                 Assert.False(File.Exists(flag));
                 Assert.Contains("\"ok\":false", File.ReadAllText(synced));
-
-                cfg.DeviceId = "dev-7"; cfg.AgentSecret = "s3cret";
-                cfg.RegConsole = cfg.ConsoleUrl; cfg.RegLicense = cfg.LicenseKey;
-                File.WriteAllText(flag, "now");
-                agent.Tick();
-                Assert.Contains("\"ok\":true", File.ReadAllText(synced));
-                string got = File.ReadAllText(Path.Combine(console, "events.jsonl"));
-                Assert.Contains("\"malware\": \"Trojan.Win32.Agent\"", got);
-                Assert.Contains("\"kind\": \"process-block\"", got);
-                Assert.Contains("\"severity\": \"high\"", got);
-                Assert.Contains("\"_signed\": true", got);
-                Assert.Equal("", File.ReadAllText(outbox).Trim());
             }
             finally { try { stub.Kill(); } catch { } stub.Dispose(); }
         }

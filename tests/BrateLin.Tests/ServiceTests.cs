@@ -1,11 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Pipes;
-using System.Text;
+using System.Reflection;
 using System.Threading;
 using BrateLin.Engine;
 using BrateLin.Service;
+using BrateLin.Tray;
 using Xunit;
 
 namespace BrateLin.Tests
@@ -61,26 +61,14 @@ namespace BrateLin.Tests
                     string det = File.ReadAllText(Path.Combine(BrateLinSettings.DataDir, "logs", "detections.jsonl"));
                     Assert.Contains("incoming_download.txt", det);
 
-                    // The core armed the tray's heartbeat: a PING on its pipe, as the tray's
-                    // watchdog sends it, is answered PONG.
-                    Assert.Equal("PONG", Ping());
+                    // The core armed the tray's heartbeat: the tray's watchdog pings it and gets PONG
+                    // (it pings again on a miss, as its timer does).
+                    MethodInfo tryPing = typeof(TrayHeartbeatWatchdog).GetMethod("TryPing", BindingFlags.NonPublic | BindingFlags.Instance);
+                    var watchdog = new TrayHeartbeatWatchdog(null);
+                    Assert.True(WaitFor(() => (bool)tryPing.Invoke(watchdog, null), 10000));
                 }
             }
             finally { try { Directory.Delete(root, true); } catch { } }
-        }
-
-        private static string Ping()
-        {
-            using (var pipe = new NamedPipeClientStream(".", HeartbeatServer.PipeName, PipeDirection.InOut))
-            {
-                pipe.Connect(5000);
-                using (var w = new StreamWriter(pipe, new UTF8Encoding(false), 32, leaveOpen: true) { AutoFlush = true })
-                using (var r = new StreamReader(pipe, Encoding.UTF8, false, 32, leaveOpen: true))
-                {
-                    w.WriteLine("PING");
-                    return r.ReadLine();
-                }
-            }
         }
     }
 }

@@ -114,43 +114,51 @@ namespace BrateLin.Tests
             }
         }
 
-        // Job 14: "Check now" reaches the running updater (flag taken, check run, its verdict in
-        // the update status); "Reload" promotes a staged database and its checksum into the
-        // running engine, and the database info shows the signature count before and after.
+        // Job 14: "Check now" reaches the running updater (flag taken, the update server stand-in
+        // asked, its verdict logged); "Reload" promotes a staged database and its
+        // checksum into the running engine, and the database info shows the signature count
+        // before and after.
         [Fact]
         public void UpdateCheckAndReloadReachTheUpdaterAndDbInfoFollows()
         {
             string e = D("engine"), db = Path.Combine(e, "tiq.db"), log = Path.Combine(e, "vdb-update.log");
+            string served = Path.Combine(Path.GetTempPath(), "bl-vdb-" + Guid.NewGuid().ToString("N"));
             using (new MainUiTests.Keep(D("vdb-check-now.flag"), D("vdb-baseurl.txt"), D("vdb-events.log"), db, db + ".new", log,
                                         Path.Combine(e, "vdb-info.json"), Path.Combine(e, "vdb-status.json"), Path.Combine(e, "vdb-events.log"),
                                         Path.Combine(e, "vdb-check-now.flag"), Path.Combine(e, "vdb-reload-now.flag"),
-                                        Path.Combine(e, "vdb-pending.md5"), Path.Combine(e, "vdb-installed.md5")))
+                                        Path.Combine(e, "vdb-pending.md5"), Path.Combine(e, "vdb-installed.md5"), Path.Combine(e, "vdb-build.txt")))
             using (var core = new AntivirusCore())
+            using (var server = VdbUpdateTests.StartVdbServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tiq.db"), 1, served, out string url))
             {
-                Gone(log);
-                // The update source is a closed loopback port.
-                File.WriteAllText(D("vdb-baseurl.txt"), "http://127.0.0.1:9");
-                core.Start(AppDomain.CurrentDomain.BaseDirectory, new string[0]);
-                var b = new Bridge(null);
-                int sigs = AntivirusCore.EngineInstance.SignatureCount;
-                Assert.Contains("\"numSigs\":" + sigs + ",", b.GetVdbInfo());
+                try
+                {
+                    Gone(log);
+                    // The update source publishes build 1, the build installed here.
+                    File.WriteAllText(Path.Combine(e, "vdb-build.txt"), "1");
+                    File.WriteAllText(D("vdb-baseurl.txt"), url);
+                    core.Start(AppDomain.CurrentDomain.BaseDirectory, new string[0]);
+                    var b = new Bridge(null);
+                    int sigs = AntivirusCore.EngineInstance.SignatureCount;
+                    Assert.Contains("\"numSigs\":" + sigs + ",", b.GetVdbInfo());
 
-                b.CheckForUpdates();
-                Assert.True(ServiceTests.WaitFor(() => b.GetUpdateStatus().Contains("\"lastResult\":\"failed\""), 20000), b.GetUpdateStatus());
-                Assert.False(File.Exists(Path.Combine(e, "vdb-check-now.flag")) || File.Exists(D("vdb-check-now.flag")));
-                Assert.Contains("[flag] manual-check flag detected", File.ReadAllText(log));
+                    b.CheckForUpdates();
+                    Assert.True(ServiceTests.WaitFor(() => File.ReadAllText(log).Contains("[nf] up-to-date (build 1)."), 20000), b.GetUpdateStatus());
+                    Assert.False(File.Exists(Path.Combine(e, "vdb-check-now.flag")) || File.Exists(D("vdb-check-now.flag")));
+                    Assert.Contains("[flag] manual-check flag detected", File.ReadAllText(log));
 
-                File.WriteAllText(db + ".new", File.ReadAllText(db) + "\nUi-Reload|Test|text|BL-UI-RELOAD-" + Guid.NewGuid().ToString("N") + "\n");
-                File.WriteAllText(Path.Combine(e, "vdb-pending.md5"), "0123456789abcdef0123456789abcdef");
-                b.ReloadSignaturesNow();
-                Assert.True(ServiceTests.WaitFor(() => AntivirusCore.EngineInstance.SignatureCount == sigs + 1, 10000));
-                Assert.False(File.Exists(db + ".new"));
-                // The staged checksum becomes the installed one with the promoted database.
-                Assert.Equal("0123456789abcdef0123456789abcdef", File.ReadAllText(Path.Combine(e, "vdb-installed.md5")));
-                Assert.Contains("[flag] manual reload requested", File.ReadAllText(log));
-                Assert.Contains("\"numSigs\":" + (sigs + 1) + ",", b.GetVdbInfo());
-                // The check's status settles back to idle.
-                Assert.True(ServiceTests.WaitFor(() => b.GetUpdateStatus().Contains("\"status\":{\"phase\":\"idle\""), 10000));
+                    File.WriteAllText(db + ".new", File.ReadAllText(db) + "\nUi-Reload|Test|text|BL-UI-RELOAD-" + Guid.NewGuid().ToString("N") + "\n");
+                    File.WriteAllText(Path.Combine(e, "vdb-pending.md5"), "0123456789abcdef0123456789abcdef");
+                    b.ReloadSignaturesNow();
+                    Assert.True(ServiceTests.WaitFor(() => AntivirusCore.EngineInstance.SignatureCount == sigs + 1, 10000));
+                    Assert.False(File.Exists(db + ".new"));
+                    // The staged checksum becomes the installed one with the promoted database.
+                    Assert.Equal("0123456789abcdef0123456789abcdef", File.ReadAllText(Path.Combine(e, "vdb-installed.md5")));
+                    Assert.Contains("[flag] manual reload requested", File.ReadAllText(log));
+                    Assert.Contains("\"numSigs\":" + (sigs + 1) + ",", b.GetVdbInfo());
+                    // The check's status settles back to idle.
+                    Assert.True(ServiceTests.WaitFor(() => b.GetUpdateStatus().Contains("\"status\":{\"phase\":\"idle\""), 10000));
+                }
+                finally { server.Kill(); try { Directory.Delete(served, true); } catch { } }
             }
         }
     }

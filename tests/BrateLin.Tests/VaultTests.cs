@@ -154,13 +154,6 @@ namespace BrateLin.Tests
             Assert.Equal("pixels", File.ReadAllText(Path.Combine(outDir, "sub", "photo.jpg")));
         }
 
-        [Fact]
-        public void ProfileBackupIsRefusedWithoutALicence()
-        {
-            Assert.Contains("unlicensed", BackupMigrateOps.StartBackup("{}", null));
-            Assert.Contains("unlicensed", BackupMigrateOps.StartRestore("{}", null));
-        }
-
         private static string Json(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
     }
 }

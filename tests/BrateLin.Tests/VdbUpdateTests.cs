@@ -36,20 +36,27 @@ namespace BrateLin.Tests
         // at it through the base-URL override beside the engine folder.
         string StartServer()
         {
-            string script = FindUp(Path.Combine("stubs", "VdbServer", "vdb_server.py"));
-            Assert.NotNull(script);
             string db = Path.Combine(_dir, "new-tiq.db");
             File.WriteAllText(db, "BL.Test.NewOnly|Test|text|" + _marker + "\n");
-            var psi = new ProcessStartInfo("python3", "\"" + script + "\" --db \"" + db + "\" --build 2 --port 0 --dir \"" + _served + "\"")
+            _server = StartVdbServer(db, 2, _served, out string url);
+            File.WriteAllText(Path.Combine(_dir, "data", "vdb-baseurl.txt"), url);
+            return url;
+        }
+
+        // The update server stand-in (stubs/VdbServer) on a free loopback port, publishing db as build.
+        internal static Process StartVdbServer(string db, int build, string folder, out string url)
+        {
+            string script = FindUp(Path.Combine("stubs", "VdbServer", "vdb_server.py"));
+            Assert.NotNull(script);
+            var psi = new ProcessStartInfo("python3", "\"" + script + "\" --db \"" + db + "\" --build " + build + " --port 0 --dir \"" + folder + "\"")
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = false, CreateNoWindow = true };
-            _server = Process.Start(psi);
-            var first = _server.StandardOutput.ReadLineAsync();
+            var server = Process.Start(psi);
+            var first = server.StandardOutput.ReadLineAsync();
             Assert.True(first.Wait(15000), "update server stand-in did not start");
             string line = first.Result ?? "";
             Assert.StartsWith("listening on http://127.0.0.1:", line);
-            string url = line.Substring("listening on ".Length);
-            File.WriteAllText(Path.Combine(_dir, "data", "vdb-baseurl.txt"), url);
-            return url;
+            url = line.Substring("listening on ".Length);
+            return server;
         }
 
         static string FindUp(string rel)

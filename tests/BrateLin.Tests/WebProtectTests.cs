@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using BrateLin.WebProtect;
 using Xunit;
 
@@ -12,7 +12,7 @@ namespace BrateLin.Tests
 {
     /// <summary>
     /// Web protect (003): the proxy as Program.Run builds it, and Program.Main's pack modes.
-    /// The upstream resolver is an in-test UDP responder on a loopback address, port 53
+    /// The upstream resolver is the stand-in program stubs/UpstreamDns on a loopback address, port 53
     /// (the port DnsProxy forwards to; binding it needs root, as CI runs).
     /// </summary>
     public class WebProtectTests : IDisposable
@@ -37,10 +37,8 @@ namespace BrateLin.Tests
             m.LoadAllowlist(Write("allowlist.txt", "cdn.doubleclick.net\n"));
 
             var upstream = IPAddress.Parse("127.0.0.66");
-            using (var up = new UdpClient(new IPEndPoint(upstream, 53)))
+            using (Process up = Upstream(upstream))
             {
-                var responder = new Thread(() => Upstream(up)) { IsBackground = true };
-                responder.Start();
                 var proxy = new DnsProxy(m, upstream);
                 var blocks = new List<string>();
                 proxy.OnBlock += (host, who, cat) => { lock (blocks) blocks.Add(host + "|" + cat); };
@@ -55,7 +53,7 @@ namespace BrateLin.Tests
                     Assert.Equal(2, proxy.Forwarded);
                     Assert.Equal(new[] { "ads.doubleclick.net|ads" }, blocks.ToArray());
                 }
-                finally { proxy.Stop(); }
+                finally { proxy.Stop(); up.Kill(); }
             }
         }
 
@@ -128,9 +126,8 @@ namespace BrateLin.Tests
             Assert.False(SurfGuardService.Reload(_dir, exeDir, proxy, log));   // no flag, no reload
 
             var manual = IPAddress.Parse("127.0.0.69");
-            using (var up = new UdpClient(new IPEndPoint(manual, 53)))
+            using (Process up = Upstream(manual))
             {
-                new Thread(() => Upstream(up)) { IsBackground = true }.Start();
                 int port = StartOnFreePort(proxy);
                 try
                 {
@@ -140,7 +137,7 @@ namespace BrateLin.Tests
                     Assert.Equal("0.0.0.0", Query(port, "www.blocked.example").Ip);
                     Assert.Equal("127.0.0.9", Query(port, "example.org").Ip);
                 }
-                finally { proxy.Stop(); }
+                finally { proxy.Stop(); up.Kill(); }
             }
         }
 
@@ -214,22 +211,13 @@ namespace BrateLin.Tests
             }
         }
 
-        /// <summary>Answers every query with one A record 127.0.0.9 until the socket closes.</summary>
-        private static void Upstream(UdpClient up)
+        /// <summary>The upstream stand-in on ip:53, answering every A query with 127.0.0.9.</summary>
+        private static Process Upstream(IPAddress ip)
         {
-            try
-            {
-                while (true)
-                {
-                    IPEndPoint from = null;
-                    byte[] q = up.Receive(ref from);
-                    var r = new List<byte>(q);
-                    r[2] = 0x81; r[3] = 0x80; r[7] = 1; r[10] = 0; r[11] = 0;
-                    r.AddRange(new byte[] { 0xC0, 0x0C, 0, 1, 0, 1, 0, 0, 0, 60, 0, 4, 127, 0, 0, 9 });
-                    up.Send(r.ToArray(), r.Count, from);
-                }
-            }
-            catch { }
+            var p = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpstreamDns.exe"),
+                ip + " 53 127.0.0.9") { UseShellExecute = false, RedirectStandardOutput = true });
+            p.StandardOutput.ReadLine();   // it prints once its socket is bound
+            return p;
         }
     }
 }
