@@ -1,16 +1,20 @@
 // SurfGuardDns - the UDP DNS proxy.
 // Each query is answered one of three ways:
 //   blocked name      -> local answer 0.0.0.0 (A) / :: (AAAA), no records
-//                        for other types; OnBlock is raised.
+//                        for other types; OnBlock is raised and the block is
+//                        appended to the data folder's dns-block.jsonl (read by
+//                        the protection service's MaliciousConnKiller).
 //   safe-search host  -> local answer with the SafeSearch forced IP (A), no
 //                        records for other types, when SafeSearchEnabled.
 //   anything else     -> relayed to the upstream resolver on port 53 and its
 //                        reply passed back; SERVFAIL when it does not answer.
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Web.Script.Serialization;
 
 namespace BrateLin.WebProtect
 {
@@ -21,6 +25,9 @@ namespace BrateLin.WebProtect
         private const uint BlockTtl = 60;
         private const uint SafeSearchTtl = 300;
         private const ushort TypeA = 1, TypeAAAA = 28;
+        private static readonly string BlockQueue = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EAgent", "dns-block.jsonl");
+        private static readonly object BlockQueueLock = new object();
 
         private volatile DomainMatcher _matcher;
         private volatile IPAddress _upstream;
@@ -107,6 +114,7 @@ namespace BrateLin.WebProtect
                     byte[] rdata = qtype == TypeA ? IPAddress.Any.GetAddressBytes()
                                  : qtype == TypeAAAA ? IPAddress.IPv6Any.GetAddressBytes() : null;
                     Reply(Answer(query, qEnd, 0, qtype, rdata, BlockTtl), client);
+                    QueueBlock(host, cat);
                     var h = OnBlock;
                     if (h != null) h(host, client.Address.ToString(), cat);
                     return;
@@ -154,6 +162,21 @@ namespace BrateLin.WebProtect
                     if (DateTime.UtcNow > deadline) throw new TimeoutException("no matching reply");
                 }
             }
+        }
+
+        /// <summary>One line {"domain","query","cat"} in the fields MaliciousConnKiller reads.</summary>
+        private void QueueBlock(string host, string cat)
+        {
+            try
+            {
+                string line = new JavaScriptSerializer().Serialize(new { domain = host, query = host, cat = cat });
+                lock (BlockQueueLock)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(BlockQueue));
+                    File.AppendAllText(BlockQueue, line + "\n");
+                }
+            }
+            catch (Exception e) { Error("dns-block.jsonl: " + e.Message); }
         }
 
         private void Reply(byte[] resp, IPEndPoint client)

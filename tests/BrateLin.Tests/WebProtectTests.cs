@@ -19,8 +19,11 @@ namespace BrateLin.Tests
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "wp-tests-" + Guid.NewGuid().ToString("N"));
 
+        // Every block the proxy answers is appended to the data folder's dns-block.jsonl: put back.
+        private readonly ServiceJobTests.Snapshot _blocks = new ServiceJobTests.Snapshot("dns-block.jsonl");
+
         public WebProtectTests() { Directory.CreateDirectory(_dir); }
-        public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
+        public void Dispose() { _blocks.Dispose(); try { Directory.Delete(_dir, true); } catch { } }
 
         private string Write(string name, string text)
         {
@@ -142,6 +145,42 @@ namespace BrateLin.Tests
                 }
                 finally { proxy.Stop(); }
             }
+        }
+
+        [Fact]
+        public void Proxy_MalwareBlock_ReachesServiceKiller_AsTrayWebBlock()
+        {
+            var m = new DomainMatcher();
+            m.LoadCategory("malware", Write("malware.txt", "phishing.example-bad.test\n"));
+            var proxy = new DnsProxy(m, IPAddress.Parse("127.0.0.73"));
+            string qlog = Path.Combine("quarantine", BrateLin.Engine.Quarantine.LogFileName);
+            using (new ServiceJobTests.Snapshot(qlog, "dns-attrib.flag"))
+            {
+                var killer = new BrateLin.Service.MaliciousConnKiller(null, null);
+                killer.Start();
+                int port = StartOnFreePort(proxy);
+                try
+                {
+                    Assert.Equal("0.0.0.0", Query(port, "x.phishing.example-bad.test").Ip);
+                    string data = BrateLin.Engine.BrateLinSettings.DataDir;
+                    string wb = "{\"type\":\"web-block\",\"cat\":\"malware\",\"host\":\"x.phishing.example-bad.test\",\"proc\":\"\",\"killed\":\"\",\"ts\":\"";
+                    Assert.True(ServiceTests.WaitFor(() => File.Exists(Path.Combine(data, qlog)) && File.ReadAllText(Path.Combine(data, qlog)).Contains(wb), 10000), "no web-block line");
+                    Assert.EndsWith("{\"domain\":\"x.phishing.example-bad.test\",\"query\":\"x.phishing.example-bad.test\",\"cat\":\"malware\"}\n",
+                        File.ReadAllText(Path.Combine(data, "dns-block.jsonl")));
+                }
+                finally { proxy.Stop(); killer.Stop(); }
+            }
+        }
+
+        [Fact]
+        public void ServiceReload_LoopbackManualUpstream_FallsBackToConfigured()
+        {
+            Write("config.json", "{ \"upstream\": \"127.0.0.72\", \"categories\": {} }");
+            Write("upstream-manual.txt", "127.0.0.1\n::1\nlocalhost\n");
+            Write("reload.flag", "now");
+            var logs = new List<string>();
+            Assert.True(SurfGuardService.Reload(_dir, Path.Combine(_dir, "exe"), new DnsProxy(new DomainMatcher(), IPAddress.Loopback), logs.Add));
+            Assert.Contains("reloaded, upstream 127.0.0.72, safe search off", logs);
         }
 
         // --reset-dns: the adapters' DNS reset goes through WMI, which fails under Mono and is
