@@ -151,8 +151,8 @@ namespace BrateLin.WebProtect
 
         /// <summary>
         /// The main window's manual override: the first non-comment line of upstream-manual.txt,
-        /// an IP as typed or a host name taken as its first IPv4 address. Null when unset or
-        /// unresolvable.
+        /// an IP as typed or a host name taken as its first IPv4 address, loopback lines skipped.
+        /// Null when unset or unresolvable.
         /// </summary>
         internal static string ManualUpstream(string dir)
         {
@@ -163,14 +163,15 @@ namespace BrateLin.WebProtect
                 string ln = raw.Trim();
                 if (ln.Length == 0 || ln.StartsWith("#")) continue;
                 IPAddress parsed;
-                if (IPAddress.TryParse(ln, out parsed)) return ln;
-                try
+                if (!IPAddress.TryParse(ln, out parsed))
                 {
-                    foreach (var a in Dns.GetHostAddresses(ln))
-                        if (a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) return a.ToString();
+                    try { parsed = Array.Find(Dns.GetHostAddresses(ln), a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork); }
+                    catch { }
+                    if (parsed == null) return null;
                 }
-                catch { }
-                return null;
+                // Loopback is skipped as in upstream-dns.txt: this proxy itself listens on 127.0.0.1.
+                if (parsed.Equals(IPAddress.Loopback) || parsed.Equals(IPAddress.IPv6Loopback)) continue;
+                return parsed.ToString();
             }
             return null;
         }
