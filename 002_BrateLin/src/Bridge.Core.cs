@@ -151,6 +151,20 @@ namespace MisaTro.AntiMalware
             return "Endpoint Agent";
         }
 
+        // The admin password the main window asks for when the tray left ui-admin-prompt.flag.
+        // The right one (ui_admin_password) writes admin-unlocked.flag, which ToolWindows and the
+        // tray read by its existence alone; a wrong or empty one writes nothing.
+        public static bool TryAdminUnlock(string password)
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(password) || password != BrateLinSettings.Load().UiAdminPassword) return false;
+                File.WriteAllText(Path.Combine(BrateLinSettings.DataDir, "admin-unlocked.flag"), "1");
+                return true;
+            }
+            catch { return false; }
+        }
+
         // Appends a timestamped line to DataDir\logs\ui-debug.log.
         private static void Dbg(string msg)
         {

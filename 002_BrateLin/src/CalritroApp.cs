@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Windows;
+using System.Windows.Controls;
+using BrateLin.Engine;
 
 namespace MisaTro.AntiMalware
 {
@@ -7,6 +10,7 @@ namespace MisaTro.AntiMalware
     //   --tool=<name>   a tool window on its own (ToolWindows names; SpawnTool's fallback)
     //   --harden        the hardening wizard (OpenHardenWizard)
     //   --quickscan     the main window with a quick scan opened (the tray's "Quick scan")
+    // The main window asks for the admin password when the tray left ui-admin-prompt.flag.
     public sealed class CalritroApp : Application
     {
         [STAThread]
@@ -61,6 +65,17 @@ namespace MisaTro.AntiMalware
             var main = new MainWindow();
             MainWindow = main;
             main.Show();
+            // The flag is taken away, so the next start asks again only if the tray asks again;
+            // an unlock lasts until this main window closes.
+            string prompt = Path.Combine(BrateLinSettings.DataDir, "ui-admin-prompt.flag");
+            if (File.Exists(prompt))
+            {
+                try { File.Delete(prompt); } catch { }
+                var ask = new AdminPasswordWindow { Owner = main };
+                ask.ShowDialog();
+                if (ask.Unlocked)
+                    main.Closed += delegate { try { File.Delete(Path.Combine(BrateLinSettings.DataDir, "admin-unlocked.flag")); } catch { } };
+            }
             if (quick) main.Bridge.OpenScanWindow("quick", "");
         }
     }
@@ -108,6 +123,50 @@ namespace MisaTro.AntiMalware
             _scan = w;
             w.Closed += delegate { if (_scan == w) _scan = null; };
             w.Show();
+        }
+    }
+
+    // The admin password prompt: Bridge.TryAdminUnlock checks the password and writes the flag;
+    // a wrong one may be tried again, Cancel leaves the window locked.
+    public sealed class AdminPasswordWindow : Window
+    {
+        public bool Unlocked { get; private set; }
+
+        public AdminPasswordWindow()
+        {
+            Title = Bridge.ResolveDisplayName() + " — Administrator";
+            bool dark = false;
+            try { dark = BrateLinSettings.Load().Theme == "carbon"; } catch { }
+            WindowChromeHelper.AutoSync(this, () =>
+            {
+                try { return BrateLinSettings.Load().Theme == "carbon"; } catch { return false; }
+            });
+            Width = 380; SizeToContent = SizeToContent.Height; ResizeMode = ResizeMode.NoResize;
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            // The same background and text colours as the pages of the other windows.
+            Background = dark ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(13, 14, 16)) : System.Windows.Media.Brushes.White;
+            Foreground = dark ? System.Windows.Media.Brushes.White : System.Windows.Media.Brushes.Black;
+            var note = new TextBlock { Text = "Enter the administrator password." };
+            var box = new PasswordBox { Margin = new Thickness(0, 8, 0, 12) };
+            var ok = new Button { Content = "Unlock", IsDefault = true, Width = 90 };
+            var cancel = new Button { Content = "Cancel", IsCancel = true, Width = 90, Margin = new Thickness(8, 0, 0, 0) };
+            ok.Click += delegate
+            {
+                Unlocked = Bridge.TryAdminUnlock(box.Password);
+                if (Unlocked) { Close(); return; }
+                note.Text = "Wrong password.";
+                box.Clear();
+                box.Focus();
+            };
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            buttons.Children.Add(ok);
+            buttons.Children.Add(cancel);
+            var panel = new StackPanel { Margin = new Thickness(16) };
+            panel.Children.Add(note);
+            panel.Children.Add(box);
+            panel.Children.Add(buttons);
+            Content = panel;
+            Loaded += delegate { box.Focus(); };
         }
     }
 

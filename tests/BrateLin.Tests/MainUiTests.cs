@@ -221,5 +221,23 @@ namespace BrateLin.Tests
             Assert.StartsWith("{\"error\":", r);
             Assert.DoesNotContain("no response", r);
         }
+
+        [Fact]
+        public void AdminPromptUnlocksOnlyWithTheSettingsPassword()
+        {
+            string flag = D("admin-unlocked.flag");
+            using (new Keep(BrateLinSettings.FilePath, flag))
+            {
+                Gone(flag);
+                var s = BrateLinSettings.Load();
+                s.UiAdminPassword = "Pw-16";
+                s.Save();
+                Assert.False(Bridge.TryAdminUnlock("admin"));
+                Assert.False(Bridge.TryAdminUnlock(""));
+                Assert.False(File.Exists(flag));
+                Assert.True(Bridge.TryAdminUnlock("Pw-16"));
+                Assert.True(File.Exists(flag));
+            }
+        }
     }
 }
