@@ -307,11 +307,12 @@ namespace BrateLin.Tray
                                     }
                                 }
                             }
+                            // The cursor only advances after every line is processed, to the end
+                            // the reader actually reached (lines appended during the read
+                            // included, so they are not read again); an exception above leaves
+                            // _pos unchanged and the same bytes are re-read on the next tick.
+                            _pos = fs.Position;
                         }
-                        // The cursor only advances after every line is processed; an exception
-                        // above leaves _pos unchanged and the same bytes are re-read on the next
-                        // tick.
-                        _pos = len;
                     }
                     // Persist cursor so a tray restart picks up where we left off
                     // instead of skipping events the engine wrote while we weren't watching.

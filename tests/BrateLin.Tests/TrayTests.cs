@@ -35,11 +35,19 @@ namespace BrateLin.Tests
             var webBlocks = new List<string>();
             int scanCount = -1;
             var done = new ManualResetEventSlim();
+            string pos = Path.Combine(dir, ".tray-detpos.txt");
             var w = new DetectionWatcher(log);
             w.Threat += (malware, original, source, status, id, killed, category, preview) =>
                 threats.Add(malware + "|" + original + "|" + source + "|" + status + "|" + id + "|" + killed);
             w.WebBlock += (cat, host, proc, killed) => webBlocks.Add(cat + "|" + host + "|" + proc + "|" + killed);
             w.ScanComplete += (count, breakdown, mode, hwnd) => { scanCount = count; done.Set(); };
+            // A line the engine appends while the watcher reads is raised once, not again on the next tick.
+            var asks = new List<string>();
+            w.UsbAskPrompt += (root, label) =>
+            {
+                asks.Add(label);
+                if (label == "A") Append(log, "{\"type\":\"usb-ask\",\"root\":\"F:\\\\\",\"label\":\"B\"}");
+            };
             try
             {
                 // Lines already in the log before the first start are never replayed.
@@ -52,6 +60,7 @@ namespace BrateLin.Tests
                     "{\"type\":\"web-block\",\"cat\":\"phishing\",\"host\":\"bad.example\",\"proc\":\"chrome.exe\",\"killed\":\"1\",\"ts\":\"2024-01-01T00:00:00Z\"}",
                     "{\"type\":\"web-block\",\"cat\":\"phishing\",\"host\":\"bad.example\",\"proc\":\"chrome.exe\",\"killed\":\"1\",\"ts\":\"2024-01-01T00:00:00Z\"}",
                     "{\"type\":\"web-block\",\"cat\":\"ads\",\"host\":\"\",\"ts\":\"2024-01-01T00:00:01Z\"}",
+                    "{\"type\":\"usb-ask\",\"root\":\"E:\\\\\",\"label\":\"A\"}",
                     "{\"type\":\"scan-complete\",\"count\":\"3\",\"mode\":\"quick\",\"ts\":\"2024-01-01T00:00:02Z\"}");
                 Assert.True(done.Wait(10000), "scan-complete event not raised");
                 // Duplicate ids and restored entries raise nothing; source defaults to realtime.
@@ -59,11 +68,11 @@ namespace BrateLin.Tests
                 // The same host at the same time toasts once; an empty host not at all.
                 Assert.Equal(new[] { "phishing|bad.example|chrome.exe|1" }, webBlocks);
                 Assert.Equal(3, scanCount);
+                // The read offset is saved after the events are raised: wait until it holds the end.
+                Assert.True(ServiceTests.WaitFor(() => File.Exists(pos) && File.ReadAllText(pos).Trim() == new FileInfo(log).Length.ToString(), 5000));
+                Assert.Equal(new[] { "A", "B" }, asks);
             }
             finally { w.Dispose(); }
-            // The read offset is saved after the events are raised: wait until it holds the end.
-            string pos = Path.Combine(dir, ".tray-detpos.txt");
-            Assert.True(ServiceTests.WaitFor(() => File.Exists(pos) && File.ReadAllText(pos).Trim() == new FileInfo(log).Length.ToString(), 5000));
 
             // A restarted watcher resumes at the saved offset and keeps the seen cache: the
             // entry written while the tray was gone is raised, the old ones are not.
