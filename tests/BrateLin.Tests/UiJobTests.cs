@@ -43,6 +43,7 @@ namespace BrateLin.Tests
             string eagent = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EAgent");
             string name = "bl-cure-" + Guid.NewGuid().ToString("N") + ".exe";
             string f = Path.Combine(Path.GetTempPath(), name);
+            string dll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "curescanner.dll");
             using (new MainUiTests.Keep(Path.Combine(eagent, "logs", "cure-scan.log")))
             {
                 try
@@ -50,8 +51,14 @@ namespace BrateLin.Tests
                     File.WriteAllText(f, "sample body");
                     var b = new Bridge(null);
                     Assert.Equal("{\"ok\":false,\"err\":\"no targets\"}", b.CureScanTargets(""));
-                    Assert.Equal("{\"ok\":false,\"err\":\"cure engine not installed\"}", b.CureScanTargets(f));
-                    Assert.Equal("{\"status\":\"failed\",\"reason\":\"engine-missing\"}", b.CureFileNow(f));
+                    // The stand-in helper is built beside the tests: its placeholder dll is taken away meanwhile.
+                    File.Move(dll, dll + ".off");
+                    try
+                    {
+                        Assert.Equal("{\"ok\":false,\"err\":\"cure engine not installed\"}", b.CureScanTargets(f));
+                        Assert.Equal("{\"status\":\"failed\",\"reason\":\"engine-missing\"}", b.CureFileNow(f));
+                    }
+                    finally { File.Move(dll + ".off", dll); }
                     Assert.Equal("{\"ok\":false,\"err\":\"no backup\"}", b.CureUndo(f));
                     Assert.Equal("{\"status\":\"quarantined\",\"undo\":true}", b.CureQuarantineNow(f));
                     Assert.False(File.Exists(f));
@@ -62,6 +69,43 @@ namespace BrateLin.Tests
                 finally
                 {
                     Gone(f);
+                    string bk = Path.Combine(eagent, "cure-tool-backup");
+                    if (Directory.Exists(bk)) foreach (var x in Directory.GetFiles(bk, "*_" + name)) File.Delete(x);
+                }
+            }
+        }
+
+        // Job 7 with the cure engine beside the program (the stand-in in stubs/CureEngine): a folder
+        // scan posts the one infected file and a done line; a cure that cannot repair the file
+        // reports it failed and leaves the original in place.
+        [Fact]
+        public void CureScanFindsTheInfectedFileAndAFailedCureLeavesIt()
+        {
+            const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
+            string eagent = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EAgent");
+            string name = "bl-cure-" + Guid.NewGuid().ToString("N") + ".com";
+            string dir = Path.Combine(Path.GetTempPath(), "bl-cure-" + Guid.NewGuid().ToString("N"));
+            string f = Path.Combine(dir, name);
+            var posted = new System.Collections.Concurrent.BlockingCollection<string>();
+            using (new MainUiTests.Keep(Path.Combine(eagent, "logs", "cure-scan.log"), D("engine", "tiq.db"), D("engine", "vdb-info.json")))
+            {
+                try
+                {
+                    Directory.CreateDirectory(dir);
+                    File.WriteAllText(Path.Combine(dir, "clean.txt"), "sample body");
+                    File.WriteAllText(f, Eicar);
+                    var b = new Bridge(posted.Add);
+                    Assert.Equal("{\"ok\":true}", b.CureScanTargets(dir));
+                    string find = null, done = null;
+                    Assert.True(posted.TryTake(out find, 30000) && posted.TryTake(out done, 30000));
+                    Assert.Equal("{\"type\":\"cfind\",\"path\":\"" + f + "\",\"name\":\"EICAR-Test-File\",\"verdict\":\"infected\"}", find);
+                    Assert.Equal("{\"type\":\"cdone\",\"scanned\":2,\"found\":1}", done);
+                    Assert.Equal("{\"status\":\"failed\",\"name\":\"EICAR-Test-File\",\"verdict\":\"infected\",\"undo\":true}", b.CureFileNow(f));
+                    Assert.Equal(Eicar, File.ReadAllText(f));
+                }
+                finally
+                {
+                    if (Directory.Exists(dir)) Directory.Delete(dir, true);
                     string bk = Path.Combine(eagent, "cure-tool-backup");
                     if (Directory.Exists(bk)) foreach (var x in Directory.GetFiles(bk, "*_" + name)) File.Delete(x);
                 }
