@@ -157,11 +157,11 @@ namespace BrateLin.Service
             {
                 // GetCurrentThread returns a pseudo-handle for the calling thread, so the priority
                 // calls must stay on this thread and the handle needs no closing.
-                IntPtr self = GetCurrentThread();
+                IntPtr self = IntPtr.Zero;
                 bool background = false;
                 // Background mode lowers both CPU and I/O priority for a disk-heavy walk; when it
                 // is refused, the fallback below only lowers CPU priority.
-                try { background = SetThreadPriority(self, THREAD_MODE_BACKGROUND_BEGIN); } catch { }
+                try { self = GetCurrentThread(); background = SetThreadPriority(self, THREAD_MODE_BACKGROUND_BEGIN); } catch { }
                 if (!background)
                 {
                     try { SetThreadPriority(self, THREAD_PRIORITY_BELOW_NORMAL); } catch { }
