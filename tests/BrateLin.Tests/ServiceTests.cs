@@ -43,7 +43,8 @@ namespace BrateLin.Tests
             string root = NewTemp();
             try
             {
-                using (new ServiceJobTests.Snapshot(Path.Combine("quarantine", Quarantine.LogFileName), Path.Combine("logs", "detections.jsonl")))
+                using (new ServiceJobTests.Snapshot(Path.Combine("quarantine", Quarantine.LogFileName), Path.Combine("logs", "detections.jsonl"),
+                                                    "remediation_log.jsonl"))
                 using (var core = new AntivirusCore())
                 {
                     core.Start(AppDomain.CurrentDomain.BaseDirectory, new[] { root });
@@ -60,6 +61,8 @@ namespace BrateLin.Tests
                     Assert.Contains(bad.Replace("\\", "\\\\"), QuarantineLog());
                     string det = File.ReadAllText(Path.Combine(BrateLinSettings.DataDir, "logs", "detections.jsonl"));
                     Assert.Contains("incoming_download.txt", det);
+                    // Its remediation left the line the main window shows as the last one.
+                    Assert.Contains("\"path\":\"" + bad + "\",\"threat\":\"EICAR-Test-File\",\"removed\":[", new MisaTro.AntiMalware.Bridge(null).GetLastRemediation());
 
                     // The core armed the tray's heartbeat: a PING on its pipe, as the tray's
                     // watchdog sends it, is answered PONG.

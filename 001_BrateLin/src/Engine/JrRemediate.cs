@@ -100,6 +100,14 @@ namespace BrateLin.Engine
                 if (r.Any) log("[remediate] " + mal + ": " + r.Summary());
             }
             catch (Exception ex) { log("[remediate] error for " + path + ": " + ex.Message); }
+            // One line per run in <DataDir>/remediation_log.jsonl; the main window shows the last.
+            try
+            {
+                string line = "{\"ts\":" + Quarantine.J(DateTime.UtcNow.ToString("o")) + ",\"path\":" + Quarantine.J(path) + ",\"threat\":" + Quarantine.J(mal)
+                            + ",\"removed\":[" + string.Join(",", r.Removed.ConvertAll(Quarantine.J)) + "],\"reboot\":" + (r.RebootNeeded ? "true" : "false") + "}";
+                lock (_lock) File.AppendAllText(Path.Combine(BrateLinSettings.DataDir, "remediation_log.jsonl"), line + Environment.NewLine);
+            }
+            catch { }
             return r;
         }
 
