@@ -44,7 +44,7 @@ namespace BrateLin.Tests
             try
             {
                 using (new ServiceJobTests.Snapshot(Path.Combine("quarantine", Quarantine.LogFileName), Path.Combine("logs", "detections.jsonl"),
-                                                    "remediation_log.jsonl"))
+                                                    "remediation_log.jsonl", "settings.json"))
                 using (var core = new AntivirusCore())
                 {
                     core.Start(AppDomain.CurrentDomain.BaseDirectory, new[] { root });
@@ -63,6 +63,14 @@ namespace BrateLin.Tests
                     Assert.Contains("incoming_download.txt", det);
                     // Its remediation left the line the main window shows as the last one.
                     Assert.Contains("\"path\":\"" + bad + "\",\"threat\":\"EICAR-Test-File\",\"removed\":[", new MisaTro.AntiMalware.Bridge(null).GetLastRemediation());
+
+                    // Restored as the tray's quarantine window does (into the exclusions): the guard leaves it put.
+                    string err;
+                    var quar = new Quarantine(Path.Combine(BrateLinSettings.DataDir, "quarantine"));
+                    Assert.True(quar.Restore(quar.GetItems().Find(i => i.OriginalPath == bad), BrateLinSettings.Load(), out err), err);
+                    Thread.Sleep(1500);
+                    Assert.True(File.Exists(bad));
+                    Assert.Equal(1, core.Detected);
 
                     // The core armed the tray's heartbeat: a PING on its pipe, as the tray's
                     // watchdog sends it, is answered PONG.

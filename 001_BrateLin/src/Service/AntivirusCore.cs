@@ -56,11 +56,11 @@ namespace BrateLin.Service
             _baseDir = baseDir ?? AppDomain.CurrentDomain.BaseDirectory;
             _dataDir = BrateLinSettings.DataDir;
             try { Directory.CreateDirectory(_dataDir); } catch { }
-            try { _settings = BrateLinSettings.Load(); } catch { _settings = new BrateLinSettings(); }
             Logger.Info("[core] starting — data " + _dataDir);
 
             // Log folders first: a damaged ACL there leaves every later line unwritten.
             try { LogProtection.RestoreCriticalStateIfMissing(_dataDir, Logger.Info); } catch { }
+            try { _settings = BrateLinSettings.Load(); } catch { _settings = new BrateLinSettings(); }
             try { LogProtection.HardenAll(_dataDir, Logger.Info); } catch { }
             try { LogProtection.EnsureCriticalStateUserWritable(_dataDir, Logger.Info); } catch { }
 
@@ -313,6 +313,7 @@ namespace BrateLin.Service
                     // A newer event for the same path keeps it waiting.
                     if (!_pending.TryGetValue(kv.Key, out stamp) || stamp != kv.Value) continue;
                     if (!((ICollection<KeyValuePair<string, int>>)_pending).Remove(new KeyValuePair<string, int>(kv.Key, stamp))) continue;
+                    if (!Settings().RealtimeEnabled && !IsUnderAny(kv.Key, _fullScanRoots)) continue;
                     try { ScanOne(kv.Key); }
                     catch (Exception ex) { Logger.Warn("[rt] " + kv.Key + ": " + ex.Message); }
                 }
@@ -348,7 +349,7 @@ namespace BrateLin.Service
             if (!File.Exists(path)) return null;
             // The quarantine and our own logs live in the data folder: never scan them.
             if (IsUnder(path, _dataDir)) return null;
-            var s = _settings;
+            var s = Settings();
             if (s.IsExcluded(path)) return null;
             if (!IsUnderAny(path, _fullScanRoots) && !s.ExtensionAllowed(path)) return null;
             FileInfo fi;
@@ -373,6 +374,18 @@ namespace BrateLin.Service
             // The event log line says where the file went; a file still in place was not moved.
             Logger.Threat(r.MalwareName, path, File.Exists(path) ? null : _quarDir);
             return r;
+        }
+
+        // The settings in force: re-read whenever settings.json's write time changes (the tray's
+        // restore adds exclusions there, its File Guard switch turns the guard off).
+        private DateTime _settingsStamp;
+        private BrateLinSettings Settings()
+        {
+            DateTime stamp = DateTime.MinValue;
+            try { if (File.Exists(BrateLinSettings.FilePath)) stamp = File.GetLastWriteTimeUtc(BrateLinSettings.FilePath); } catch { }
+            if (stamp == _settingsStamp) return _settings;
+            try { _settings = BrateLinSettings.Load(); _settingsStamp = stamp; } catch { }
+            return _settings;
         }
 
         private string VdbTag()
