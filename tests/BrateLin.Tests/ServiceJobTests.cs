@@ -134,20 +134,21 @@ namespace BrateLin.Tests
         {
             string dir = NewTemp(), img = Path.Combine(dir, "updater-helper");
             Process p = null;
-            using (new Snapshot("bad-parents.txt", Path.Combine("engine", "proc-cache.bin"), DetLog))
+            using (new Snapshot(QLog, "bad-parents.txt", Path.Combine("engine", "proc-cache.bin"), DetLog, "remediation_log.jsonl"))
             {
-                var settings = new BrateLinSettings();
-                var quar = new Quarantine(Path.Combine(dir, "q"));
-                var pm = new ProcessMonitor(DataEngine(), quar, new PublisherGuard(), null);
+                var quar = DataQuarantine();
+                var core = new AntivirusCore();
                 try
                 {
                     p = StartSample(img);
-                    pm.Start(settings, settings.BuildScanConfig(true), Path.Combine(Data, "engine", "tiq.db"));
+                    core.Start(AppDomain.CurrentDomain.BaseDirectory, new string[0]);
                     Assert.True(ServiceTests.WaitFor(() => p.HasExited && quar.GetItems().Any(i => i.OriginalPath == img), 25000), "sample not killed/quarantined");
                     Assert.False(File.Exists(img));
                     QuarantineItem it = quar.GetItems().First(i => i.OriginalPath == img);
                     Assert.Equal("process|EICAR-Test-File", it.Source + "|" + it.Malware);
                     Assert.StartsWith("killed " + p.Id, it.Killed);
+                    // The detection reaches the detections log as the file guard's do.
+                    Assert.True(ServiceTests.WaitFor(() => Read(DetLog).Contains("\"guard\":\"Process Guard\",\"threat\":\"EICAR-Test-File\",\"category\":\"Malware\",\"path\":\"" + img + "\",\"action\":\"quarantined\""), 5000), Read(DetLog));
                     // Remembered as a bad image, so a relaunch is killed on sight.
                     BadParentTracker.Entry e;
                     Assert.True(ServiceTests.WaitFor(() => BadParentTracker.IsBad(img, out e), 5000));
@@ -155,7 +156,7 @@ namespace BrateLin.Tests
                 }
                 finally
                 {
-                    pm.Dispose();
+                    core.Dispose();
                     Thread.Sleep(800); // the tracker's debounced save lands before the snapshot is put back
                     Cleanup(p, dir);
                 }

@@ -99,6 +99,12 @@ namespace BrateLin.Service
                 Arm("process guard", () =>
                 {
                     var pm = new ProcessMonitor(_engine, _quarantine, _guard, log);
+                    // Its kills and quarantines are logged and counted as the file guard's detections are.
+                    pm.OnDetection = (r, note, state) =>
+                    {
+                        Detections.Log(Detections.ProcessGuard, r.MalwareName, Detections.Category(r.MalwareName), r.FilePath, state);
+                        try { TelemetryUploader?.ReportDetection(); } catch { }
+                    };
                     pm.Start(_settings, _settings.BuildScanConfig(true), _vdbPath);
                     return pm.Dispose;
                 });
