@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using BrateLin.Engine;
 using BrateLin.Service;
 using Microsoft.Win32;
@@ -31,7 +32,7 @@ namespace BrateLin.Tests
                                             D("vault-files.json"), D("vault-sched-last.txt"), D("vault-manifest-first.flag"),
                                             D("vault-history.jsonl"), D("vault-log.jsonl"), D(Path.Combine("quarantine", Quarantine.LogFileName)),
                                             D(Path.Combine("logs", "detections.jsonl")),
-                                            D("usb-dlp-managed.flag"), D("scan-cancel.flag"), D("defender-state.json")))
+                                            D("usb-dlp-managed.flag"), D("scan-cancel.flag"), D("scan-paused.flag"), D("defender-state.json")))
                 using (var core = new AntivirusCore())
                 {
                     // The vault backs up the test's folder into a store of its own.
@@ -51,9 +52,11 @@ namespace BrateLin.Tests
                                               && !AntivirusCore.Vault.IsBackupRunning, 20000), vers);
                     Assert.StartsWith("{\"type\":\"vault-versions\",\"path\":" + Js(doc) + ",\"versions\":[{\"hash\":", vers);
 
-                    // A folder scan (Startup Guard "Scan Targets") reports the EICAR file by name.
+                    // A folder scan (Startup Guard "Scan Targets") reports the EICAR file by name; a
+                    // Stop pressed before it, with no scan running, does not cancel it.
                     File.WriteAllText(Path.Combine(scan, "e.com"), ServiceTests.Eicar);
                     File.WriteAllText(Path.Combine(scan, "readme.txt"), "clean");
+                    b.StopRunningScan();
                     string r = b.ScanStartupTargets(scan);
                     Assert.Contains("\"type\":\"scan-paths\",\"scanned\":2,\"infected\":1", r);
                     Assert.Contains("e.com\",\"verdict\":\"infected\",\"threat\":\"EICAR-Test-File\"", r);
@@ -69,10 +72,13 @@ namespace BrateLin.Tests
                     string err;
                     quar.Delete(item, out err);
 
-                    // The console's Stop (its cancel flag) ends a scan before the next file.
+                    // The console's Stop (its cancel flag) ends a running scan before the next file:
+                    // here one held by the console's pause.
+                    File.WriteAllText(D("scan-paused.flag"), "");
+                    Task<string> held = Task.Run(() => b.ScanStartupTargets(scan));
+                    Assert.True(ServiceTests.WaitFor(() => File.Exists(ScanActiveFlag.Path), 5000));
                     b.StopRunningScan();
-                    r = b.ScanStartupTargets(scan);
-                    Assert.Contains("\"scanned\":0,\"infected\":0,\"results\":[],\"cancelled\":true}", r);
+                    Assert.Contains("\"scanned\":0,\"infected\":0,\"results\":[],\"cancelled\":true}", held.Result);
                     Assert.False(File.Exists(D("scan-cancel.flag")));
 
                     // The Defender state comes from the service by way of defender-state.json.

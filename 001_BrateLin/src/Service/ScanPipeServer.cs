@@ -154,6 +154,8 @@ namespace BrateLin.Service
             var rows = new StringBuilder();
             int scanned = 0, infected = 0, rowCount = 0;
             bool cancelled = false;
+            // A Stop pressed while no scan ran left its flag behind: it is not this scan's.
+            try { File.Delete(Path.Combine(BrateLinSettings.DataDir, "scan-cancel.flag")); } catch { }
             ScanActiveFlag.Set();
             try
             {
