@@ -35,9 +35,9 @@ namespace BrateLin.Tests
                                             D("usb-dlp-managed.flag"), D("scan-cancel.flag"), D("scan-paused.flag"), D("defender-state.json")))
                 using (var core = new AntivirusCore())
                 {
-                    // The vault backs up the test's folder into a store of its own.
+                    // The vault backs up the test's folder into a store of its own; it is off at start.
                     var s = BrateLinSettings.Load();
-                    s.RansomVaultEnabled = true; s.RansomVaultUseVhdx = false; s.RansomVaultEncrypt = false;
+                    s.RansomVaultEnabled = false; s.RansomVaultUseVhdx = false; s.RansomVaultEncrypt = false;
                     s.RansomVaultCustomPaths = docs;
                     s.RansomVaultLocation = Path.Combine(root, "store");
                     s.Save();
@@ -46,6 +46,8 @@ namespace BrateLin.Tests
                     core.Start(AppDomain.CurrentDomain.BaseDirectory, new string[0]);
                     var b = new Bridge(null);
 
+                    // Switched on from the main window (vault-apply), it runs without a restart.
+                    b.SetVaultEnabled("1");
                     Assert.Equal("{\"type\":\"vault-backup\",\"ok\":true,\"state\":\"started\"}", b.VaultBackupNow().Result);
                     string vers = null;
                     Assert.True(ServiceTests.WaitFor(() => (vers = b.GetVaultFileVersions(doc).Result).Contains("\"bytes\":17}")

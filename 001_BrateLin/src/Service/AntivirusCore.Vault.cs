@@ -7,5 +7,17 @@ namespace BrateLin.Service
         /// StartManualBackup); null while the vault is off or the core is stopped.
         /// </summary>
         public static VaultOrchestrator Vault { get; private set; }
+
+        /// <summary>Starts a backup-vault orchestrator with the given settings and makes it the running one.</summary>
+        internal static void StartVault(Engine.BrateLinSettings s, System.Action<string> log)
+        {
+            VaultServiceOps.PurgeEncryptedOnce(log);
+            VaultServiceOps.EncryptDefaultOffIfEmptyOnce(log);
+            var v = new VaultOrchestrator(log);
+            v.Start(Engine.BrateLinSettings.DataDir, s.RansomVaultUseVss, s.RansomVaultUseVhdx, s.RansomVaultIntervalHours);
+            Vault = v;
+        }
+
+        private static void StopVault() { var v = Vault; Vault = null; if (v != null) v.Dispose(); }
     }
 }

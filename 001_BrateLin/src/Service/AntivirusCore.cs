@@ -132,16 +132,10 @@ namespace BrateLin.Service
                 });
             }
 
+            // The vault: started here when on, or later by vault-apply (ScanPipeServer); stopped with the core.
+            lock (_stops) _stops.Add(StopVault);
             if (_settings.RansomVaultEnabled)
-                Arm("backup vault", () =>
-                {
-                    VaultServiceOps.PurgeEncryptedOnce(log);
-                    VaultServiceOps.EncryptDefaultOffIfEmptyOnce(log);
-                    var v = new VaultOrchestrator(log);
-                    v.Start(_dataDir, _settings.RansomVaultUseVss, _settings.RansomVaultUseVhdx, _settings.RansomVaultIntervalHours);
-                    Vault = v;
-                    return () => { Vault = null; v.Dispose(); };
-                });
+                Arm("backup vault", () => { StartVault(_settings, log); return null; });
 
             // Profile auto-backup: access to the backup folder healed at start, then the schedule
             // checked every 10 minutes (the run itself stays behind the ProfileBackup licence).

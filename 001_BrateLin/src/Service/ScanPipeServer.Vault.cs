@@ -82,15 +82,15 @@ namespace BrateLin.Service
         }
 
         // Settings changed in the UI: the running orchestrator is re-armed with them, or stopped
-        // when the vault was switched off (schedule time and day are read live on each tick).
+        // when the vault was switched off (schedule time and day are read live on each tick);
+        // with none running, the vault switched on starts as it does at service start.
         private string VaultApply()
         {
             BrateLinSettings s = BrateLinSettings.Load();
             VaultOrchestrator v = AntivirusCore.Vault;
-            if (v == null)
-                return "{\"type\":\"vault-apply\",\"ok\":" + (s.RansomVaultEnabled ? "false,\"error\":\"vault starts with the service\"" : "true") + "}";
-            v.Stop();
-            if (s.RansomVaultEnabled)
+            if (v != null) v.Stop();
+            if (v == null && s.RansomVaultEnabled) AntivirusCore.StartVault(s, _log);
+            else if (s.RansomVaultEnabled)
                 v.Start(BrateLinSettings.DataDir, s.RansomVaultUseVss, s.RansomVaultUseVhdx, s.RansomVaultIntervalHours);
             _log("[scan-pipe] vault settings applied (enabled=" + s.RansomVaultEnabled + ").");
             return "{\"type\":\"vault-apply\",\"ok\":true,\"enabled\":" + (s.RansomVaultEnabled ? "true" : "false") + "}";

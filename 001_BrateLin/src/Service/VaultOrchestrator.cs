@@ -45,6 +45,7 @@ namespace BrateLin.Service
         public void Start(string dataDir, bool useVss, bool useVhdx, int intervalHours)
         {
             if (_timer != null) return;
+            _stopped       = false;     // re-armed after a Stop (vault-apply)
             _dataDir       = dataDir;
             _useVss        = useVss;
             _useVhdx       = useVhdx;
