@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
+using System.Text;
 using System.Threading.Tasks;
 using BrateLin.Engine;
 using BrateLin.Service;
@@ -32,7 +34,8 @@ namespace BrateLin.Tests
                                             D("vault-files.json"), D("vault-sched-last.txt"), D("vault-manifest-first.flag"),
                                             D("vault-history.jsonl"), D("vault-log.jsonl"), D(Path.Combine("quarantine", Quarantine.LogFileName)),
                                             D(Path.Combine("logs", "detections.jsonl")),
-                                            D("usb-dlp-managed.flag"), D("scan-cancel.flag"), D("scan-paused.flag"), D("defender-state.json")))
+                                            D("usb-dlp-managed.flag"), D("scan-cancel.flag"), D("scan-paused.flag"), D("defender-state.json"),
+                                            D("license-tier.txt"), D("tier-change.json")))
                 using (var core = new AntivirusCore())
                 {
                     // The vault backs up the test's folder into a store of its own; it is off at start.
@@ -114,6 +117,9 @@ namespace BrateLin.Tests
                             if (autorun == null) k.DeleteValue("NoDriveTypeAutoRun", false); else k.SetValue("NoDriveTypeAutoRun", autorun);
                     }
 
+                    // Profile backup over the pipe reaches its handler, which refuses it on the free tier.
+                    Assert.Equal("{\"type\":\"bmig-backup\",\"busy\":false,\"error\":\"unlicensed\"}", Ask("{\"op\":\"bmig-backup\",\"name\":\"Test pkg\"}"));
+
                     Assert.Equal("{\"type\":\"error\",\"op\":\"nope\",\"error\":\"unknown op\"}",
                                  new ScanPipeServer(null, null, null, null).Dispatch("{\"op\":\"nope\"}"));
                 }
@@ -123,6 +129,17 @@ namespace BrateLin.Tests
                 try { Directory.Delete(root, true); } catch { }
                 foreach (string f in Directory.Exists(manifests) ? Directory.GetFiles(manifests) : new string[0])
                     if (!oldManifests.Contains(f)) { try { File.Delete(f); } catch { } }
+            }
+        }
+
+        // One request line over the command pipe, as the main window sends it; the reply line.
+        private static string Ask(string request)
+        {
+            using (var c = new NamedPipeClientStream(".", ScanPipeServer.PipeName, PipeDirection.InOut))
+            {
+                c.Connect(5000);
+                new StreamWriter(c, new UTF8Encoding(false)) { AutoFlush = true }.WriteLine(request);
+                return new StreamReader(c).ReadLine();
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using BrateLin.Engine;
 using BrateLin.Service.BackupMigrate;
 
@@ -103,6 +104,13 @@ namespace BrateLin.Service
                 case "bmig-history":     reply = Typed("bmig-history", BackupPackage.HistoryJson()); return;
                 case "bmig-auto-run":    reply = Typed("bmig-backup", BackupMigrateOps.StartAutoBackup(_log)); return;
                 case "bmig-auto-unlock": reply = Typed("bmig-auto-unlock", BackupMigrateOps.AutoUnlockJson(_log)); return;
+                case "bmig-accounts":    reply = Typed("bmig-accounts", BackupMigrateOps.AccountsJson(string.Equals(Str(req, "includeAppData"), "true", StringComparison.OrdinalIgnoreCase), _log)); return;
+                // The request's own fields are the job (name, dest, accounts, ...) or the restore (package, items).
+                case "bmig-backup":      reply = Typed("bmig-backup", BackupMigrateOps.StartBackup(new JavaScriptSerializer().Serialize(req), _log)); return;
+                case "bmig-restore":     reply = Typed("bmig-restore", BackupMigrateOps.StartRestore(new JavaScriptSerializer().Serialize(req), _log)); return;
+                case "bmig-status":      reply = Typed("bmig-status", BackupMigrateOps.StatusJson()); return;
+                case "bmig-open":        reply = Typed("bmig-open", BackupMigrateOps.OpenJson(Str(req, "package"))); return;
+                case "bmig-delete":      reply = Typed("bmig-delete", BackupMigrateOps.DeleteJson(Str(req, "package"), _log)); return;
             }
         }
     }
