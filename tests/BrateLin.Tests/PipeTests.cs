@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Threading.Tasks;
 using BrateLin.Engine;
 using BrateLin.Service;
 using Microsoft.Win32;
@@ -31,12 +34,13 @@ namespace BrateLin.Tests
                                             D("vault-files.json"), D("vault-sched-last.txt"), D("vault-manifest-first.flag"),
                                             D("vault-history.jsonl"), D("vault-log.jsonl"), D(Path.Combine("quarantine", Quarantine.LogFileName)),
                                             D(Path.Combine("logs", "detections.jsonl")),
-                                            D("usb-dlp-managed.flag"), D("scan-cancel.flag"), D("defender-state.json")))
+                                            D("usb-dlp-managed.flag"), D("scan-cancel.flag"), D("scan-paused.flag"), D("defender-state.json"),
+                                            D("license-tier.txt"), D("tier-change.json")))
                 using (var core = new AntivirusCore())
                 {
-                    // The vault backs up the test's folder into a store of its own.
+                    // The vault backs up the test's folder into a store of its own; it is off at start.
                     var s = BrateLinSettings.Load();
-                    s.RansomVaultEnabled = true; s.RansomVaultUseVhdx = false; s.RansomVaultEncrypt = false;
+                    s.RansomVaultEnabled = false; s.RansomVaultUseVhdx = false; s.RansomVaultEncrypt = false;
                     s.RansomVaultCustomPaths = docs;
                     s.RansomVaultLocation = Path.Combine(root, "store");
                     s.Save();
@@ -45,15 +49,19 @@ namespace BrateLin.Tests
                     core.Start(AppDomain.CurrentDomain.BaseDirectory, new string[0]);
                     var b = new Bridge(null);
 
+                    // Switched on from the main window (vault-apply), it runs without a restart.
+                    b.SetVaultEnabled("1");
                     Assert.Equal("{\"type\":\"vault-backup\",\"ok\":true,\"state\":\"started\"}", b.VaultBackupNow().Result);
                     string vers = null;
                     Assert.True(ServiceTests.WaitFor(() => (vers = b.GetVaultFileVersions(doc).Result).Contains("\"bytes\":17}")
                                               && !AntivirusCore.Vault.IsBackupRunning, 20000), vers);
                     Assert.StartsWith("{\"type\":\"vault-versions\",\"path\":" + Js(doc) + ",\"versions\":[{\"hash\":", vers);
 
-                    // A folder scan (Startup Guard "Scan Targets") reports the EICAR file by name.
+                    // A folder scan (Startup Guard "Scan Targets") reports the EICAR file by name; a
+                    // Stop pressed before it, with no scan running, does not cancel it.
                     File.WriteAllText(Path.Combine(scan, "e.com"), ServiceTests.Eicar);
                     File.WriteAllText(Path.Combine(scan, "readme.txt"), "clean");
+                    b.StopRunningScan();
                     string r = b.ScanStartupTargets(scan);
                     Assert.Contains("\"type\":\"scan-paths\",\"scanned\":2,\"infected\":1", r);
                     Assert.Contains("e.com\",\"verdict\":\"infected\",\"threat\":\"EICAR-Test-File\"", r);
@@ -69,10 +77,13 @@ namespace BrateLin.Tests
                     string err;
                     quar.Delete(item, out err);
 
-                    // The console's Stop (its cancel flag) ends a scan before the next file.
+                    // The console's Stop (its cancel flag) ends a running scan before the next file:
+                    // here one held by the console's pause.
+                    File.WriteAllText(D("scan-paused.flag"), "");
+                    Task<string> held = Task.Run(() => b.ScanStartupTargets(scan));
+                    Assert.True(ServiceTests.WaitFor(() => File.Exists(ScanActiveFlag.Path), 5000));
                     b.StopRunningScan();
-                    r = b.ScanStartupTargets(scan);
-                    Assert.Contains("\"scanned\":0,\"infected\":0,\"results\":[],\"cancelled\":true}", r);
+                    Assert.Contains("\"scanned\":0,\"infected\":0,\"results\":[],\"cancelled\":true}", held.Result);
                     Assert.False(File.Exists(D("scan-cancel.flag")));
 
                     // The Defender state comes from the service by way of defender-state.json.
@@ -106,6 +117,9 @@ namespace BrateLin.Tests
                             if (autorun == null) k.DeleteValue("NoDriveTypeAutoRun", false); else k.SetValue("NoDriveTypeAutoRun", autorun);
                     }
 
+                    // Profile backup over the pipe reaches its handler, which refuses it on the free tier.
+                    Assert.Equal("{\"type\":\"bmig-backup\",\"busy\":false,\"error\":\"unlicensed\"}", Ask("{\"op\":\"bmig-backup\",\"name\":\"Test pkg\"}"));
+
                     Assert.Equal("{\"type\":\"error\",\"op\":\"nope\",\"error\":\"unknown op\"}",
                                  new ScanPipeServer(null, null, null, null).Dispatch("{\"op\":\"nope\"}"));
                 }
@@ -115,6 +129,17 @@ namespace BrateLin.Tests
                 try { Directory.Delete(root, true); } catch { }
                 foreach (string f in Directory.Exists(manifests) ? Directory.GetFiles(manifests) : new string[0])
                     if (!oldManifests.Contains(f)) { try { File.Delete(f); } catch { } }
+            }
+        }
+
+        // One request line over the command pipe, as the main window sends it; the reply line.
+        private static string Ask(string request)
+        {
+            using (var c = new NamedPipeClientStream(".", ScanPipeServer.PipeName, PipeDirection.InOut))
+            {
+                c.Connect(5000);
+                new StreamWriter(c, new UTF8Encoding(false)) { AutoFlush = true }.WriteLine(request);
+                return new StreamReader(c).ReadLine();
             }
         }
 

@@ -45,6 +45,7 @@ namespace BrateLin.Service
         public void Start(string dataDir, bool useVss, bool useVhdx, int intervalHours)
         {
             if (_timer != null) return;
+            _stopped       = false;     // re-armed after a Stop (vault-apply)
             _dataDir       = dataDir;
             _useVss        = useVss;
             _useVhdx       = useVhdx;
@@ -157,11 +158,11 @@ namespace BrateLin.Service
             {
                 // GetCurrentThread returns a pseudo-handle for the calling thread, so the priority
                 // calls must stay on this thread and the handle needs no closing.
-                IntPtr self = GetCurrentThread();
+                IntPtr self = IntPtr.Zero;
                 bool background = false;
                 // Background mode lowers both CPU and I/O priority for a disk-heavy walk; when it
                 // is refused, the fallback below only lowers CPU priority.
-                try { background = SetThreadPriority(self, THREAD_MODE_BACKGROUND_BEGIN); } catch { }
+                try { self = GetCurrentThread(); background = SetThreadPriority(self, THREAD_MODE_BACKGROUND_BEGIN); } catch { }
                 if (!background)
                 {
                     try { SetThreadPriority(self, THREAD_PRIORITY_BELOW_NORMAL); } catch { }
