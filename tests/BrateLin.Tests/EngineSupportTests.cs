@@ -54,6 +54,7 @@ namespace BrateLin.Tests
             string value = "bl-test-" + Guid.NewGuid().ToString("N");
             var pol = new RemediationPolicy { DoPersistence = true, DoReboot = true };
             var log = new List<string>();
+            using (new MainUiTests.Keep(Path.Combine(BrateLinSettings.DataDir, "remediation_log.jsonl")))
             try
             {
                 File.WriteAllText(exe, "x");
