@@ -340,7 +340,8 @@ namespace BrateLin.Engine
             return sb.ToString();
         }
 
-        internal static string J(string s)
+        /// <summary>A JSON string literal, quotes included; null gives "".</summary>
+        public static string J(string s)
         {
             if (s == null) return "\"\"";
             var sb = new StringBuilder(s.Length + 2);

@@ -257,25 +257,7 @@ namespace BrateLin.Service {
         // ---- shared JSON helpers (event envelope, agent.json, policy documents) ----
 
         /// <summary>A JSON string literal, quotes included; null gives "".</summary>
-        public static string J(string s) {
-            if (s == null) return "\"\"";
-            var sb = new StringBuilder(s.Length + 2);
-            sb.Append('"');
-            foreach (char c in s) {
-                switch (c) {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    default:
-                        if (c < 0x20) sb.Append("\\u").Append(((int)c).ToString("x4"));
-                        else sb.Append(c);
-                        break;
-                }
-            }
-            return sb.Append('"').ToString();
-        }
+        public static string J(string s) { return Quarantine.J(s); }
 
         /// <summary>
         /// A record time (local "yyyy-MM-dd HH:mm:ss" or any parseable form) as UTC ISO-8601
