@@ -93,7 +93,7 @@ namespace BrateLin.Engine
         /// <summary>
         /// Quotes a string as a JSON literal. Null becomes "" so every field is always present.
         /// </summary>
-        static string J(string s)
+        internal static string J(string s)
         {
             if (s == null) return "\"\"";
             var sb = new StringBuilder(s.Length + 2);
