@@ -58,9 +58,10 @@ namespace BrateLin.Tests
                     Assert.True(WaitFor(() => core.Scanned >= 2, 5000));
                     Assert.Equal(1, core.Detected);
                     Assert.True(File.Exists(clean));
+                    // The detections line is the handler's last step (after the remediation line).
+                    string detLog = Path.Combine(BrateLinSettings.DataDir, "logs", "detections.jsonl");
+                    Assert.True(WaitFor(() => { try { return File.ReadAllText(detLog).Contains("incoming_download.txt"); } catch { return false; } }, 10000));
                     Assert.Contains(bad.Replace("\\", "\\\\"), QuarantineLog());
-                    string det = File.ReadAllText(Path.Combine(BrateLinSettings.DataDir, "logs", "detections.jsonl"));
-                    Assert.Contains("incoming_download.txt", det);
                     // Its remediation left the line the main window shows as the last one.
                     Assert.Contains("\"path\":\"" + bad + "\",\"threat\":\"EICAR-Test-File\",\"removed\":[", new MisaTro.AntiMalware.Bridge(null).GetLastRemediation());
 
