@@ -56,6 +56,9 @@ namespace BrateLin.Tests
                     Assert.True(ServiceTests.WaitFor(() => (vers = b.GetVaultFileVersions(doc).Result).Contains("\"bytes\":17}")
                                               && !AntivirusCore.Vault.IsBackupRunning, 20000), vers);
                     Assert.StartsWith("{\"type\":\"vault-versions\",\"path\":" + Js(doc) + ",\"versions\":[{\"hash\":", vers);
+                    // Switched off, it is stopped and cleared as at service stop: "Back up now" is refused.
+                    b.SetVaultEnabled("0");
+                    Assert.Equal("{\"type\":\"vault-backup\",\"ok\":false,\"error\":\"vault is off\"}", b.VaultBackupNow().Result);
 
                     // A folder scan (Startup Guard "Scan Targets") reports the EICAR file by name; a
                     // Stop pressed before it, with no scan running, does not cancel it.

@@ -60,7 +60,7 @@ namespace BrateLin.Tests
         }
 
         // One request as the pipe's client: magic, length, [name], body; reply magic + verdict.
-        private static uint PipeAsk(string pipe, uint magic, byte[] name, byte[] body, uint rspMagic)
+        internal static uint PipeAsk(string pipe, uint magic, byte[] name, byte[] body, uint rspMagic)
         {
             using (var c = new NamedPipeClientStream(".", pipe, PipeDirection.InOut))
             {

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using BrateLin.Engine;
 using BrateLin.Service;
@@ -78,6 +80,39 @@ namespace BrateLin.Tests
                     MethodInfo tryPing = typeof(TrayHeartbeatWatchdog).GetMethod("TryPing", BindingFlags.NonPublic | BindingFlags.Instance);
                     var watchdog = new TrayHeartbeatWatchdog(null);
                     Assert.True(WaitFor(() => (bool)tryPing.Invoke(watchdog, null), 10000));
+                }
+            }
+            finally { try { Directory.Delete(root, true); } catch { } }
+        }
+
+        [Fact]
+        public void GuardSwitchedOnInSettingsReachesTheRunningService()
+        {
+            string root = NewTemp();
+            try
+            {
+                using (new ServiceJobTests.Snapshot(Path.Combine("quarantine", Quarantine.LogFileName), Path.Combine("logs", "detections.jsonl"),
+                                                    "remediation_log.jsonl", "settings.json"))
+                using (var core = new AntivirusCore())
+                {
+                    // File Guard and Script Guard off at start; the test's folder is one of the guard's.
+                    var s = BrateLinSettings.Load();
+                    s.RealtimeEnabled = false; s.AmsiEnabled = false; s.WatchFolders = new List<string> { root };
+                    s.Save();
+                    core.Start(AppDomain.CurrentDomain.BaseDirectory, null);
+                    var name = new byte[256];
+                    Encoding.ASCII.GetBytes("PowerShell_switch-test").CopyTo(name, 0);
+                    Func<uint> ask = () => ServiceJobTests.PipeAsk(AmsiIpcServer.PipeName, 0x54524551, name, Encoding.Unicode.GetBytes("Write-Host '" + Eicar + "'"), 0x54525350);
+                    Assert.Equal(0u, ask());
+
+                    // Switched on as the tray does (settings.json only): the AMSI pipe blocks, a dropped EICAR is quarantined.
+                    s.RealtimeEnabled = true; s.AmsiEnabled = true;
+                    s.Save();
+                    Assert.True(WaitFor(() => ask() == 2u, 10000));
+                    string bad = Path.Combine(root, "setup.com");
+                    File.WriteAllText(bad, Eicar);
+                    Assert.True(WaitFor(() => !File.Exists(bad), 15000), "EICAR not removed");
+                    Assert.Contains(bad.Replace("\\", "\\\\"), QuarantineLog());
                 }
             }
             finally { try { Directory.Delete(root, true); } catch { } }

@@ -18,6 +18,6 @@ namespace BrateLin.Service
             Vault = v;
         }
 
-        private static void StopVault() { var v = Vault; Vault = null; if (v != null) v.Dispose(); }
+        internal static void StopVault() { var v = Vault; Vault = null; if (v != null) v.Dispose(); }
     }
 }

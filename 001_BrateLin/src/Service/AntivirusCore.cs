@@ -37,6 +37,10 @@ namespace BrateLin.Service
         private readonly List<FileSystemWatcher> _watchers = new List<FileSystemWatcher>();
         // Roots named by the caller: every file there is scanned, whatever its extension.
         private readonly HashSet<string> _fullScanRoots = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private readonly HashSet<string> _watched = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private bool _guardFoldersWatched;
+        private AmsiIpcServer _amsi;
+        private ProcessMonitor _procGuard;
         private readonly ConcurrentDictionary<string, int> _pending = new ConcurrentDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         private readonly AutoResetEvent _wake = new AutoResetEvent(false);
         private Thread _worker;
@@ -60,6 +64,7 @@ namespace BrateLin.Service
 
             // Log folders first: a damaged ACL there leaves every later line unwritten.
             try { LogProtection.RestoreCriticalStateIfMissing(_dataDir, Logger.Info); } catch { }
+            _settingsStamp = SettingsStamp();
             try { _settings = BrateLinSettings.Load(); } catch { _settings = new BrateLinSettings(); }
             try { LogProtection.HardenAll(_dataDir, Logger.Info); } catch { }
             try { LogProtection.EnsureCriticalStateUserWritable(_dataDir, Logger.Info); } catch { }
@@ -92,22 +97,12 @@ namespace BrateLin.Service
 
             Arm("on-open scan pipe", () => { var s = new OavIpcServer(_engine, _quarantine, _guard); s.Start(); return s.Stop; });
 
-            if (_settings.AmsiEnabled)
-                Arm("AMSI scan pipe", () => { var s = new AmsiIpcServer(_engine, _guard, _quarantine) { Settings = _settings }; s.Start(); return s.Stop; });
+            // The AMSI pipe always runs: its Evaluate answers clean while Script Guard is off.
+            Arm("AMSI scan pipe", () => { var s = new AmsiIpcServer(_engine, _guard, _quarantine) { Settings = _settings }; s.Start(); _amsi = s; return s.Stop; });
 
-            if (_settings.ProcessGuard)
-                Arm("process guard", () =>
-                {
-                    var pm = new ProcessMonitor(_engine, _quarantine, _guard, log);
-                    // Its kills and quarantines are logged and counted as the file guard's detections are.
-                    pm.OnDetection = (r, note, state) =>
-                    {
-                        Detections.Log(Detections.ProcessGuard, r.MalwareName, Detections.Category(r.MalwareName), r.FilePath, state);
-                        try { TelemetryUploader?.ReportDetection(); } catch { }
-                    };
-                    pm.Start(_settings, _settings.BuildScanConfig(true), _vdbPath);
-                    return pm.Dispose;
-                });
+            // The process guard: started here when on, or later when settings.json turns it on.
+            lock (_stops) _stops.Add(StopProcessGuard);
+            if (_settings.ProcessGuard) StartProcessGuard(_settings);
 
             Arm("malicious-connection killer", () => { var k = new MaliciousConnKiller(log, _quarantine); k.Start(); return k.Stop; });
 
@@ -198,8 +193,31 @@ namespace BrateLin.Service
             else
                 Logger.Info("[core] real-time file guard is off in settings.");
 
+            // settings.json is checked every 2 s, so a switch reaches the running guards (ApplySettings).
+            var poll = new Timer(_ => Settings(), null, 2000, 2000);
+            lock (_stops) _stops.Add(poll.Dispose);
+
             Logger.Info("[core] protection running — engine " + (_engine != null ? "loaded" : "NOT loaded") + ", " + _watchers.Count + " folder(s) watched.");
         }
+
+        private void StartProcessGuard(BrateLinSettings settings)
+        {
+            Arm("process guard", () =>
+            {
+                var pm = new ProcessMonitor(_engine, _quarantine, _guard, Logger.Info);
+                // Its kills and quarantines are logged and counted as the file guard's detections are.
+                pm.OnDetection = (r, note, state) =>
+                {
+                    Detections.Log(Detections.ProcessGuard, r.MalwareName, Detections.Category(r.MalwareName), r.FilePath, state);
+                    try { TelemetryUploader?.ReportDetection(); } catch { }
+                };
+                pm.Start(settings, settings.BuildScanConfig(true), _vdbPath);
+                _procGuard = pm;
+                return null;
+            });
+        }
+
+        private void StopProcessGuard() { var pm = _procGuard; _procGuard = null; if (pm != null) pm.Dispose(); }
 
         /// <summary>Starts one module; start returns its stop action. A failure is logged and skipped.</summary>
         private void Arm(string name, Func<Action> start)
@@ -252,8 +270,9 @@ namespace BrateLin.Service
         private void StartFileGuard(IEnumerable<string> extraWatchRoots)
         {
             var roots = new List<string>();
-            if (_settings.RealtimeEnabled)
+            if (_settings.RealtimeEnabled && !_guardFoldersWatched)
             {
+                _guardFoldersWatched = true;
                 try { roots.AddRange(AppConfig.ResolveWatchFolders()); } catch (Exception ex) { Logger.Warn("[rt] watch folders: " + ex.Message); }
                 if (_settings.WatchFolders != null) roots.AddRange(_settings.WatchFolders);
             }
@@ -261,13 +280,12 @@ namespace BrateLin.Service
                 foreach (string r in extraWatchRoots)
                     if (!string.IsNullOrEmpty(r)) { roots.Add(r); _fullScanRoots.Add(Norm(r)); }
 
-            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string root in roots)
             {
                 if (string.IsNullOrEmpty(root)) continue;
                 string full;
                 try { full = Path.GetFullPath(root); } catch { continue; }
-                if (!seen.Add(Norm(full)) || !Directory.Exists(full)) continue;
+                if (!_watched.Add(Norm(full)) || !Directory.Exists(full)) continue;
                 try
                 {
                     var w = new FileSystemWatcher(full)
@@ -286,8 +304,11 @@ namespace BrateLin.Service
                 }
                 catch (Exception ex) { Logger.Warn("[rt] cannot watch " + full + ": " + ex.Message); }
             }
-            _worker = new Thread(WorkLoop) { IsBackground = true, Name = "BrateLin-RealtimeGuard" };
-            _worker.Start();
+            if (_worker == null)
+            {
+                _worker = new Thread(WorkLoop) { IsBackground = true, Name = "BrateLin-RealtimeGuard" };
+                _worker.Start();
+            }
             Logger.Info("[core] armed: real-time file guard (" + _watchers.Count + " folder(s))");
         }
 
@@ -377,15 +398,39 @@ namespace BrateLin.Service
         }
 
         // The settings in force: re-read whenever settings.json's write time changes (the tray's
-        // restore adds exclusions there, its File Guard switch turns the guard off).
+        // restore adds exclusions there, its guard switches turn guards on and off).
         private DateTime _settingsStamp;
+        private readonly object _settingsLock = new object();
         private BrateLinSettings Settings()
         {
-            DateTime stamp = DateTime.MinValue;
-            try { if (File.Exists(BrateLinSettings.FilePath)) stamp = File.GetLastWriteTimeUtc(BrateLinSettings.FilePath); } catch { }
-            if (stamp == _settingsStamp) return _settings;
-            try { _settings = BrateLinSettings.Load(); _settingsStamp = stamp; } catch { }
-            return _settings;
+            lock (_settingsLock)
+            {
+                DateTime stamp = SettingsStamp();
+                if (stamp == _settingsStamp) return _settings;
+                try { _settings = BrateLinSettings.Load(); _settingsStamp = stamp; } catch { return _settings; }
+                if (!_stop) ApplySettings(_settings);
+                return _settings;
+            }
+        }
+
+        private static DateTime SettingsStamp()
+        {
+            try { if (File.Exists(BrateLinSettings.FilePath)) return File.GetLastWriteTimeUtc(BrateLinSettings.FilePath); } catch { }
+            return DateTime.MinValue;
+        }
+
+        // New settings reach the running guards: the file guard watches its folders once on (while
+        // off, its queue skips them), the AMSI pipe and the process guard take them, the process
+        // guard starts or stops with its switch.
+        private void ApplySettings(BrateLinSettings s)
+        {
+            if (s.RealtimeEnabled && !_guardFoldersWatched) StartFileGuard(null);
+            var amsi = _amsi;
+            if (amsi != null) amsi.Settings = s;
+            var pm = _procGuard;
+            if (pm != null && !s.ProcessGuard) { StopProcessGuard(); Logger.Info("[core] process guard stopped (off in settings)."); }
+            else if (pm != null) pm.UpdateSettings(s, s.BuildScanConfig(true));
+            else if (s.ProcessGuard) StartProcessGuard(s);
         }
 
         private string VdbTag()
@@ -416,7 +461,8 @@ namespace BrateLin.Service
 
         public void Dispose()
         {
-            _stop = true;
+            // Taken under the settings lock: a settings change being applied ends first, none follows.
+            lock (_settingsLock) _stop = true;
             try { _wake.Set(); } catch { }
             foreach (var w in _watchers) { try { w.EnableRaisingEvents = false; w.Dispose(); } catch { } }
             _watchers.Clear();

@@ -82,8 +82,8 @@ namespace BrateLin.Service
             }
         }
 
-        // Settings changed in the UI: the running orchestrator is re-armed with them, or stopped
-        // when the vault was switched off (schedule time and day are read live on each tick);
+        // Settings changed in the UI: the running orchestrator is re-armed with them, or stopped and
+        // cleared as at service stop when the vault was switched off (schedule time and day are read live on each tick);
         // with none running, the vault switched on starts as it does at service start.
         private string VaultApply()
         {
@@ -93,6 +93,7 @@ namespace BrateLin.Service
             if (v == null && s.RansomVaultEnabled) AntivirusCore.StartVault(s, _log);
             else if (s.RansomVaultEnabled)
                 v.Start(BrateLinSettings.DataDir, s.RansomVaultUseVss, s.RansomVaultUseVhdx, s.RansomVaultIntervalHours);
+            else AntivirusCore.StopVault();
             _log("[scan-pipe] vault settings applied (enabled=" + s.RansomVaultEnabled + ").");
             return "{\"type\":\"vault-apply\",\"ok\":true,\"enabled\":" + (s.RansomVaultEnabled ? "true" : "false") + "}";
         }
