@@ -61,6 +61,9 @@ namespace MisaTro.AntiMalware
                 return;
             }
 
+            // An unlock left by a main window that never closed (killed) is not taken over.
+            string unlocked = Path.Combine(BrateLinSettings.DataDir, "admin-unlocked.flag");
+            try { File.Delete(unlocked); } catch { }
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             var main = new MainWindow();
             MainWindow = main;
@@ -74,7 +77,7 @@ namespace MisaTro.AntiMalware
                 var ask = new AdminPasswordWindow { Owner = main };
                 ask.ShowDialog();
                 if (ask.Unlocked)
-                    main.Closed += delegate { try { File.Delete(Path.Combine(BrateLinSettings.DataDir, "admin-unlocked.flag")); } catch { } };
+                    main.Closed += delegate { try { File.Delete(unlocked); } catch { } };
             }
             if (quick) main.Bridge.OpenScanWindow("quick", "");
         }

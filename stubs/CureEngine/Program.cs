@@ -6,7 +6,8 @@
 // an infected file as it is and reports it still infected.
 //   TQCure32.exe scan|cure <file>             TQCURE|<verb>|clean|  or  TQCURE|<verb>|infected|<name>
 //                                             (TQCURE|<verb>|error| when the file cannot be scanned)
-//   CureCheck.exe --stream <file|folder>...   SFIND|<n>|infected|<name>|<path> for each infected file,
+//   CureCheck.exe --stream <file|folder>...   SFIND|<n>|<verdict>|<name>|<path> for each infected file (verdict
+//                                             "expiro" for that family, which the Expiro repair asks for, else "infected"),
 //                                             SPROG|<scanned> every 50 files, then SDONE|<scanned>|<found>
 // Exit code: 0 nothing found, 1 infected, 2 a usage or engine error.
 using System;
@@ -64,7 +65,8 @@ namespace BrateLin.Stubs
                 ScanResult r = engine.ScanFile(p);
                 scanned++;
                 if (r.Verdict == ScanVerdict.Infected)
-                    Console.WriteLine("SFIND|" + (++found) + "|infected|" + r.MalwareName + "|" + p);
+                    Console.WriteLine("SFIND|" + (++found) + "|" + (r.MalwareName.IndexOf("expiro", StringComparison.OrdinalIgnoreCase) >= 0 ? "expiro" : "infected")
+                                      + "|" + r.MalwareName + "|" + p);
                 else if (r.Verdict != ScanVerdict.Clean) Console.Error.WriteLine(r.RawJson);
                 if (scanned % 50 == 0) Console.WriteLine("SPROG|" + scanned);
             }

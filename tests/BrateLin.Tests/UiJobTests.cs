@@ -76,8 +76,8 @@ namespace BrateLin.Tests
         }
 
         // Job 7 with the cure engine beside the program (the stand-in in stubs/CureEngine): a folder
-        // scan posts the one infected file and a done line; a cure that cannot repair the file
-        // reports it failed and leaves the original in place.
+        // scan posts the one infected file and a done line; a cure, or an Expiro repair, that cannot
+        // repair the file reports it and leaves the original in place.
         [Fact]
         public void CureScanFindsTheInfectedFileAndAFailedCureLeavesIt()
         {
@@ -102,12 +102,19 @@ namespace BrateLin.Tests
                     Assert.Equal("{\"type\":\"cdone\",\"scanned\":2,\"found\":1}", done);
                     Assert.Equal("{\"status\":\"failed\",\"name\":\"EICAR-Test-File\",\"verdict\":\"infected\",\"undo\":true}", b.CureFileNow(f));
                     Assert.Equal(Eicar, File.ReadAllText(f));
+
+                    // The Expiro repair: a file the engine still finds as that family gets its original back.
+                    File.AppendAllText(D("engine", "tiq.db"), "\nVirus.Win32.Expiro.test|Virus|text|bl-expiro-sample\n");
+                    string host = Path.Combine(dir, "expiro-" + name);
+                    File.WriteAllText(host, "MZ host bl-expiro-sample");
+                    Assert.Equal("{\"status\":\"engine-cant-cure\",\"undo\":false}", b.CureExpiroTry(host));
+                    Assert.Equal("MZ host bl-expiro-sample", File.ReadAllText(host));
                 }
                 finally
                 {
                     if (Directory.Exists(dir)) Directory.Delete(dir, true);
                     string bk = Path.Combine(eagent, "cure-tool-backup");
-                    if (Directory.Exists(bk)) foreach (var x in Directory.GetFiles(bk, "*_" + name)) File.Delete(x);
+                    if (Directory.Exists(bk)) foreach (var x in Directory.GetFiles(bk, "*" + name)) File.Delete(x);
                 }
             }
         }
