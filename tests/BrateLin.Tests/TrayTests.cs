@@ -21,9 +21,12 @@ namespace BrateLin.Tests
             return d;
         }
 
+        // The test's writers take turns (a second writer is refused while one appends), as the
+        // engine's single writer does.
+        private static readonly object AppendGate = new object();
         private static void Append(string path, params string[] lines)
         {
-            File.AppendAllText(path, string.Join("\n", lines) + "\n");
+            lock (AppendGate) File.AppendAllText(path, string.Join("\n", lines) + "\n");
         }
 
         [Fact]

@@ -177,7 +177,8 @@ namespace BrateLin.Tests
             using (new MainUiTests.Keep(D("vdb-check-now.flag"), D("vdb-baseurl.txt"), D("vdb-events.log"), db, db + ".new", log,
                                         Path.Combine(e, "vdb-info.json"), Path.Combine(e, "vdb-status.json"), Path.Combine(e, "vdb-events.log"),
                                         Path.Combine(e, "vdb-check-now.flag"), Path.Combine(e, "vdb-reload-now.flag"),
-                                        Path.Combine(e, "vdb-pending.md5"), Path.Combine(e, "vdb-installed.md5"), Path.Combine(e, "vdb-build.txt")))
+                                        Path.Combine(e, "vdb-pending.md5"), Path.Combine(e, "vdb-installed.md5"), Path.Combine(e, "vdb-build.txt"),
+                                        Path.Combine(e, ".vdb-firstcheck.done")))
             using (var core = new AntivirusCore())
             using (var server = VdbUpdateTests.StartVdbServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tiq.db"), 1, served, out string url))
             {
