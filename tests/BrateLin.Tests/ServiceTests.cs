@@ -111,8 +111,8 @@ namespace BrateLin.Tests
                     Assert.True(WaitFor(() => ask() == 2u, 10000));
                     string bad = Path.Combine(root, "setup.com");
                     File.WriteAllText(bad, Eicar);
-                    Assert.True(WaitFor(() => !File.Exists(bad), 15000), "EICAR not removed");
-                    Assert.Contains(bad.Replace("\\", "\\\\"), QuarantineLog());
+                    // The quarantine log line follows the move.
+                    Assert.True(WaitFor(() => !File.Exists(bad) && QuarantineLog().Contains(bad.Replace("\\", "\\\\")), 15000), "EICAR not quarantined");
                 }
             }
             finally { try { Directory.Delete(root, true); } catch { } }
