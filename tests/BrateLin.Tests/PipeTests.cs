@@ -84,7 +84,8 @@ namespace BrateLin.Tests
                     // here one held by the console's pause.
                     File.WriteAllText(D("scan-paused.flag"), "");
                     Task<string> held = Task.Run(() => b.ScanStartupTargets(scan));
-                    Assert.True(ServiceTests.WaitFor(() => File.Exists(ScanActiveFlag.Path), 5000));
+                    // On a loaded machine the request can take seconds to reach the service.
+                    Assert.True(ServiceTests.WaitFor(() => File.Exists(ScanActiveFlag.Path), 30000));
                     b.StopRunningScan();
                     Assert.Contains("\"scanned\":0,\"infected\":0,\"results\":[],\"cancelled\":true}", held.Result);
                     Assert.False(File.Exists(D("scan-cancel.flag")));

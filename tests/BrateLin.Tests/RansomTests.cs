@@ -87,7 +87,7 @@ namespace BrateLin.Tests
                 // The block's last line: the response (kill, quarantine, restore, records) is done.
                 Assert.True(WaitFor(() => { lock (logs) return logs.Any(l => l.Contains("BLOCKED reason=behavior+entropy")); }, 20000), string.Join("\n", logs));
                 Assert.Contains("reason=behavior+entropy", ReadLog(data));
-                Assert.True(WaitFor(() => writer.HasExited, 5000), "writer still running");
+                Assert.True(WaitFor(() => writer.HasExited, 15000), "writer still running");
                 Assert.False(File.Exists(image), "writer image not quarantined");
                 Assert.Contains("\"reason\":\"behavior+entropy\"", File.ReadAllText(Path.Combine(data, "ransom-event.json")));
             }

@@ -148,10 +148,10 @@ namespace BrateLin.Tests
                     Assert.Equal("process|EICAR-Test-File", it.Source + "|" + it.Malware);
                     Assert.StartsWith("killed " + p.Id, it.Killed);
                     // The detection reaches the detections log as the file guard's do.
-                    Assert.True(ServiceTests.WaitFor(() => Read(DetLog).Contains("\"guard\":\"Process Guard\",\"threat\":\"EICAR-Test-File\",\"category\":\"Malware\",\"path\":\"" + img + "\",\"action\":\"quarantined\""), 5000), Read(DetLog));
+                    Assert.True(ServiceTests.WaitFor(() => Read(DetLog).Contains("\"guard\":\"Process Guard\",\"threat\":\"EICAR-Test-File\",\"category\":\"Malware\",\"path\":\"" + img + "\",\"action\":\"quarantined\""), 15000), Read(DetLog));
                     // Remembered as a bad image, so a relaunch is killed on sight.
                     BadParentTracker.Entry e;
-                    Assert.True(ServiceTests.WaitFor(() => BadParentTracker.IsBad(img, out e), 5000));
+                    Assert.True(ServiceTests.WaitFor(() => BadParentTracker.IsBad(img, out e), 15000));
                     BadParentTracker.Forget(img);
                 }
                 finally

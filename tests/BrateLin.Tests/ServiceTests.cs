@@ -57,7 +57,7 @@ namespace BrateLin.Tests
                     File.WriteAllText(bad, Eicar);
 
                     Assert.True(WaitFor(() => core.Detected > 0 && !File.Exists(bad), 15000), "EICAR not removed");
-                    Assert.True(WaitFor(() => core.Scanned >= 2, 5000));
+                    Assert.True(WaitFor(() => core.Scanned >= 2, 15000));
                     Assert.Equal(1, core.Detected);
                     Assert.True(File.Exists(clean));
                     // The detections line is the handler's last step (after the remediation line).

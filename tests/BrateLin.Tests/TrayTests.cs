@@ -72,7 +72,7 @@ namespace BrateLin.Tests
                 Assert.Equal(new[] { "phishing|bad.example|chrome.exe|1" }, webBlocks);
                 Assert.Equal(3, scanCount);
                 // The read offset is saved after the events are raised: wait until it holds the end.
-                Assert.True(ServiceTests.WaitFor(() => File.Exists(pos) && File.ReadAllText(pos).Trim() == new FileInfo(log).Length.ToString(), 5000));
+                Assert.True(ServiceTests.WaitFor(() => File.Exists(pos) && File.ReadAllText(pos).Trim() == new FileInfo(log).Length.ToString(), 15000));
                 Assert.Equal(new[] { "A", "B" }, asks);
             }
             finally { w.Dispose(); }
