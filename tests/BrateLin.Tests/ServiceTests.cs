@@ -62,7 +62,7 @@ namespace BrateLin.Tests
                     Assert.True(File.Exists(clean));
                     // The detections line is the handler's last step (after the remediation line).
                     string detLog = Path.Combine(BrateLinSettings.DataDir, "logs", "detections.jsonl");
-                    Assert.True(WaitFor(() => { try { return File.ReadAllText(detLog).Contains("incoming_download.txt"); } catch { return false; } }, 10000));
+                    Assert.True(WaitFor(() => { try { return File.ReadAllText(detLog).Contains(bad.Replace("\\", "\\\\")); } catch { return false; } }, 10000));
                     Assert.Contains(bad.Replace("\\", "\\\\"), QuarantineLog());
                     // Its remediation left the line the main window shows as the last one.
                     Assert.Contains("\"path\":\"" + bad + "\",\"threat\":\"EICAR-Test-File\",\"removed\":[", new MisaTro.AntiMalware.Bridge(null).GetLastRemediation());
