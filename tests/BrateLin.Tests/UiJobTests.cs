@@ -206,7 +206,8 @@ namespace BrateLin.Tests
                     // The staged checksum becomes the installed one with the promoted database.
                     Assert.Equal("0123456789abcdef0123456789abcdef", File.ReadAllText(Path.Combine(e, "vdb-installed.md5")));
                     Assert.Contains("[flag] manual reload requested", File.ReadAllText(log));
-                    Assert.Contains("\"numSigs\":" + (sigs + 1) + ",", b.GetVdbInfo());
+                    // The engine writes the database info just after it swaps the signatures in.
+                    Assert.True(ServiceTests.WaitFor(() => b.GetVdbInfo().Contains("\"numSigs\":" + (sigs + 1) + ","), 5000), b.GetVdbInfo());
                     // The check's status settles back to idle.
                     Assert.True(ServiceTests.WaitFor(() => b.GetUpdateStatus().Contains("\"status\":{\"phase\":\"idle\""), 10000));
                 }
