@@ -181,7 +181,8 @@ namespace BrateLin.Tests
                     File.AppendAllText(Path.Combine(Data, "kill-queue.jsonl"), "{\"ip\":\"203.0.113.7\",\"image\":\"" + img + "\",\"pid\":" + p.Id + "}\n");
                     File.AppendAllText(Path.Combine(Data, "dns-block.jsonl"),
                         "{\"domain\":\"ads.example\",\"cat\":\"ads\"}\n{\"domain\":\"login-verify.example\",\"cat\":\"phishing\"}\n");
-                    Assert.True(ServiceTests.WaitFor(() => Regex.Matches(added(), "web-block").Count >= 2, 15000), "no web-block lines");
+                    // On a loaded machine both lines took some 15 s to appear.
+                    Assert.True(ServiceTests.WaitFor(() => Regex.Matches(added(), "web-block").Count >= 2, 60000), "no web-block lines");
                     Assert.True(p.WaitForExit(3000));
                     Assert.False(File.Exists(img));
                     Assert.Contains(quar.GetItems(), i => i.OriginalPath == img && i.Source == "malicious-connection");
