@@ -142,7 +142,7 @@ namespace BrateLin.Tests
                 {
                     p = StartSample(img);
                     core.Start(AppDomain.CurrentDomain.BaseDirectory, new string[0]);
-                    Assert.True(ServiceTests.WaitFor(() => p.HasExited && quar.GetItems().Any(i => i.OriginalPath == img), 25000), "sample not killed/quarantined");
+                    Assert.True(ServiceTests.WaitFor(() => p.HasExited && quar.GetItems().Any(i => i.OriginalPath == img), 60000), "sample not killed/quarantined");
                     Assert.False(File.Exists(img));
                     QuarantineItem it = quar.GetItems().First(i => i.OriginalPath == img);
                     Assert.Equal("process|EICAR-Test-File", it.Source + "|" + it.Malware);

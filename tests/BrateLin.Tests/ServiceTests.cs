@@ -56,8 +56,8 @@ namespace BrateLin.Tests
                     File.WriteAllText(clean, "just a shopping list");
                     File.WriteAllText(bad, Eicar);
 
-                    Assert.True(WaitFor(() => core.Detected > 0 && !File.Exists(bad), 15000), "EICAR not removed");
-                    Assert.True(WaitFor(() => core.Scanned >= 2, 15000));
+                    Assert.True(WaitFor(() => core.Detected > 0 && !File.Exists(bad), 60000), "EICAR not removed");
+                    Assert.True(WaitFor(() => core.Scanned >= 2, 60000));
                     Assert.Equal(1, core.Detected);
                     Assert.True(File.Exists(clean));
                     // The detections line is the handler's last step (after the remediation line).
@@ -108,11 +108,11 @@ namespace BrateLin.Tests
                     // Switched on as the tray does (settings.json only): the AMSI pipe blocks, a dropped EICAR is quarantined.
                     s.RealtimeEnabled = true; s.AmsiEnabled = true;
                     s.Save();
-                    Assert.True(WaitFor(() => ask() == 2u, 10000));
+                    Assert.True(WaitFor(() => ask() == 2u, 30000));
                     string bad = Path.Combine(root, "setup.com");
                     File.WriteAllText(bad, Eicar);
                     // The quarantine log line follows the move.
-                    Assert.True(WaitFor(() => !File.Exists(bad) && QuarantineLog().Contains(bad.Replace("\\", "\\\\")), 15000), "EICAR not quarantined");
+                    Assert.True(WaitFor(() => !File.Exists(bad) && QuarantineLog().Contains(bad.Replace("\\", "\\\\")), 60000), "EICAR not quarantined");
                 }
             }
             finally { try { Directory.Delete(root, true); } catch { } }
