@@ -165,6 +165,21 @@ namespace MisaTro.AntiMalware
             catch { return false; }
         }
 
+        // The main window's start: an unlock left by a main window that never closed (killed) is
+        // not taken over, one that another running CALRITRO holds stays (the tray's test of the flag).
+        public static void ClearLeftoverAdminUnlock()
+        {
+            try
+            {
+                int self = Process.GetCurrentProcess().Id;
+                var ps = Process.GetProcessesByName("CALRITRO");
+                bool held = false;
+                foreach (var p in ps) { try { held |= p.Id != self; p.Dispose(); } catch { } }
+                if (!held) File.Delete(Path.Combine(BrateLinSettings.DataDir, "admin-unlocked.flag"));
+            }
+            catch { }
+        }
+
         // Appends a timestamped line to DataDir\logs\ui-debug.log.
         private static void Dbg(string msg)
         {

@@ -61,9 +61,8 @@ namespace MisaTro.AntiMalware
                 return;
             }
 
-            // An unlock left by a main window that never closed (killed) is not taken over.
             string unlocked = Path.Combine(BrateLinSettings.DataDir, "admin-unlocked.flag");
-            try { File.Delete(unlocked); } catch { }
+            Bridge.ClearLeftoverAdminUnlock();
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             var main = new MainWindow();
             MainWindow = main;

@@ -247,6 +247,23 @@ namespace BrateLin.Tests
                 Assert.False(File.Exists(flag));
                 Assert.True(Bridge.TryAdminUnlock("Pw-16"));
                 Assert.True(File.Exists(flag));
+                // A second main window's start leaves the unlock a running CALRITRO holds; one no
+                // running CALRITRO holds is cleared.
+                string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bl-ui-" + Guid.NewGuid().ToString("N"))).FullName;
+                string exe = Path.Combine(dir, "CALRITRO");
+                File.Copy("/bin/sleep", exe);
+                using (var open = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, "60") { UseShellExecute = false }))
+                {
+                    // Process.Start can return before the child has taken its new name.
+                    Assert.True(ServiceTests.WaitFor(() => System.Diagnostics.Process.GetProcessesByName("CALRITRO").Length > 0, 15000));
+                    Bridge.ClearLeftoverAdminUnlock();
+                    Assert.True(File.Exists(flag));
+                    open.Kill();
+                    open.WaitForExit();
+                }
+                Directory.Delete(dir, true);
+                Bridge.ClearLeftoverAdminUnlock();
+                Assert.False(File.Exists(flag));
             }
         }
     }
