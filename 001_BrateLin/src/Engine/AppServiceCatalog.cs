@@ -41,7 +41,7 @@ namespace BrateLin.Engine
         /// never change afterwards.
         /// </summary>
         private static readonly object _lock = new object();
-        private static List<CategoryDef> _categories;
+        private static volatile List<CategoryDef> _categories;
         private static Dictionary<string, ServiceDef> _byKey;
 
         public static List<CategoryDef> Categories
@@ -108,10 +108,10 @@ namespace BrateLin.Engine
                     if (!string.IsNullOrEmpty(json)) Parse(json, cats, byKey);
                 }
                 catch { /* fail safe — empty catalog means feature does nothing */ }
-                // _categories is assigned before _byKey, yet the unlocked fast path tests only
+                // _byKey is assigned before _categories because the unlocked fast path tests only
                 // _categories; the two assignments must stay inside the lock.
-                _categories = cats;
                 _byKey = byKey;
+                _categories = cats;
             }
         }
 
