@@ -83,6 +83,8 @@ namespace BrateLin.Engine
                 winRoot = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
                 if (c.StartsWith(@"\SystemRoot\", StringComparison.OrdinalIgnoreCase))
                     c = winRoot + c.Substring(@"\SystemRoot".Length);
+                else if (c.StartsWith(@"System32\", StringComparison.OrdinalIgnoreCase))
+                    c = Path.Combine(winRoot, c);
             }
             catch { }
 
@@ -141,7 +143,8 @@ namespace BrateLin.Engine
                 if (i < 0) continue;
                 int end = i + ext.Length;
                 int start = end - 1;
-                while (start > 0 && "\", ".IndexOf(full[start - 1]) < 0) start--;
+                string stops = end < full.Length && full[end] == '"' ? "\"" : "\", ";
+                while (start > 0 && stops.IndexOf(full[start - 1]) < 0) start--;
                 // The token runs back from the extension to the nearest space, comma or quote. For
                 // "rundll32.exe C:\x\a.dll,Entry" this yields "C:\x\a.dll".
                 string cand = full.Substring(start, end - start).Trim().Trim('"', ',');
@@ -348,11 +351,17 @@ namespace BrateLin.Engine
             var dirs = new List<string>();
             try
             {
-                // The parent of the current user's profile is taken as the folder that holds every
+                // The profiles folder named in ProfileList, or else the parent of the current
+                // user's profile, is taken as the folder that holds every
                 // profile. Each subfolder is assumed to follow the same Startup layout, and
                 // missing ones are skipped at 331.
-                string profiles = Path.GetDirectoryName(
-                    Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+                string profiles = null;
+                using (RegistryKey lm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (RegistryKey pl = lm.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList"))
+                    profiles = pl?.GetValue("ProfilesDirectory") as string;
+                if (string.IsNullOrEmpty(profiles))
+                    profiles = Path.GetDirectoryName(
+                        Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
                 if (profiles != null && Directory.Exists(profiles))
                     foreach (string d in Directory.GetDirectories(profiles))
                         dirs.Add(Path.Combine(d, @"AppData\Roaming\Microsoft\Windows\Start Menu\Programs\Startup"));
