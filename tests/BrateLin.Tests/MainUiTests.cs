@@ -69,6 +69,8 @@ namespace BrateLin.Tests
                 Assert.Equal("13:30", s.BmigAutoTime);
                 Assert.False(s.SysGuardPersistence);
                 Assert.False(s.UsbAutoScanOnInsertion);
+                // Not stored in the file: a file at the current version still loads with it on.
+                Assert.True(s.RansomGuardV2);
                 // The getters read the same file back.
                 Assert.Contains("\"monitor\":false", b.GetStartupSettings());
                 Assert.Contains("\"time\":\"13:30\"", b.GetAutoBackup());

@@ -720,7 +720,7 @@ namespace BrateLin.Engine
                 FullScanUseMft = false;
             }
             if (Version < 62) RansomGuardV2 = false;
-            if (Version < 63) RansomGuardV2 = true;
+            RansomGuardV2 = true;
             if (Version < 64) AppServiceLocalEnabled = true;
             if (Version < 65)
             {
