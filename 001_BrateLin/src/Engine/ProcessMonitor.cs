@@ -178,7 +178,7 @@ namespace BrateLin.Engine
 
             // The image-file verdict is checked before the memory scan. An infected file ends the
             // check here and memory is not scanned.
-            if (ScanImageFile(path)) { try { string kst; ProcessKiller.KillByPid(pid, out kst); } catch { } Interlocked.Increment(ref _cHits); return true; }
+            if (ScanImageFile(path)) { if (_settings == null || _settings.KillRunningMalware) { try { string kst; ProcessKiller.KillByPid(pid, out kst); } catch { } } Interlocked.Increment(ref _cHits); return true; }
 
             if (_settings != null && _settings.ScanProcessMemory)
             {
