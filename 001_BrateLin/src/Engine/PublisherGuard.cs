@@ -51,7 +51,7 @@ namespace BrateLin.Engine
                 // matched there is also checked online for revocation.
                 if (sig != null && sig.IsValid && !string.IsNullOrEmpty(sig.Thumbprint))
                 {
-                    bool partner = PartnerThumbprints.Contains(sig.Thumbprint);
+                    bool partner = _enabled && PartnerThumbprints.Contains(sig.Thumbprint);
                     var ws = _wlThumbs; bool admin = ws != null && ws.Contains(sig.Thumbprint);
                     if ((partner || admin)
                         && !SignatureInspector.IsRevoked(r.FilePath, sig.Thumbprint))
