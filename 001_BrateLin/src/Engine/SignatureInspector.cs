@@ -128,6 +128,7 @@ namespace BrateLin.Engine
                 bool hit;
                 if (_revoked.TryGetValue(thumbprint, out hit)) return hit;
                 bool revoked = false;
+                bool unknown = false;
                 using (var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(exePath)))
                 using (var chain = new X509Chain())
                 {
@@ -140,10 +141,13 @@ namespace BrateLin.Engine
                     foreach (var st in chain.ChainStatus)
                     {
                         if ((st.Status & X509ChainStatusFlags.Revoked) != 0) { revoked = true; break; }
+                        if ((st.Status & (X509ChainStatusFlags.RevocationStatusUnknown | X509ChainStatusFlags.OfflineRevocation)) != 0) unknown = true;
                     }
                 }
-                // Only answers from a completed chain build are cached; an exception returns false
-                // without caching, so the next call tries again.
+                // Only answers from a completed chain build with a known revocation status are
+                // cached; an exception or unknown status returns false without caching, so the
+                // next call tries again.
+                if (!revoked && unknown) return false;
                 _revoked[thumbprint] = revoked;
                 return revoked;
             }
