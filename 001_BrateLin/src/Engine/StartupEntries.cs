@@ -224,8 +224,9 @@ namespace BrateLin.Engine
             try
             {
                 if (!string.IsNullOrEmpty(exe) && OwnFileGuard.IsOwn(exe)) return true;
-                // Any name containing "MisaTro" counts as own, whatever its target.
-                if (!string.IsNullOrEmpty(name) && name.IndexOf("MisaTro", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                // A name containing "MisaTro" counts as own only when its target is an own file.
+                if (!string.IsNullOrEmpty(name) && name.IndexOf("MisaTro", StringComparison.OrdinalIgnoreCase) >= 0
+                    && !string.IsNullOrEmpty(exe) && OwnFileGuard.IsOwn(exe)) return true;
             }
             catch { }
             return false;
