@@ -231,9 +231,9 @@ namespace BrateLin.Engine
             if (tl.Contains(@"\program files\") || tl.Contains(@"\program files (x86)\")) return true;
             // ProgramData\Microsoft is treated as trusted.
             if (tl.Contains(@"\programdata\microsoft\")) return true;
-            // Anything else under \windows\ is trusted, except the temp, debug and tasks
+            // Anything else under a drive's \windows\ root is trusted, except the temp, debug and tasks
             // subfolders.
-            if (tl.Contains(@"\windows\") && !tl.Contains(@"\windows\temp\") && !tl.Contains(@"\windows\debug\") && !tl.Contains(@"\windows\tasks\")) return true;
+            if (tl.Contains(@":\windows\") && !tl.Contains(@"\windows\temp\") && !tl.Contains(@"\windows\debug\") && !tl.Contains(@"\windows\tasks\")) return true;
             return false;
         }
 
