@@ -123,7 +123,7 @@ namespace BrateLin.Engine
             name = name.Trim().TrimStart('.', ':', ' ');
 
             // tokenize: e.g. "Win32.Trojan.Ransom.Foo.Gen" or "Trojan:JS/Agent.XYZ!tr" or "VBS.CoinMiner.gen"
-            var tokens = name.Split(new[] { '.', ':' }, StringSplitOptions.RemoveEmptyEntries)
+            var tokens = name.Split(new[] { '.', ':', '/', '!' }, StringSplitOptions.RemoveEmptyEntries)
                                .Select(t => t.Trim()).Where(t => t.Length > 0).ToList();
             // A name that was only a prefix or only separators is reported as a generic suspicious
             // item.
