@@ -274,7 +274,7 @@ namespace BrateLin.Service
                         Detections.Log("Script Guard", r.MalwareName, Detections.Category(r.MalwareName),
                                        displayPath ?? "(in-memory script)", audit ? "Audited" : "Blocked");
                         if (!audit) NotifyBlock(r.MalwareName, displayPath, BuildScriptPreview(content));
-                        if (!audit) TryQuarantineFromAmsi(r, scriptPath);
+                        if (!audit && FileMatchesVerdict(scriptPath, amsiConfig)) TryQuarantineFromAmsi(r, scriptPath);
                         // Fileless **evasion** (AMSI-bypass / reflective-loader) has no on-disk
                         // script for the quarantine path to land on — the host that ran it is still
                         // live. Kill it: it's the attacker's code, not a system component. Gated to a
@@ -422,6 +422,22 @@ namespace BrateLin.Service
         private static string ResolveScriptPath(string contentName, int callerPid)
         {
             return ResolveReachablePath(contentName) ?? ResolveScriptFromCaller(callerPid);
+        }
+
+        // The on-disk file itself must carry a detection before it is acted on.
+        private bool FileMatchesVerdict(string path, string amsiConfig)
+        {
+            try
+            {
+                if (path == null) return false;
+                var fi = new FileInfo(path);
+                if (!fi.Exists || fi.Length > HardMaxBytes) return false;
+                byte[] data = File.ReadAllBytes(path);
+                if (_engine.ScanBuffer(data, amsiConfig, path).Verdict == ScanVerdict.Infected) return true;
+                byte[] asUtf8 = MaybeUtf16ToUtf8(data);
+                return asUtf8 != null && _engine.ScanBuffer(asUtf8, amsiConfig, path).Verdict == ScanVerdict.Infected;
+            }
+            catch { return false; }
         }
 
         private static string GetProcessCommandLine(int pid)
@@ -715,14 +731,16 @@ namespace BrateLin.Service
                     {
                         try { BadParentTracker.Track(img, malwareName ?? "AmsiParent"); } catch { }
                     }
-                    // Remediate the host image according to remediation policy (persistence
-                    // cleanup, reboot-delete when removal can't complete now).
-                    if (!string.IsNullOrEmpty(img))
+                    // Remediate the host image according to remediation policy; a script host is
+                    // left alone. The image only sent the scripts and is not known to be malware
+                    // itself, so its hooks are removed only once its file is gone, and the file
+                    // is not deleted.
+                    if (!string.IsNullOrEmpty(img) && !ProcessKiller.IsScriptHost(img))
                     {
                         try
                         {
                             var pol = RemediationPolicy.FromSettings(Settings, forceOn: true);
-                            var rr = JrRemediate.ForFile(img, malwareName, knownOurs: true, pol, (Action<string>)Logger.Info);
+                            var rr = JrRemediate.ForFile(img, malwareName, knownOurs: false, pol, (Action<string>)Logger.Info);
                             if (rr != null && rr.Removed.Count > 0) Logger.Info("[amsi-parent-kill] parent-image persistence cleaned: " + rr.Summary());
                             if (rr != null && rr.RebootNeeded) Logger.Info("[amsi-parent-kill] parent image queued for reboot-delete: " + img);
                         }
