@@ -407,7 +407,7 @@ namespace BrateLin.Service.BackupMigrate
             try
             {
                 // Re-enable inheritance and give Users read + execute back.
-                Icacls(dir, "/inheritance:e /grant \"Users\":(OI)(CI)RX /T /C /Q");
+                Icacls(dir, "/inheritance:e /grant *S-1-5-32-545:(OI)(CI)RX /T /C /Q");
                 if (log != null) log("[bmig] unlocked backup folder: " + dir);
             }
             catch (Exception ex) { if (log != null) log("[bmig] unlock folder failed: " + ex.Message); }
