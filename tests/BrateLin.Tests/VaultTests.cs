@@ -129,6 +129,9 @@ namespace BrateLin.Tests
         {
             File.WriteAllText(Src("letter.docx"), "dear reader");
             File.WriteAllText(Src(Path.Combine("sub", "photo.jpg")), "pixels");
+            // A user's own .enc and .meta files are data like any other in a plain package.
+            File.WriteAllText(Src("keys.enc"), "key list");
+            File.WriteAllText(Src("notes.meta"), "own notes");
             string dest = Path.Combine(_root, "pkgs");
             string job = "{\"name\":\"Test pkg\",\"dest\":" + Json(dest) + ",\"encrypt\":false,"
                        + "\"accounts\":[],\"additional\":[" + Json(_src) + "]}";
@@ -152,6 +155,8 @@ namespace BrateLin.Tests
             Assert.Null(seen[seen.Count - 1].Error);
             Assert.Equal("dear reader", File.ReadAllText(Path.Combine(outDir, "letter.docx")));
             Assert.Equal("pixels", File.ReadAllText(Path.Combine(outDir, "sub", "photo.jpg")));
+            Assert.Equal("key list", File.ReadAllText(Path.Combine(outDir, "keys.enc")));
+            Assert.Equal("own notes", File.ReadAllText(Path.Combine(outDir, "notes.meta")));
         }
 
         private static string Json(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";

@@ -476,13 +476,13 @@ namespace BrateLin.Service.BackupMigrate
 
                     foreach (var f in SafeWalk(srcDir))
                     {
-                        // .meta files are change-detection bookkeeping for the backup side and are
-                        // never restored.
-                        if (f.EndsWith(".meta", StringComparison.OrdinalIgnoreCase)) continue;
-                        bool isEnc = f.EndsWith(EncExt, StringComparison.OrdinalIgnoreCase) || f.EndsWith(".enc", StringComparison.OrdinalIgnoreCase);
+                        // A .meta file beside its data file is change-detection bookkeeping for the
+                        // backup side and is never restored.
+                        if (f.EndsWith(".meta", StringComparison.OrdinalIgnoreCase) && File.Exists(f.Substring(0, f.Length - ".meta".Length))) continue;
+                        bool isEnc = encrypted && (f.EndsWith(EncExt, StringComparison.OrdinalIgnoreCase) || f.EndsWith(".enc", StringComparison.OrdinalIgnoreCase));
                         string encExtUsed = f.EndsWith(EncExt, StringComparison.OrdinalIgnoreCase) ? EncExt : (f.EndsWith(".enc", StringComparison.OrdinalIgnoreCase) ? ".enc" : null);
                         // An encrypted package restores only suffixed files and a plain package
-                        // only unsuffixed ones, so a file is never decrypted that was not
+                        // restores every file as stored, so a file is never decrypted that was not
                         // encrypted, or copied raw when it was.
                         if (encrypted && !isEnc) continue;       // only valid-encrypted files in an encrypted package
                         if (!encrypted && isEnc) continue;
