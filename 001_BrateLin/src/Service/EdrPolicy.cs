@@ -335,9 +335,10 @@ namespace BrateLin.Service
             v = null;
             int i = t.IndexOf("\"" + k + "\"", StringComparison.Ordinal); if (i < 0) return false;
             int c = t.IndexOf(':', i); if (c < 0) return false;
-            // The value is taken from the first quote after the colon to the next quote, with no
-            // escape handling. A non-string value makes this reach into later text.
-            int q1 = t.IndexOf('"', c); if (q1 < 0) return false;
+            // The value is taken from the quote directly after the colon to the next quote, with no
+            // escape handling. A non-string value is rejected.
+            int q1 = c + 1; while (q1 < t.Length && char.IsWhiteSpace(t[q1])) q1++;
+            if (q1 >= t.Length || t[q1] != '"') return false;
             int q2 = t.IndexOf('"', q1 + 1); if (q2 < 0) return false;
             v = t.Substring(q1 + 1, q2 - q1 - 1);
             return true;
