@@ -103,6 +103,9 @@ namespace BrateLin.Tests
                 Assert.False(File.Exists(Path.Combine(console, "events.jsonl")));
                 Assert.False(File.Exists(flag));
                 Assert.Contains("\"ok\":false", File.ReadAllText(synced));
+                // netsh cannot run here: isolation says so and records no isolated state.
+                Assert.Equal("failed", HostIsolation.Isolate(cfg.ConsoleUrl, m => { lock (log) log.Add(m); }));
+                Assert.False(HostIsolation.IsIsolated);
             }
             finally { try { stub.Kill(); } catch { } stub.Dispose(); }
         }

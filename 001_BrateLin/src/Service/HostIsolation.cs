@@ -91,7 +91,7 @@ namespace BrateLin.Service
                 }
             }
             catch { }
-            if (ips.Count == 0) ips.Add("0.0.0.0");
+            if (ips.Count == 0) throw new InvalidOperationException("console address could not be resolved");
             return ips;
         }
 
@@ -103,12 +103,13 @@ namespace BrateLin.Service
                 using (var p = Process.Start(si))
                 {
                     // Both streams are drained before waiting so that netsh cannot block on a full
-                    // pipe. The 8 s wait result is ignored.
+                    // pipe. A timeout or a non-zero exit code counts as a failure.
                     p.StandardOutput.ReadToEnd(); p.StandardError.ReadToEnd();
-                    p.WaitForExit(8000);
+                    if (!p.WaitForExit(8000)) throw new TimeoutException("netsh timed out");
+                    if (p.ExitCode != 0) throw new InvalidOperationException("netsh exit code " + p.ExitCode);
                 }
             }
-            catch (Exception ex) { if (!quiet) log("[edr] netsh failed (" + args + "): " + ex.Message); }
+            catch (Exception ex) { if (!quiet) { log("[edr] netsh failed (" + args + "): " + ex.Message); throw; } }
         }
     }
 }
