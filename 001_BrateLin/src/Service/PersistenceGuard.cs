@@ -233,13 +233,15 @@ namespace BrateLin.Service
 
                 // Point 38 — stop crying wolf on legitimate Windows autostart. A newly
                 // registered service whose image is a signed file under the Windows directory
-                // is the OS installing its own components. Skip it.
-                if (w.IsServiceKey && IsStockWindowsService(val))
+                // is the OS installing its own components. Skip it, unless the image is a host
+                // that runs someone else's code (cmd, powershell, rundll32, ...).
+                if (w.IsServiceKey && !ProcessKiller.IsForceKillableHost(ResolveServiceImage(val)) && IsStockWindowsService(val))
                     continue;
 
                 // Same rule for Run-key/RunOnce autostarts: a program with a valid Microsoft
-                // signature registering itself there is not a persistence attack to announce.
-                if (!w.IsServiceKey && IsTrustedMicrosoftAutostart(val))
+                // signature registering itself there is not a persistence attack to announce,
+                // unless it is such a host.
+                if (!w.IsServiceKey && !ProcessKiller.IsForceKillableHost(ResolveServiceImage(val)) && IsTrustedMicrosoftAutostart(val))
                     continue;
 
                 Report(name, val, w.Location, w.IsServiceKey);
@@ -275,10 +277,10 @@ namespace BrateLin.Service
                 string path = ResolveServiceImage(value);
                 if (string.IsNullOrEmpty(path) || !File.Exists(path)) return false;
                 SignerInfo s = SignatureInspector.Inspect(path);
-                // The check is a substring match on the publisher name, not an exact publisher
-                // identity.
+                // The check is an exact match on the publisher name.
                 return s != null && s.IsValid && !string.IsNullOrEmpty(s.Publisher)
-                    && s.Publisher.IndexOf("Microsoft", StringComparison.OrdinalIgnoreCase) >= 0;
+                    && (string.Equals(s.Publisher, "Microsoft Corporation", StringComparison.OrdinalIgnoreCase)
+                        || string.Equals(s.Publisher, "Microsoft Windows", StringComparison.OrdinalIgnoreCase));
             }
             catch { return false; }
         }
