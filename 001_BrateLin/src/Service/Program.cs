@@ -261,9 +261,10 @@ namespace BrateLin.Service
                 // named in the log and detection record but left running.
                 if (!string.IsNullOrEmpty(image) && KillProcEnabled())
                 {
-                    killed = KillAndQuar(image, pid, "site " + dom, out quar);
                     // The parent is looked up live, because DNS events carry no parent pid.
-                    if (TryKillParent(ProcessKiller.GetParentPid(pid), "site " + dom)) killed = true; // dropper parent
+                    int ppid = ProcessKiller.GetParentPid(pid);
+                    killed = KillAndQuar(image, pid, "site " + dom, out quar);
+                    if (TryKillParent(ppid, "site " + dom)) killed = true; // dropper parent
                 }
                 _log("[killproc] domain " + dom + " <- " + procDisp + " (killed=" + killed + " quar=" + quar + ")");
                 try { BrateLin.Engine.Detections.Log("Web Guard", "Malicious site blocked — " + (killed ? "program stopped" : "named"), "Malware", string.IsNullOrEmpty(image) ? dom : image, killed ? "killed" : "blocked"); } catch {}
