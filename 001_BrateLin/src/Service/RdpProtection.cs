@@ -103,6 +103,8 @@ namespace BrateLin.Service
                             // The reader runs newest first (ReverseDirection), so the first record
                             // at or below the bookmark means every older record was already
                             // handled; RecordIds rise monotonically within the log.
+                            // Newest record below the bookmark: the log was cleared and numbering restarted.
+                            if (read == 1 && rid < _lastRecordId) { _lastRecordId = 0; maxSeenInRun = 0; }
                             if (rid <= _lastRecordId) break; // reached the last processed event → stop
                             if (rid > maxSeenInRun) maxSeenInRun = rid;
 
