@@ -87,7 +87,12 @@ namespace BrateLin.Service
                 logDays = cfg.LogRetentionDays;
                 qDays   = cfg.QuarantineRetentionDays;
             }
-            catch { logDays = 30; qDays = 30; }
+            catch (Exception ex)
+            {
+                // Without readable settings the quarantine purge is skipped this pass.
+                _log("[retention] settings load failed: " + ex.Message);
+                logDays = 30; qDays = 0;
+            }
             TrimLogs(logDays);
             PurgeQuarantine(qDays);
         }
