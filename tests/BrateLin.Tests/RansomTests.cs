@@ -188,6 +188,19 @@ namespace BrateLin.Tests
 
                 Assert.Equal(1, r.Restored);
                 Assert.Equal(original, File.ReadAllText(doc));
+
+                // Changed again after the 15-minute window: the new copy replaces the old one.
+                var first = rc.TryGet(doc);
+                first.CachedAtUtc = DateTime.UtcNow.AddMinutes(-20);
+                string second = WriteText(doc, 300);
+                File.SetLastWriteTimeUtc(doc, DateTime.UtcNow.AddHours(-1));
+                rc.OnFileChanged(doc);
+                Assert.True(WaitFor(() => rc.TryGet(doc) != first, 20000), "not snapped again");
+                eventTime = DateTime.UtcNow;
+                Thread.Sleep(50);
+                WriteRandom(doc, new Random(4));
+                Assert.Equal(1, RollbackRestore.Restore(rc, eventTime, null, null).Restored);
+                Assert.Equal(second, File.ReadAllText(doc));
             }
             finally { rc.Stop(); Cleanup(root); }
         }

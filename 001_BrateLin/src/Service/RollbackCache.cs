@@ -280,13 +280,16 @@ namespace BrateLin.Service
                     existing.CachedAtUtc = now; // touch TTL, don't drop backup coverage
                     return;
                 }
-                // File modified since — re-snap; the old .bak is deleted only
-                // after the new copy succeeded.
+                // File modified since — re-snap; an old .bak under another name
+                // is deleted only after the new copy succeeded.
                 ManifestEntry refresh;
                 long ob;
                 if (SnapCopy(full, fi, key, out refresh, out ob))
                 {
-                    try { File.Delete(Path.Combine(_cacheDir, existing.CachedFilename)); } catch { }
+                    if (!string.Equals(existing.CachedFilename, refresh.CachedFilename, StringComparison.OrdinalIgnoreCase))
+                    {
+                        try { File.Delete(Path.Combine(_cacheDir, existing.CachedFilename)); } catch { }
+                    }
                     // SnapCopy already added the new size, so subtracting the old size leaves only
                     // the difference. For example, 10 MB replaced by 12 MB adds a net 2 MB.
                     Interlocked.Add(ref _totalCachedBytes, -existing.OriginalBytes);
