@@ -24,8 +24,12 @@ namespace BrateLin.Service
                 if (string.IsNullOrEmpty(dir)) return false;
                 // A quote cannot occur in a valid path and would break out of the quoted argument.
                 if (dir.IndexOf('"') >= 0) return false;
-                // Solely enforced by the bare folder NAME (last path segment) — not any parent.
-                string name = System.IO.Path.GetFileName(dir.TrimEnd('\\')).ToLowerInvariant();
+                // A volume root is refused, since the protected folders live directly under it.
+                string trimmed = dir.TrimEnd('\\');
+                string root = System.IO.Path.GetPathRoot(dir);
+                if (!string.IsNullOrEmpty(root) && string.Equals(root.TrimEnd('\\'), trimmed, StringComparison.OrdinalIgnoreCase)) return false;
+                // Otherwise enforced by the bare folder NAME (last path segment) — not any parent.
+                string name = System.IO.Path.GetFileName(trimmed).ToLowerInvariant();
                 // Only the last segment is compared, so a protected name anywhere else in the path
                 // does not block the unlock.
                 if (name == "system volume information" || name == "$recycle.bin" ||
@@ -37,6 +41,8 @@ namespace BrateLin.Service
                     string sysDir = Environment.GetFolderPath(System.Environment.SpecialFolder.Windows);
                     // Anything under the Windows folder never qualifies.
                     if (!string.IsNullOrEmpty(sysDir) && dir.StartsWith(sysDir, StringComparison.OrdinalIgnoreCase)) return false;
+                    // A parent of the Windows folder would reach it through the recursive changes.
+                    if (!string.IsNullOrEmpty(sysDir) && sysDir.StartsWith(trimmed + "\\", StringComparison.OrdinalIgnoreCase)) return false;
                 }
                 catch { }
 
