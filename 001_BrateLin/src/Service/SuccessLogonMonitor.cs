@@ -137,9 +137,9 @@ namespace BrateLin.Service
         // Pre-compiled regexes for the 4624 event description text.
         static readonly Regex RxIp    = new Regex(@"Source Network Address:\s*(\S+)",        RegexOptions.Compiled);
         /// <summary>
-        /// The first "Account Name" in the description is taken.
+        /// The first "Account Name" after "New Logon:" in the description is taken.
         /// </summary>
-        static readonly Regex RxUser  = new Regex(@"Account Name:\s*(\S+)\s",                RegexOptions.Compiled);
+        static readonly Regex RxUser  = new Regex(@"New Logon:[\s\S]*?Account Name:\s*(\S+)\s", RegexOptions.Compiled);
         static readonly Regex RxWs    = new Regex(@"Workstation Name:\s*(\S+)",              RegexOptions.Compiled);
         static readonly Regex RxType  = new Regex(@"Logon Type:\s*(\d+)",                   RegexOptions.Compiled);
         static readonly Regex RxAuth  = new Regex(@"Authentication Package:\s*(\S+)",       RegexOptions.Compiled);
