@@ -153,6 +153,7 @@ namespace BrateLin.Tests
             sb.Append(@"scan C:\Users\alice\Documents\a.doc and /home/bob/.ssh/id").Append('\n');
             sb.Append("{\"token\":\"tok-991\",\"Password\":\"pw-77\"} password=hunter22 pwd=ab\n");
             sb.Append("card 4111 1111 1111 1111 paid\n");
+            sb.Append("{\"path\":\"C:\\\\Users\\\\carol\\\\x.exe\"}\n");
             for (int i = 0; i < 60; i++) sb.Append(Guid.NewGuid().ToString("N")).Append('\n');
             File.WriteAllText(Path.Combine(_dir, "logs", "bratelin.log"), sb.ToString());
 
@@ -164,7 +165,7 @@ namespace BrateLin.Tests
                 Assert.NotNull(z.GetEntry("state/usb-scan-state-E.json"));
                 using (var r = new StreamReader(z.GetEntry("logs/bratelin.log").Open())) text = r.ReadToEnd();
             }
-            foreach (string secret in new[] { "alice", "bob", "tok-991", "pw-77", "hunter22", "4111 1111" })
+            foreach (string secret in new[] { "alice", "bob", "carol", "tok-991", "pw-77", "hunter22", "4111 1111" })
                 Assert.DoesNotContain(secret, text);
             Assert.Contains(@"C:\Users\<USER>\Documents", text);
             Assert.Contains("pwd=ab", text);

@@ -77,9 +77,9 @@ namespace BrateLin.Service.Telemetry
                     // JSONL events
                     AddDeltaLog(zip, "state/usb_events.jsonl", Path.Combine(_dataDir, "usb_events.jsonl"), positions, newPositions, forceFullLogs);
                     AddDeltaLog(zip, "state/ip-activity.jsonl", Path.Combine(_dataDir, "IpGuard", "ip-activity.jsonl"), positions, newPositions, forceFullLogs);
-                    AddDeltaLog(zip, "state/webprotect-totals.json", Path.Combine(_dataDir, "WebProtect", "webprotect-totals.json"), positions, newPositions, forceFullLogs);
+                    AddFullFileScrubbed(zip, "state/webprotect-totals.json", Path.Combine(_dataDir, "WebProtect", "webprotect-totals.json"));
                     AddDeltaLog(zip, "state/webprotect-activity.jsonl", Path.Combine(_dataDir, "WebProtect", "activity.jsonl"), positions, newPositions, forceFullLogs);
-                    AddDeltaLog(zip, "state/vault-status.json", Path.Combine(_dataDir, "vault-status.json"), positions, newPositions, forceFullLogs);
+                    AddFullFileScrubbed(zip, "state/vault-status.json", Path.Combine(_dataDir, "vault-status.json"));
                     AddDeltaLog(zip, "state/vault-log.jsonl", Path.Combine(_dataDir, "vault-log.jsonl"), positions, newPositions, forceFullLogs);
                     AddDeltaLog(zip, "state/vault-history.jsonl", Path.Combine(_dataDir, "vault-history.jsonl"), positions, newPositions, forceFullLogs);
                     
@@ -211,6 +211,7 @@ namespace BrateLin.Service.Telemetry
                     return;
                 }
 
+                long newOffset = lastOffset;
                 // The share flags allow opening a file that the writing process still holds open
                 // for writing or deleting.
                 using (var fs = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
@@ -235,10 +236,11 @@ namespace BrateLin.Service.Telemetry
 
                     var e = zip.CreateEntry(entry, CompressionLevel.Optimal);
                     using (var os = e.Open()) os.Write(scrubbed, 0, scrubbed.Length);
+                    newOffset = lastOffset + total;
                 }
-                // The length comes from the FileInfo taken before the file was opened, so bytes
-                // appended after that point are left for the next bundle.
-                next[source] = fi.Length;
+                // The offset advances only by the bytes actually read, so data past the read cap
+                // or appended later is left for the next bundle.
+                next[source] = newOffset;
             }
             catch (Exception ex) { _log("[telemetry] add " + entry + " failed: " + ex.Message); }
         }
@@ -382,7 +384,7 @@ namespace BrateLin.Service.Telemetry
         /// characters, becomes &lt;USER&gt;. For example, C:\Users\jdoe\x becomes
         /// C:\Users\&lt;USER&gt;\x.
         /// </summary>
-        static readonly Regex UserPathRx = new Regex(@"([A-Za-z]:\\Users\\)([^\\/""'<>|:*?\r\n]{1,64})", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+        static readonly Regex UserPathRx = new Regex(@"([A-Za-z]:\\+Users\\+)([^\\/""'<>|:*?\r\n]{1,64})", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         static readonly Regex NixHomeRx = new Regex(@"(/home/)([^/\r\n]{1,64})", RegexOptions.Compiled);
         /// <summary>
         /// Only the value is replaced. Key names are matched case-insensitively, and a value longer
