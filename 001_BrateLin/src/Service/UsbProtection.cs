@@ -197,6 +197,7 @@ namespace BrateLin.Service
                     di.SetAccessControl(sec);
                 }
                 catch { }
+                try { File.SetAttributes(folder, FileAttributes.Normal); } catch { }
                 // The delete is recursive, so anything a worm managed to place inside the folder
                 // goes too. Any failure lands in the outer catch and returns false.
                 Directory.Delete(folder, recursive: true);
@@ -497,11 +498,11 @@ namespace BrateLin.Service
         {
             try
             {
-                var dir = Path.GetDirectoryName(filePath);
+                var dir = Path.GetDirectoryName(filePath)?.TrimEnd('\\');
                 // Accepts driveRoot with or without a trailing backslash.
-                // Path.GetDirectoryName("E:\x.exe") gives "E:\", which the first comparison
-                // matches once the root is trimmed to "E:", and the second comparison covers a
-                // directory returned without its trailing backslash.
+                // Path.GetDirectoryName("E:\x.exe") gives "E:\", which is trimmed to "E:" and the
+                // first comparison matches once the root is trimmed to "E:", and the second
+                // comparison covers a root given with its trailing backslash.
                 if (!string.Equals(dir, driveRoot.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)
                     && !string.Equals(dir + "\\", driveRoot, StringComparison.OrdinalIgnoreCase))
                     return false;
