@@ -287,7 +287,7 @@ namespace BrateLin.Service
             IEnumerable<string> all;
             // Enumeration is lazy: files are discovered while the loop runs, so a listed file may
             // be gone by the time it is reached.
-            try { all = Directory.EnumerateFiles(driveRoot, "*", SearchOption.AllDirectories); }
+            try { all = WeeklyRootSweep.SafeWalk(driveRoot); }
             catch { return 0; }
 
             foreach (string path in all)

@@ -250,7 +250,7 @@ namespace BrateLin.Service
         }
 
         /// <summary>Recursive walk that skips directories it cannot read.</summary>
-        static IEnumerable<string> SafeWalk(string root)
+        internal static IEnumerable<string> SafeWalk(string root)
         {
             // An explicit stack avoids deep recursion, and the order is depth-first.
             Stack<string> stack = new Stack<string>();
