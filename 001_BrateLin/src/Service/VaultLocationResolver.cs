@@ -105,7 +105,9 @@ namespace BrateLin.Service
                 if (Directory.Exists(oldParent) && !Directory.Exists(Path.Combine(chosenParent, "vault")))
                 {
                     log("[vault-loc] namespacing this machine's vault under " + MachineId() + " (was un-namespaced)");
-                    MoveVault(baseParent, chosenParent, log);
+                    var moveResult = MoveVault(baseParent, chosenParent, log);
+                    // Keep using the un-namespaced vault until it can be moved.
+                    if (moveResult != "moved") return baseParent;
                 }
             }
             catch (Exception ex) { log("[vault-loc] namespace-migrate error: " + ex.Message); }
