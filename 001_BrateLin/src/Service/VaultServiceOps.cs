@@ -728,6 +728,15 @@ namespace BrateLin.Service
             {
                 string dataDir = DataDir();
                 string parent = VaultLocationResolver.CurrentStoreParent(dataDir);
+                bool vhdx = false;
+                try { vhdx = BrateLinSettings.Load().RansomVaultUseVhdx; } catch { }
+                string vhdxPath = Path.Combine(dataDir, "vault.vhdx");
+                if (vhdx && File.Exists(vhdxPath))
+                {
+                    string mount = Path.Combine(dataDir, "vault-mnt");
+                    if (!VaultVhdxManager.EnsureMounted(vhdxPath, mount)) throw new IOException("vault.vhdx could not be mounted");
+                    parent = mount;
+                }
                 var eng = new VaultEngine(log);
                 eng.KeyDir = dataDir;
                 eng.Initialize(parent, enableVss: false);
