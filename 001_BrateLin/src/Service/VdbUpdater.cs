@@ -992,7 +992,7 @@ namespace BrateLin.Service
             try
             {
                 if (!BrateLin.Engine.ScanActiveFlag.IsSet()) ServiceHost.RequestSignatureReload("vdb-nf-install");
-                try { File.WriteAllText(Path.Combine(_engineDir, "vdb-reload-now.flag"), "1"); } catch { }
+                try { if (!BrateLin.Engine.ScanActiveFlag.IsSet()) File.WriteAllText(Path.Combine(_engineDir, "vdb-reload-now.flag"), "1"); } catch { }
             }
             catch { }
             Log($"[nf] staged build {latest} via {(applied ? "diff" : "full")} — reload requested (live on next tick).");
