@@ -583,9 +583,9 @@ namespace MisaTro.AntiMalware
             {
                 var dir = AppDomain.CurrentDomain.BaseDirectory ?? "";
                 var exe = Path.Combine(dir, "CureCheck.exe");
-                // Without CureCheck.exe, or on a timeout or exception, this returns false, so the
-                // caller reports "repaired".
-                if (!File.Exists(exe)) return false;
+                // Without CureCheck.exe, or on a timeout or exception, this returns true, so the
+                // caller restores the original rather than reporting "repaired".
+                if (!File.Exists(exe)) return true;
                 var psi = new ProcessStartInfo(exe, "--stream \"" + path + "\"")
                 {
                     UseShellExecute = false,
@@ -594,9 +594,11 @@ namespace MisaTro.AntiMalware
                     CreateNoWindow = true,
                     WorkingDirectory = dir
                 };
-                return (RunCapture(psi, 30000) ?? "").IndexOf("|expiro|", StringComparison.OrdinalIgnoreCase) >= 0;
+                var output = RunCapture(psi, 30000);
+                if (output == null) return true;
+                return output.IndexOf("|expiro|", StringComparison.OrdinalIgnoreCase) >= 0;
             }
-            catch { return false; }
+            catch { return true; }
         }
 
         public string CureQuarantineNow(string path)
