@@ -169,9 +169,9 @@ namespace MisaTro.AntiMalware
                 try
                 {
                     var resp = PipeRoundTrip("{\"op\":\"bmig-auto-run\"}", "bmig-backup");
-                    return resp ?? "{\"type\":\"bmig-backup\",\"ok\":true,\"state\":\"started\"}";
+                    return string.IsNullOrEmpty(resp) ? "{\"type\":\"bmig-backup\",\"ok\":false,\"error\":\"engine unavailable\"}" : resp;
                 }
-                catch { return "{\"type\":\"bmig-backup\",\"ok\":true,\"state\":\"started\"}"; }
+                catch (Exception ex) { return "{\"type\":\"bmig-backup\",\"ok\":false,\"error\":" + JsonStr(ex.Message) + "}"; }
             });
         }
         // Settings setters load the current settings before saving, so fields
