@@ -439,7 +439,7 @@ namespace MisaTro.AntiMalware
                 if (script.Length == 0) return "AMSI DLLs not found next to the app.";
                 // UseShellExecute is required for the "runas" verb to raise the UAC prompt; if the
                 // user declines, Process.Start throws and the message is returned.
-                Process.Start(new ProcessStartInfo("cmd.exe", "/c " + script)
+                Process.Start(new ProcessStartInfo("cmd.exe", "/s /c \"" + script + "\"")
                 {
                     UseShellExecute = true,
                     Verb = "runas",
