@@ -91,7 +91,7 @@ namespace BrateLin.Tray
         {
             try
             {
-                using (var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut))
+                using (var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous))
                 {
                     pipe.Connect(PingTimeoutMs);    // synchronous with timeout
                     // leaveOpen keeps the pipe alive until the outer using disposes it, so neither
@@ -101,7 +101,9 @@ namespace BrateLin.Tray
                     using (var reader = new StreamReader(pipe, Encoding.UTF8, false, 32, leaveOpen: true))
                     {
                         writer.WriteLine("PING");
-                        var resp = reader.ReadLine();
+                        var readTask = reader.ReadLineAsync();
+                        if (!readTask.Wait(PingTimeoutMs)) return false;
+                        var resp = readTask.Result;
                         return string.Equals(resp, "PONG", StringComparison.Ordinal);
                     }
                 }
