@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
 namespace BrateLin.Tray
@@ -42,7 +43,8 @@ namespace BrateLin.Tray
                                 string p = sub.GetValue("ExecutablePath") as string;
                                 if (string.IsNullOrEmpty(p)) continue;
                                 // Windows paths are case-insensitive, so the compare ignores case.
-                                if (!string.Equals(p, exePath, StringComparison.OrdinalIgnoreCase))
+                                if (!string.Equals(p, exePath, StringComparison.OrdinalIgnoreCase) &&
+                                    !string.Equals(ExpandKnownFolder(p), exePath, StringComparison.OrdinalIgnoreCase))
                                     continue;
                                 object cur = sub.GetValue("IsPromoted");
                                 // Writes only when the value is missing, not a DWORD, or not 1, so
@@ -69,6 +71,25 @@ namespace BrateLin.Tray
             }
             catch { }
             return null;
+        }
+
+        [DllImport("shell32.dll")]
+        private static extern int SHGetKnownFolderPath(ref Guid rfid, uint dwFlags, IntPtr hToken, out IntPtr ppszPath);
+
+        // Turns a stored path that begins with a known-folder identifier into a plain path.
+        private static string ExpandKnownFolder(string p)
+        {
+            int end = p.IndexOf('}');
+            Guid id;
+            if (p[0] != '{' || end < 0 || !Guid.TryParse(p.Substring(0, end + 1), out id)) return p;
+            IntPtr ptr;
+            int hr = SHGetKnownFolderPath(ref id, 0, IntPtr.Zero, out ptr);
+            try
+            {
+                if (hr != 0 || ptr == IntPtr.Zero) return p;
+                return Marshal.PtrToStringUni(ptr) + p.Substring(end + 1);
+            }
+            finally { Marshal.FreeCoTaskMem(ptr); }
         }
     }
 }
