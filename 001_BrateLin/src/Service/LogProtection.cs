@@ -165,7 +165,7 @@ namespace BrateLin.Service
                 if (string.IsNullOrEmpty(path) || !File.Exists(path)) return;
                 // /inheritance:r drops inherited entries and /grant:r replaces any explicit grants
                 // for the named accounts, leaving only these three.
-                RunIcacls("\"" + path + "\" /inheritance:r /grant:r SYSTEM:F Administrators:F Users:RX /C /Q");
+                RunIcacls("\"" + path + "\" /inheritance:r /grant:r SYSTEM:F *S-1-5-32-544:F *S-1-5-32-545:RX /C /Q");
             }
             catch (Exception ex) { log("[log-protect] rx-lock " + path + " failed: " + ex.Message); }
         }
@@ -176,7 +176,7 @@ namespace BrateLin.Service
             try
             {
                 if (string.IsNullOrEmpty(path) || !File.Exists(path)) return;
-                RunIcacls("\"" + path + "\" /inheritance:r /grant:r SYSTEM:F Administrators:F /C /Q");
+                RunIcacls("\"" + path + "\" /inheritance:r /grant:r SYSTEM:F *S-1-5-32-544:F /C /Q");
             }
             catch (Exception ex) { log("[log-protect] lock " + path + " failed: " + ex.Message); }
         }
@@ -220,7 +220,7 @@ namespace BrateLin.Service
                 Directory.CreateDirectory(dir);
                 // (OI)(CI) with /T spreads the two full-control entries to existing and future
                 // children.
-                RunIcacls("\"" + dir + "\" /inheritance:r /grant:r SYSTEM:(OI)(CI)F Administrators:(OI)(CI)F /T /C /Q");
+                RunIcacls("\"" + dir + "\" /inheritance:r /grant:r SYSTEM:(OI)(CI)F *S-1-5-32-544:(OI)(CI)F /T /C /Q");
             }
             catch (Exception ex) { log("[log-protect] lock dir " + dir + " failed: " + ex.Message); }
         }
@@ -237,7 +237,7 @@ namespace BrateLin.Service
                     // method returns without logging.
                     try { File.AppendAllText(path, string.Empty); } catch { return; }
                 }
-                RunIcacls("\"" + path + "\" /inheritance:r /grant:r SYSTEM:F Administrators:F /C /Q");
+                RunIcacls("\"" + path + "\" /inheritance:r /grant:r SYSTEM:F *S-1-5-32-544:F /C /Q");
             }
             catch (Exception ex) { log("[log-protect] lock file " + path + " failed: " + ex.Message); }
         }

@@ -731,7 +731,7 @@ namespace BrateLin.Service
                 var psi = new ProcessStartInfo
                 {
                     FileName = "icacls.exe",
-                    Arguments = "\"" + dir + "\" /inheritance:r /grant:r SYSTEM:F Administrators:F /T /C /Q",
+                    Arguments = "\"" + dir + "\" /inheritance:r /grant:r SYSTEM:F *S-1-5-32-544:F /T /C /Q",
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden,
                     UseShellExecute = false,

@@ -5,7 +5,7 @@ namespace BrateLin.Service
 {
     public static class VaultLockdown
     {
-        private const string System = "NT AUTHORITY\\SYSTEM";
+        private const string System = "*S-1-5-18";
 
         private const int IcaclsTimeoutMs = 30000; // never wait >30s for one icacls
 
@@ -21,7 +21,7 @@ namespace BrateLin.Service
             {
                 Icacls(dir, "/setowner \"" + System + "\" /T /C /Q", log);
                 Icacls(dir, "/inheritance:r /grant:r \"" + System + "\":(OI)(CI)F /T /C /Q", log);
-                Icacls(dir, "/remove:g \"BUILTIN\\Administrators\" \"BUILTIN\\Users\" \"Everyone\" \"Authenticated Users\" /T /C /Q", log);
+                Icacls(dir, "/remove:g *S-1-5-32-544 *S-1-5-32-545 *S-1-1-0 *S-1-5-11 /T /C /Q", log);
                 if (log != null) log("[vault-lock] locked to SYSTEM-only: " + dir);
             }
             catch (Exception ex) { if (log != null) log("[vault-lock] lock failed: " + ex.Message); }
@@ -36,8 +36,8 @@ namespace BrateLin.Service
             if (string.IsNullOrEmpty(dir)) return;
             try
             {
-                Icacls(dir, "/setowner \"BUILTIN\\Administrators\" /T /C /Q", log);
-                Icacls(dir, "/grant \"BUILTIN\\Administrators\":(OI)(CI)F \"" + System + "\":(OI)(CI)F /T /C /Q", log);
+                Icacls(dir, "/setowner *S-1-5-32-544 /T /C /Q", log);
+                Icacls(dir, "/grant *S-1-5-32-544:(OI)(CI)F \"" + System + "\":(OI)(CI)F /T /C /Q", log);
                 Icacls(dir, "/inheritance:e /T /C /Q", log);
                 if (log != null) log("[vault-lock] unlocked: " + dir);
             }
