@@ -2,7 +2,7 @@ using System.Windows;
 
 namespace MisaTro.AntiMalware
 {
-    // The two tool windows ToolWindows opens by name besides those in BrateLin/src/Bridge.cs:
+    // The two tool windows ToolWindows opens by name besides those in ToolWindows.cs:
     // "app-service" and "backup-migrate".
     public sealed class AppServiceWindow : Window
     {
