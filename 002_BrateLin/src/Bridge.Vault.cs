@@ -16,7 +16,7 @@ namespace MisaTro.AntiMalware
 {
     public partial class Bridge : IDisposable
     {
-        // ---- Phase 1: Backup & Restore actions ----
+        // ---- Backup & Restore actions ----
         public async Task<string> VaultBackupNow()
         {
             return await Task.Run(() =>
@@ -45,14 +45,14 @@ namespace MisaTro.AntiMalware
                 catch (Exception ex) { return "{\"error\":" + JsonStr(ex.Message) + "}"; }
             });
         }
-        // ---- End Phase 1 ----
+        // ---- End of Backup & Restore actions ----
 
         // ---- real-files restore UI: files come from the mirror manifest ----
         // The service writes vault-files.json (path, name, dir, cat, versions,
         // latestBytes, snapUtc, hash); this returns it as-is.
         public string GetVaultFiles(string query)
         {
-            // Phase 1: read the JSON manifest the service writes (no WMI/PowerShell)
+            // Read the JSON manifest the service writes (no WMI/PowerShell)
             try
             {
                 string manifest = Path.Combine(BrateLinSettings.DataDir, "vault-files.json");
@@ -68,7 +68,7 @@ namespace MisaTro.AntiMalware
             catch (Exception ex) { return "{\"error\":" + JsonStr(ex.Message) + "}"; }
         }
 
-        // Phase 1.5: lazy, PER-FILE version data for the Backup & Restore tab,
+        // Lazy, PER-FILE version data for the Backup & Restore tab,
         // fetched from the service off the UI thread.
         public async Task<string> GetVaultFileVersions(string path)
         {
@@ -83,7 +83,7 @@ namespace MisaTro.AntiMalware
             });
         }
 
-        // Phase 2: restore-batch job. The selection goes to the service over the
+        // Restore-batch job. The selection goes to the service over the
         // vault-restore-batch pipe op; the response is the immediate job ack.
         // The UI then polls GetVaultRestoreResult(rid) for progress + the final result.
         public async Task<string> StartVaultRestoreBatch(string itemsJson, string dest, string trust, string rid)
@@ -127,7 +127,7 @@ namespace MisaTro.AntiMalware
             });
         }
 
-        // Phase 3: whole-history log. vault-restore-log.jsonl is one JSON object per
+        // Whole-history log. vault-restore-log.jsonl is one JSON object per
         // line. Return the newest first, capped at 200, as {"events":[ ... ]}.
         public async Task<string> GetVaultRestoreHistory()
         {
@@ -156,7 +156,7 @@ namespace MisaTro.AntiMalware
             });
         }
 
-        // Phase 3: bulk-export job. The service writes the export result file;
+        // Bulk-export job. The service writes the export result file;
         // the UI polls it.
         public async Task<string> StartVaultExport(string parent)
         {
@@ -199,7 +199,7 @@ namespace MisaTro.AntiMalware
             catch (Exception ex) { return "{\"ok\":false,\"error\":" + JsonStr(ex.Message) + "}"; }
         }
 
-        // Phase 3 helpers: shared-read the restore history/progress files so
+        // Helpers: shared-read the restore history/progress files so
         // reading never collides with the service writing them.
         private static string ReadAllTextShared(string path)
         {

@@ -8,7 +8,7 @@ using BrateLin.Engine;
 
 namespace BrateLin.Service
 {
-    // Point 37 — the on-open enforcement channel.
+    // The on-open enforcement channel.
     //
     // The filter holds a file open and asks us one question: is this path malware?
     // Answer within its timeout with a verdict.

@@ -231,7 +231,7 @@ namespace BrateLin.Service
             {
                 string val = w.IsServiceKey ? ServiceImagePath(w.Key, name) : ValueData(w.Key, name);
 
-                // Point 38 — stop crying wolf on legitimate Windows autostart. A newly
+                // Stop crying wolf on legitimate Windows autostart. A newly
                 // registered service whose image is a signed file under the Windows directory
                 // is the OS installing its own components. Skip it, unless the image is a host
                 // that runs someone else's code (cmd, powershell, rundll32, ...).
