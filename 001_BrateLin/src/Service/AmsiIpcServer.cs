@@ -695,7 +695,7 @@ namespace BrateLin.Service
                 int now = Environment.TickCount;
                 var track = _amsiReDrop.AddOrUpdate(key,
                     _ => new ReDropTrack { Count = 1, FirstTick = now, LastKilledPid = 0 },
-                    (_, cur) => { lock (cur) { if (now - cur.FirstTick > 60000) { cur.Count = 1; cur.FirstTick = now; cur.LastKilledPid = 0; } else cur.Count++; } return cur; });
+                    (_, cur) => { lock (cur) { if (now - cur.FirstTick > ReDropWindowMs) { cur.Count = 1; cur.FirstTick = now; cur.LastKilledPid = 0; } else cur.Count++; } return cur; });
 
                 // keep the map bounded
                 if (_amsiReDrop.Count > 200)
@@ -704,7 +704,7 @@ namespace BrateLin.Service
                         if (now - kv.Value.FirstTick > 300000) { ReDropTrack _t; _amsiReDrop.TryRemove(kv.Key, out _t); }
                 }
 
-                if (track.Count < 3) return;
+                if (track.Count < ReDropThreshold) return;
                 // Already hard-killed this host on a previous burst — let the next block proceed normally
                 // (each new redrop attempt still gets a verdict back to AMSI; we don't spin).
                 if (track.LastKilledPid == callerPid) return;

@@ -36,7 +36,7 @@ namespace BrateLin.Service
                 // 4000 while every entry is fresh.
                 foreach (var kv in _map)
                 {
-                    if ((DateTime.UtcNow - kv.Value.Utc).TotalSeconds > 120)
+                    if ((DateTime.UtcNow - kv.Value.Utc).TotalSeconds > TtlSec)
                     {
                         Entry _; _map.TryRemove(kv.Key, out _);
                     }

@@ -290,7 +290,7 @@ namespace BrateLin.Service
             lock (_lock) _ipFails.Remove(ip);
         }
 
-        public IReadOnlyList<RdpAttempt> Recent(int max = 500)
+        public IReadOnlyList<RdpAttempt> Recent(int max = MaxRecent)
         {
             lock (_lock)
             {
