@@ -500,9 +500,9 @@ namespace BrateLin.Service
             {
                 var dir = Path.GetDirectoryName(filePath)?.TrimEnd('\\');
                 // Accepts driveRoot with or without a trailing backslash.
-                // Path.GetDirectoryName("E:\x.exe") gives "E:\", which is trimmed to "E:" and the
-                // first comparison matches once the root is trimmed to "E:", and the second
-                // comparison covers a root given with its trailing backslash.
+                // Path.GetDirectoryName("E:\x.exe") gives "E:\", trimmed here to "E:"; the first
+                // comparison matches it against the root trimmed the same way, and the second
+                // covers a root given with its trailing backslash.
                 if (!string.Equals(dir, driveRoot.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)
                     && !string.Equals(dir + "\\", driveRoot, StringComparison.OrdinalIgnoreCase))
                     return false;
