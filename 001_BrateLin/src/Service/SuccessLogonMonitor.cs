@@ -31,7 +31,7 @@ namespace BrateLin.Service
         /// This cap limits both the events read per poll and the size of _recent.
         /// </summary>
         const int  MaxRecent = 500;
-        long _lastRecordId;
+        long _lastRecordId; // last processed Security 4624 RecordId (also bookmarked on disk)
         bool _auditEnabled;
 
         public SuccessLogonMonitor(string dir = null)
@@ -39,6 +39,8 @@ namespace BrateLin.Service
             _dir = dir ?? RdpPaths.Data("successlogons");
             try { Directory.CreateDirectory(_dir); } catch { }
         }
+
+        private string LastIdPath { get { return Path.Combine(_dir, "success-lastid.txt"); } }
 
         private string FileFor(DateTime d)
         {
@@ -76,6 +78,17 @@ namespace BrateLin.Service
         /// <summary>Returns the newly seen logon records; also adds them to _recent.</summary>
         public List<SuccessfulLogon> Poll()
         {
+            // Restore bookmark from disk on the first call (service restart → don't re-read the same event).
+            if (_lastRecordId == 0)
+            {
+                try
+                {
+                    long saved;
+                    if (File.Exists(LastIdPath) && long.TryParse(File.ReadAllText(LastIdPath).Trim(), out saved) && saved > 0) _lastRecordId = saved;
+                }
+                catch { }
+            }
+
             var found = new List<SuccessfulLogon>();
             try
             {
@@ -99,8 +112,8 @@ namespace BrateLin.Service
                         using (rec)
                         {
                             long rid = rec.RecordId ?? 0;
-                            // If _lastRecordId is 0 on the first poll, up to 500 recent events are
-                            // taken as new, since nothing on disk sets the id.
+                            // Newest record below the bookmark: the log was cleared and numbering restarted.
+                            if (read == 1 && rid < _lastRecordId) { _lastRecordId = 0; newLast = 0; }
                             if (rid <= _lastRecordId) break;
                             if (rid > newLast) newLast = rid;
                             var row = Parse(rec);
@@ -110,6 +123,7 @@ namespace BrateLin.Service
 
                     // The id advances over events that Parse rejected, so they are not read again.
                     _lastRecordId = newLast;
+                    try { File.WriteAllText(LastIdPath, newLast.ToString()); } catch { }
                     // The batch is read newest first, so it is reversed to persist and return
                     // oldest first.
                     batch.Reverse();
